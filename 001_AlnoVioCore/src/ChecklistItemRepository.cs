@@ -1,0 +1,1 @@
+using AlnoVio.Core.Models;namespace AlnoVio.Core.Data.Repositories{public class ChecklistItemRepository:Repository<ChecklistItem>{public ChecklistItemRepository(IDatabase db):base(db){}protected override ChecklistItem InitEntity(ChecklistItem checklistItem){checklistItem.InitValue();return checklistItem;}}}

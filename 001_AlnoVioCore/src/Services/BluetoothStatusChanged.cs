@@ -1,0 +1,6 @@
+using AlnoVio.Core.Events;
+
+namespace AlnoVio.Core.Services
+{
+    public delegate void BluetoothStatusChanged(object service, BluetoothStatusChangedArgs args);    
+}

@@ -1,0 +1,4 @@
+namespace AlnoVio.Core.Services
+{
+    public delegate void ChecklistItemUpdated(int checklistItemId);
+}
