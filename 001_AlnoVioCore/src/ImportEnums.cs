@@ -39,7 +39,11 @@ namespace AlnoVio.Core
         Organization,
         Organizations,
         AssessmentSummary,
-        AssessmentSummaries
+        AssessmentSummaries,
+        CATEGORIES = Categories,
+        QUESTIONS = Questions,
+        SUMMARY = AssessmentSummary,
+        Location = Organization
     }
 
     public enum AssessmentStatus
@@ -47,7 +51,10 @@ namespace AlnoVio.Core
         New,
         Completed,
         CompletedAndSynced,
-        Unknown
+        Unknown,
+        InProgress,
+        Complete = Completed,
+        NotStarted = New
     }
 
     /// <summary>
@@ -58,14 +65,26 @@ namespace AlnoVio.Core
         None,        
         Enabling,
         Available,
-        Scanning
+        Scanning,
+        Off,
+        Idle = Available,
+        Searching = Scanning,
+        Disabled = Off,
+        Unavailable = Off
     }
 
     public enum ChecklistItemStatus
     {
         New,
         CompletedSuccess,
-        CompletedFailure
+        CompletedFailure,
+        Completed,
+        Inspected = Completed,
+        Pass = CompletedSuccess,
+        Fail = CompletedFailure,
+        No = CompletedFailure,
+        NotStarted = New,
+        Unchecked = New
     }
 
     /// <summary>
@@ -86,7 +105,11 @@ namespace AlnoVio.Core
         AutoHumidity,
         TimedTemp,
         HoldingTemp,
-        Signature
+        Signature,
+        Bool = Boolean,
+        Probe = ProbeTemp,
+        MultipleChoiceList = MultipleChoice,
+        N_A = Unknown
     }
 
     public enum ChecklistStatus
@@ -112,7 +135,10 @@ namespace AlnoVio.Core
         GetValues = 0x02,
         SetValues = 0x03,
         ButtonPress = 0x04,
-        ShuttingDown = 0x05
+        ShuttingDown = 0x05,
+        GetTemperature = GetValues,
+        ButtonPressed = ButtonPress,
+        ShutDown = ShuttingDown
     }
 
     public interface ICharacteristic
@@ -210,7 +236,18 @@ namespace AlnoVio.Core
         InSpec,
         OutOfSpec,
         AboveSpec,
-        BelowSpec
+        BelowSpec,
+        Valid = InSpec,
+        NotSet = InSpec,
+        Undefined = InSpec,
+        Unset = InSpec,
+        Unknown = InSpec,
+        notRecorded = InSpec,
+        outOfSpec = OutOfSpec,
+        AboveMax = AboveSpec,
+        specViolationHot = AboveSpec,
+        BelowMin = BelowSpec,
+        specViolationCold = BelowSpec
     }
 
     public enum NetworkStatus
@@ -258,7 +295,10 @@ namespace AlnoVio.Core
         Disconnected,
         Connecting,
         Connected,
-        Disconnecting
+        Disconnecting,
+        Activated,
+        Available,
+        Ready = Connected
     }
 
     public enum ProgressTaskStatus
@@ -312,7 +352,14 @@ namespace AlnoVio.Core
         WaitingOnUser,
         ReadingHigh,
         ReadingLow,
-        ReadingOk
+        ReadingOk,
+        Inactive = NoBluetooth,
+        Pending = Initializing,
+        Selected = NoProbesConnected,
+        Current = WaitingOnUser,
+        Taking = ReadingHigh,
+        Error = ReadingLow,
+        Completed = ReadingOk
     }
 }
 

@@ -12,7 +12,6 @@ using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Cross.Views;
 using PCLStorage;
 using AlnoVio.Core;
-using AlnoVio.Cross.Models;
 using AlnoVio.Logging;
 using AlnoVio.Core.Helpers;
 using System.Threading.Tasks;
@@ -28,46 +27,6 @@ using AlnoVio.Cross.Shared;
 
 namespace AlnoVio.Cross
 {
-    public interface IApp
-    {
-        event AuthenticationChanged OnAuthenticationChanged;
-        void DispatchAuthenticationChanged(bool authenticated, bool userOrAccountChanged);
-
-        event TokenRefresh OnTokenRefresh;
-        void DispatchTokenRefresh();
-
-        event SynchronizationStarted OnSynchronizationStarted;
-        void DispatchSynchronizationStarted(object sender = null);
-
-        event SynchronizationCompleted OnSynchronizationCompleted;
-        void DispatchSynchronizationCompleted();
-
-        event PageSelectionChanged OnPageSelectionChanged;
-        void PageSelectionChanged(PageType page);
-
-        event ChecklistOpenRequested OnChecklistOpenRequest;
-        void RequestOpenChecklist(int checklistId, bool refresh = true);
-
-        event TimedLogOpenRequested OnTimedLogOpenRequested;
-        void RequestOpenTimedLog(int timedLogId, bool refresh = true);
-
-        event MessageOpenRequested OnMessageOpenRequested;
-        void RequestOpenMessage(int messageId, bool refresh = true);
-
-        event AlertOpenRequested OnAlertOpenRequested;
-        void RequestOpenAlert(int alertId, bool refresh = true);
-
-        event AlertStringOpenRequested OnAlertStringOpenRequested;
-        void RequestOpenAlert(string title, string body, bool refresh = true);
-
-
-        event TimeZoneChanged OnTimeZoneChanged;
-        void DispatchTimeZoneChanged();
-
-        event AuthenticationMigrationOrRefreshRequested OnAuthenticationMigrationOrRefreshRequest;
-        void RequestAuthenticationMigrationOrRefresh();
-    }
-
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public abstract partial class App : Application, IApp
     {

@@ -26,7 +26,7 @@ namespace AlnoVio.Core.Extensions
         /// <summary>
         /// Empty or null input gives null.
         /// </summary>
-        public static string ParseHtml(string html)
+        public static string ParseHtml(this string html)
         {
             if (string.IsNullOrEmpty(html))
             {

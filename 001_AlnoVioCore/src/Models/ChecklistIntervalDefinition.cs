@@ -41,6 +41,12 @@ namespace AlnoVio.Core.Models
         /// <value><c>true</c> if can notify; otherwise, <c>false</c>.</value>
         public bool CanNotify { get; set; }  // Optional
 
+        /// <summary>
+        /// The schedule's extra and excluded dates ("rtimes", "extimes"), joined with '|'.
+        /// </summary>
+        public string ExtraTimes { get; set; }
+        public string ExcludedTimes { get; set; }
+
 		/// <summary>
 		/// Gets or sets the external ID.
 		/// </summary>

@@ -15,7 +15,8 @@ namespace AlnoVio.Core.Models
         /// <summary>
         /// Fahrenheit
         /// </summary>
-        Fahrenheit = 1
+        Fahrenheit = 1,
+        F = Fahrenheit
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Plugin.BluetoothLE;
@@ -112,7 +113,7 @@ namespace AlnoVio.Core.Models
 		/// this the object cannot add subscriptions again until EnsureConnected replaces the
 		/// collections.
 		/// </summary>
-		public void Dispose()
+		public override void Dispose()
 		{
 			this._disposals.Clear();
 			this._characteristicDisposals.Clear();
@@ -203,7 +204,7 @@ namespace AlnoVio.Core.Models
 			}
 		}
 
-		public void EnsureConnected()
+		public override void EnsureConnected()
 		{
 			// Dispose marks both collections disposed, which is what this detects. New collections
 			// must be created before Connect, because the constructor's subscriptions to the
@@ -590,12 +591,12 @@ namespace AlnoVio.Core.Models
 			Translate(result.Characteristic.Uuid, result.Data);
 		}
 
-        public bool IsDishTempWriting()
+        public override bool IsDishTempWriting()
         {
             return isWriting;
         }
 
-		public virtual async void WriteToCharacteristic(byte[] command)
+		public override async void WriteToCharacteristic(byte[] command)
 		{
 			if (command == null)
 			{

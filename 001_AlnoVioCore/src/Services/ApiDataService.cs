@@ -374,7 +374,7 @@ namespace AlnoVio.Core.Services
             return await _v3.GetNewAssessmentImagePackUrl(hash);
         }
 
-        public async Task<DataResult<IList<AssessmentLocationStatus>>> GetStoreStatus(Models.Assessment.Assessment assessment)
+        public async Task<DataResult<IList<Models.Assessment.AssessmentLocationStatus>>> GetStoreStatus(Models.Assessment.Assessment assessment)
         {
             return await _v3.GetStoreStatus(assessment);
         }

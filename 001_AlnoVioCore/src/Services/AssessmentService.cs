@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using AssessmentItemType = AlnoVio.Core.Models.ChecklistItemType;
+using AssessmentItemType = AlnoVio.Core.ChecklistItemType;
+using AssessmentLocationStatus = AlnoVio.Core.Models.Assessment.AssessmentLocationStatus;
 using AlnoVio.Core.Models;
 using AlnoVio.Logging;
 using AlnoVio.Core.Extensions;
-using static AlnoVio.Core.Types.SharedTypes;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Services.RensaZaApi.ResponseModels;
 using AlnoVio.Core.Services.Responses;
@@ -16,11 +16,8 @@ using System.Net.Http;
 using System.IO;
 using Newtonsoft.Json;
 using AlnoVio.Core.Models.Assessment;
-using AlnoVio.Helpers;
 using NodaTime;
 using NodaTime.TimeZones;
-using static AlnoVio.Shared.SharedConstants;
-using AlnoVio.Core.Models.Assessment.Json;
 
 namespace AlnoVio.Core.Services
 {

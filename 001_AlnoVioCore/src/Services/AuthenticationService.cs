@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
-using AlnoVio.Core.Models.Enumeration;
 using AlnoVio.Core.Resources;
 using AlnoVio.Logging;
 

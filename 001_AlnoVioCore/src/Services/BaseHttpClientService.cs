@@ -167,7 +167,7 @@ namespace AlnoVio.Core.Services
         private static HttpMessageHandler GetMessageHandler()
         {
 
-            if (Logger.Current.LogLevel > LoggingLevel.Debug)
+            if (Logger.Current.LogLevel > LogLevel.Debug)
                 return new HttpClientHandler();
 
             return new HttpLoggingHandler {InnerHandler = new HttpClientHandler()};

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using AlnoVio.Core.Data;
 using AlnoVio.Core.Helpers;
-using AlnoVio.Core.Interfaces;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Services.Responses;
 using AlnoVio.Logging;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Models.Assessment;
 using AlnoVio.Core.Models.Message;
-using AlnoVio.Core.Services.RensaZaApi.ResponseModels;
 using AlnoVio.Core.Services.Responses;
 using AssessmentAlias = AlnoVio.Core.Services.RensaZaApi.ResponseModels.AssessmentAlias;
 

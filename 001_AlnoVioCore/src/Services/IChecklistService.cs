@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using AlnoVio.Core.Business.Checklist;
 using AlnoVio.Core.Models;
 
 namespace AlnoVio.Core.Services

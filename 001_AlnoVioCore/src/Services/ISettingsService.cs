@@ -45,9 +45,9 @@ namespace AlnoVio.Core.Services
         /// </summary>
         void AddOrUpdate(string key, int? intValue, int defaultValue);
 
-        void AddOrUpdate(string key, bool? boolValue, bool defaultValue);
+        void AddOrUpdate(string key, bool? boolValue, bool defaultValue = false);
 
-        void AddOrUpdate(string key, string stringValue, string defaultValue);
+        void AddOrUpdate(string key, string stringValue, string defaultValue = null);
 
         void AddOrUpdate(string key, DateTime? dateTimeValue, DateTime defaultValue);
 

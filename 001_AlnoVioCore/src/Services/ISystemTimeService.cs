@@ -7,7 +7,10 @@ namespace AlnoVio.Core.Services
     {
         Changed,
         Unchanged,
-        Unknown
+        Unknown,
+        NoStore,
+        Valid = Unchanged,
+        Invalid = Changed
     }
 
     public interface ISystemTimeService

@@ -7,12 +7,10 @@ using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Data;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
-using AlnoVio.Core.Models.Reports;
 using AlnoVio.Core.Resources;
 using AlnoVio.Core.Services.Responses;
 using AlnoVio.Core.Utility;
 using AlnoVio.Logging;
-using PCLStorage;
 using Logger = AlnoVio.Logging.Logger;
 
 namespace AlnoVio.Core.Services

@@ -56,6 +56,11 @@ namespace AlnoVio.Core.Services
         public const string AccountName = "AccountName";
 
         /// <summary>
+        /// When set (e.g. "http://127.0.0.1:5000/"), the server the app talks to instead of the account's host and the fixed upload, backup, registration and assessment hosts.
+        /// </summary>
+        public const string ApiBaseUrlOverride = "ApiBaseUrlOverride";
+
+        /// <summary>
         /// The name of this group which is shared across users in a system
         /// </summary>
         public const string GroupId = "GroupId";
@@ -268,15 +273,15 @@ namespace AlnoVio.Core.Services
 
         public static string UserExists(string rtp)
         {
-            if (Constants.Platforms.iOS == rtp)
+            if (Platforms.iOS == rtp)
             {
                 return "iOS_UserExists";
             }
-            else if (Constants.Platforms.Android == rtp)
+            else if (Platforms.Android == rtp)
             {
                 return "Android_UserExists";
             }
-            else if (Constants.Platforms.UWP == rtp)
+            else if (Platforms.Uwp == rtp)
             {
                 return "UWP_UserExists";
             }
@@ -285,15 +290,15 @@ namespace AlnoVio.Core.Services
 
         public static string Username(string rtp)
         {
-            if (Constants.Platforms.iOS == rtp)
+            if (Platforms.iOS == rtp)
             {
                 return "iOS_Username";
             }
-            else if (Constants.Platforms.Android == rtp)
+            else if (Platforms.Android == rtp)
             {
                 return "Android_Username";
             }
-            else if (Constants.Platforms.UWP == rtp)
+            else if (Platforms.Uwp == rtp)
             {
                 return "UWP_Username";
             }
@@ -302,15 +307,15 @@ namespace AlnoVio.Core.Services
 
         public static string Password(string rtp)
         {
-            if (Constants.Platforms.iOS == rtp)
+            if (Platforms.iOS == rtp)
             {
                 return "iOS_Password";
             }
-            else if (Constants.Platforms.Android == rtp)
+            else if (Platforms.Android == rtp)
             {
                 return "Android_Password";
             }
-            else if (Constants.Platforms.UWP == rtp)
+            else if (Platforms.Uwp == rtp)
             {
                 return "UWP_Password";
             }

@@ -2,7 +2,6 @@ using System;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Services.Responses;
 using Plugin.Settings;
-using Plugin.Settings.Abstractions;
 
 namespace AlnoVio.Core.Services
 {
@@ -323,7 +322,7 @@ namespace AlnoVio.Core.Services
 
         }
 
-        public void AddOrUpdate(string key, bool? boolValue, bool defaultValue)
+        public void AddOrUpdate(string key, bool? boolValue, bool defaultValue = false)
         {
             var valueToUse = boolValue.HasValue ? boolValue.Value : defaultValue;
             AddOrUpdate(key, valueToUse);
@@ -334,7 +333,7 @@ namespace AlnoVio.Core.Services
             CrossSettings.Current.AddOrUpdateValue(key, boolValue);
         }
 
-        public void AddOrUpdate(string key, string stringValue, string defaultValue)
+        public void AddOrUpdate(string key, string stringValue, string defaultValue = null)
         {
             CrossSettings.Current.AddOrUpdateValue(key, stringValue);
         }

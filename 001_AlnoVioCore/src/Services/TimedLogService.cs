@@ -105,7 +105,7 @@ namespace AlnoVio.Core.Services
 
             try
             {
-                _database.TimedLogTasks.UpsertAll(timedLogTasks, recursive: true);
+                _database.TimedLogTasks.UpsertAll(timedLogTasks, runInTransaction: true);
             }
             catch(Exception e)
             {
@@ -121,7 +121,7 @@ namespace AlnoVio.Core.Services
             // Runs after the opening reading on purpose: if that reading already met the final
             // target, the later steps were filled and now have a temperature, so no reminders are
             // scheduled for them.
-            foreach (var timedLogTask in timedLogTasks)
+            foreach (var timedLogTask in _database.TimedLogTasks.Get(t => t.UniqueTimedLogKey == firstTimedLogTask.UniqueTimedLogKey))
             {
                 if (!timedLogTask.IsStart && !timedLogTask.RecordedTemperature.HasValue)
                     _notificationService.Schedule(timedLogTask);
@@ -153,7 +153,7 @@ namespace AlnoVio.Core.Services
 
         public void SaveTimedLogTasks(IList<TimedLogTask> tasks)
         {
-            _database.TimedLogTasks.UpsertAll(tasks, recursive: true);
+            _database.TimedLogTasks.UpsertAll(tasks, runInTransaction: true);
         }
 
         public bool SaveTimedLogTaskData(
@@ -214,7 +214,7 @@ namespace AlnoVio.Core.Services
             Func<double, bool> conditionToMeet = null;
             switch (logType)
             {
-                case TimedLogType.Chilling:
+                case TimedLogType.Cooling:
                     conditionToMeet = temp => temp <= allTemps.Min();
                     break;
                 case TimedLogType.Warming:
@@ -346,7 +346,7 @@ namespace AlnoVio.Core.Services
             // The hash is stored only after a successful pull. Without a hash, the next check
             // always asks for a full refresh.
             if (result is HashableResult<IList<TimedLogDefinition>> hashableResult)
-                _settingsService.AddOrUpdate("TimedLogDefinitionsHash", hashableResult.Hash, overwrite: string.Empty);
+                _settingsService.AddOrUpdate("TimedLogDefinitionsHash", hashableResult.Hash, string.Empty);
 
             return true;
         }
@@ -458,7 +458,7 @@ namespace AlnoVio.Core.Services
                     timedLogTask.ResendScheduled = false;
                     timedLogTask.LastSyncedDateTime = syncTime;
                 }
-                _database.TimedLogTasks.UpsertAll(timedLogTasks, recursive: true);
+                _database.TimedLogTasks.UpsertAll(timedLogTasks, runInTransaction: true);
 
                 totalPushed += timedLogTasks.Count;
             }

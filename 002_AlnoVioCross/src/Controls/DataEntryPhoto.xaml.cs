@@ -1,5 +1,4 @@
 using System;
-using AlnoVio.Controls;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Resources;
 using AlnoVio.Cross.ViewModels;

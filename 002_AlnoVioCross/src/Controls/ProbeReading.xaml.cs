@@ -160,7 +160,7 @@ namespace AlnoVio.Cross.Controls
         public ProbeReading()
         {
             Bluetooth = App.Resolve<IBluetoothService>();
-            IsBluetoothAvailable = Bluetooth.Status != BluetoothState.NoAdapter;
+            IsBluetoothAvailable = Bluetooth.Status != BluetoothServiceStatus.Off;
             IsDishTemp = false;
             Logging.Logger.Info($"Bluetooth status: {Bluetooth.Status}");
             Logging.Logger.Info($"Bluetooth active probes: {Bluetooth.ActivatedProbes.Count}");
@@ -232,7 +232,7 @@ namespace AlnoVio.Cross.Controls
                 return;
             }
 
-            IsBluetoothAvailable = args.NewStatus != BluetoothState.NoAdapter;
+            IsBluetoothAvailable = args.NewStatus != BluetoothServiceStatus.Off;
             Update();
         }
 

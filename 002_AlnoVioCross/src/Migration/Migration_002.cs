@@ -44,9 +44,9 @@ namespace AlnoVio.Cross.Migration
                         Locale = "en",
                         Value = l.Name
                     }).ToList();
-                    // Only this call passes upsertTimeStamp; the item names and descriptions below
-                    // use the default.
-                    _db.LocalChecklistNames.UpsertAll(localChecklistNames, upsertTimeStamp: true);
+                    // Only this call runs in its own transaction; the item names and descriptions
+                    // below do not.
+                    _db.LocalChecklistNames.UpsertAll(localChecklistNames, runInTransaction: true);
                 }
 
                 if (_db.LocalChecklistItemNames.Count() == 0)
@@ -60,7 +60,7 @@ namespace AlnoVio.Cross.Migration
                         Locale = "en",
                         Value = i.Name
                     }).ToList();
-                    _db.LocalChecklistItemNames.UpsertAll(localChecklistItemNames);
+                    _db.LocalChecklistItemNames.UpsertAll(localChecklistItemNames, false);
                 }
 
                 if (_db.LocalChecklistItemDescriptions.Count() == 0)
@@ -74,7 +74,7 @@ namespace AlnoVio.Cross.Migration
                         Locale = "en",
                         Value = i.Description
                     }).ToList();
-                    _db.LocalChecklistItemDescriptions.UpsertAll(localChecklistItemDescriptions);
+                    _db.LocalChecklistItemDescriptions.UpsertAll(localChecklistItemDescriptions, false);
                 }
             });
     }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using AlnoVio.Core.Contracts.Services;
+using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using AlnoVio.Core.Resources;
 

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using AlnoVio.Core;
 using AlnoVio.Core.Contracts;
 using AlnoVio.Core.Contracts.Services;
-using AlnoVio.Core.Enums;
 using AlnoVio.Core.Exceptions;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;

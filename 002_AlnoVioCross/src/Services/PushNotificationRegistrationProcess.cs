@@ -129,7 +129,7 @@ namespace AlnoVio.Cross.Services
             }
             catch (System.Exception ex)
             {
-                Logger.Error($"Unable to refresh message during a {nameof(App)}_{nameof(INotificationService.OnMessagingReceived)}() process. " + ex.Message);
+                Logger.Error($"Unable to refresh message during a {nameof(App)}_OnMessagingReceived() process. " + ex.Message);
             }
         }
 
@@ -187,8 +187,8 @@ namespace AlnoVio.Cross.Services
 
                 // Either pair (InviteCode plus AccountName, or AuthToken plus RefreshToken) marks
                 // the message as carrying credentials; the values themselves are not read here.
-                if (data.TryGetValue(nameof(AuthenticationService.InviteCode), out var inviteCode) &&
-                    data.TryGetValue(nameof(AuthenticationService.AccountName), out var accountName))
+                if (data.TryGetValue("InviteCode", out var inviteCode) &&
+                    data.TryGetValue("AccountName", out var accountName))
                 {
                     hasCredentials = true;
                 }

@@ -417,7 +417,7 @@ namespace AlnoVio.Cross.ViewModels
                 
                 // Saving is started straight from the scan, so the result is true once the save
                 // ran, not whether it succeeded.
-                await QRSaveCommand.ExecuteAsync();
+                await QRSaveCommand.ExecuteAsync(null);
                 return true;
             }
             else

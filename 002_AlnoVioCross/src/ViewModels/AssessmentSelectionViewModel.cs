@@ -4,7 +4,6 @@ using AlnoVio.Core.Data;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Models.Assessment;
-using AlnoVio.Core.Models.Maintenance;
 using AlnoVio.Core.Resources;
 using AlnoVio.Core.Services;
 using AlnoVio.Cross.Presenters;

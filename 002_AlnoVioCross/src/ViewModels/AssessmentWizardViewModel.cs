@@ -4,7 +4,6 @@ using AlnoVio.Core.Data;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Models.Assessment;
-using AlnoVio.Core.Models.Maintenance;
 using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using System;
@@ -55,6 +54,9 @@ namespace AlnoVio.Cross.ViewModels
         public AssessmentCategory assessmentCategory { get; set; }
 
         public ChecklistItem AssessmentItem { get; set; }
+
+        // An assessment's questions belong to no checklist.
+        public Checklist Checklist => null;
 
         #endregion
 

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AlnoVio.Cross.Extensions;
-using AlnoVio.Cross.Fonts;
-using AlnoVio.Cross.Pages.Trekr.Shared;
-using AlnoVio.Cross.Sources;
 using AlnoVio.Cross.ViewModels;
 using AlnoVio.Core;
 using AlnoVio.Core.Events;
@@ -302,7 +299,7 @@ namespace AlnoVio.Cross.ViewModels
 
 			// Cleared after the picker returns. RefreshProbes reads this to avoid opening a second
 			// picker.
-			Settings?.AddOrUpdate<bool>("ProbeSelectionActive", true);
+			Settings?.AddOrUpdate("ProbeSelectionActive", true);
 
 			// The key is ToString(), and the selection is matched back by that same string. If two
 			// probes give the same string, the first wins.
@@ -322,7 +319,7 @@ namespace AlnoVio.Cross.ViewModels
 				Logger.Info("Selected probe name: " + selectedName);
 			}).ConfigureAwait(false);
 
-			Settings?.AddOrUpdate<bool>("ProbeSelectionActive", false);
+			Settings?.AddOrUpdate("ProbeSelectionActive", false);
 
 			//check for invalid probe selection-
 			if (String.Equals("iosCancel", selectedName) || selectedName == null)

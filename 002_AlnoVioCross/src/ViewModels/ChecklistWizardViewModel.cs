@@ -313,7 +313,7 @@ namespace AlnoVio.Cross.ViewModels
                             Settings.ResetTokens();
 
                             // trigger authentication changed back to login page
-                            ((App)Application.Current).DispatchAuthenticationChanged(false);
+                            ((App)Application.Current).DispatchAuthenticationChanged(false, false);
                             return;
                         }
 
@@ -378,7 +378,7 @@ namespace AlnoVio.Cross.ViewModels
                     Logger.Info("API is not reachable - skipping checklist sync, alerting user...");
 
                     //Show a warning letting the user know that their data has not been synced
-                    var lastDialoguDateTime = Settings.GetDateTime("LastWifiAlertDateTime");
+                    var lastDialoguDateTime = Settings.GetDateTime("LastWifiAlertDateTime", DateTime.MinValue);
                     // Duration makes the gap positive even if the stored time is ahead of the
                     // clock; an unset time is treated like any other stored value.
                     var timespan = TimeHelper.UtcNow.Subtract(lastDialoguDateTime).Duration();

@@ -11,7 +11,6 @@ using AlnoVio.Cross.Controls;
 using AlnoVio.Cross.Presenters;
 using AlnoVio.Logging;
 using AlnoVio.Core.Services;
-using AlnoVio.Cross.Messages;
 using AlnoVio.Core.Contracts.Services;
 using Plugin.Permissions;
 using PCLStorage;

@@ -31,7 +31,7 @@ namespace AlnoVio.Cross.ViewModels
                 if (Wizard == null)
                     return null;
 
-                var systemFormat = _localizationService.GetSystemCultureInfo(failsafe: false);
+                var systemFormat = _localizationService.GetSystemCultureInfo(baseOnly: false);
                 // Only a decimal point and a leading sign are allowed; thousands separators and
                 // exponents fail, so "1,000" is rejected under a culture using "." for decimals.
                 var result = double.TryParse(UserInput,

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using AlnoVio.Device;
 using AlnoVio.Core.Services;
 using Xamarin.Forms;
 using AlnoVio.Logging;

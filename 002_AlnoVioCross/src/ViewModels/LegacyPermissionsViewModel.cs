@@ -1,4 +1,3 @@
-using AlnoVio.Device;
 using AlnoVio.Core;
 using Xamarin.Forms;
 using AlnoVio.Core.Services;

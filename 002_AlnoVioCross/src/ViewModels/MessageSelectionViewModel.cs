@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using AlnoVio.Cross.Presenters;
-using AlnoVio.Device;
 using AlnoVio.Core;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Models.Message;
@@ -96,7 +95,7 @@ namespace AlnoVio.Cross.ViewModels
                     try
                     {
                         Logger.Info("Validating token prior to refreshing task and response data.");
-                        bool validToken = await _dataService.RefreshTokens(showCompletionDialog: false);
+                        bool validToken = await _dataService.RefreshTokens(forceRefresh: false);
                         Logger.Info($"Is token valid: {validToken}");
                     }
                     catch (UnauthorizedAccessException ex)
@@ -104,7 +103,7 @@ namespace AlnoVio.Cross.ViewModels
                         Logger.Error("Refresh failed while refreshing tasks! Tokens are invalid. Signing out. " + ex.Message);
                         Settings.ResetTokens();
 
-                        ((App)Xamarin.Forms.Application.Current).DispatchAuthenticationChanged(isLoggedIn: false);
+                        ((App)Xamarin.Forms.Application.Current).DispatchAuthenticationChanged(false, false);
                         return;
                     }
 
@@ -114,7 +113,7 @@ namespace AlnoVio.Cross.ViewModels
                     // Definitions are pulled only after local entries have been pushed.
                     if ( await _messageService.PushEntries() )
                     {
-                        await _messageService.PullMessageDefinitions(completionCallback: pullCmCustomerDefinitionCompletedCb);
+                        await _messageService.PullMessageDefinitions(taskCallback: pullCmCustomerDefinitionCompletedCb);
                     }
                     else
                     {

@@ -5,7 +5,6 @@ using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using AlnoVio.Cross.Presenters;
 using AlnoVio.Core.Resources;
-using AlnoVio.Core.IoC;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Models.Message;
 using Xamarin.Forms;

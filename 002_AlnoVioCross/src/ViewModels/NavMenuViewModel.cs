@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Autofac;
 using AlnoVio.Cross.Services;
-using AlnoVio.Device;
 using AlnoVio.Core;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Resources;

@@ -11,13 +11,9 @@ using AlnoVio.Core;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Services;
 using AlnoVio.Core.Exceptions;
-using AlnoVio.Core.Database;
 using AlnoVio.Core.Helpers;
-using AlnoVio.Core.Utilities;
-using AlnoVio.Core.Entities;
 using AlnoVio.Core.Events;
 using AlnoVio.Core.Resources;
-using AlnoVio.Core.IoC;
 using AlnoVio.Logging;
 
 namespace AlnoVio.Cross.ViewModels

@@ -159,7 +159,7 @@ namespace AlnoVio.Cross.ViewModels
         public bool UseProbeColors
         {
             get => _useProbeColors;
-            set => SetProperty(ref _useProbeColors, value, UpdateProbeColorsSetting);
+            set => SetProperty(ref _useProbeColors, value, onChanged: UpdateProbeColorsSetting);
         }
 
         public bool IsProbeColorsAllowed
@@ -171,19 +171,19 @@ namespace AlnoVio.Cross.ViewModels
         public bool SavePhotos
         {
             get => _savePhotos;
-            set => SetProperty(ref _savePhotos, value, UpdateSavePhotosSetting);
+            set => SetProperty(ref _savePhotos, value, onChanged: UpdateSavePhotosSetting);
         }
 
         public bool DisableAutoSync
         {
             get => _disableAutoSync;
-            set => SetProperty(ref _disableAutoSync, value, UpdateDisableAutoSyncSetting);
+            set => SetProperty(ref _disableAutoSync, value, onChanged: UpdateDisableAutoSyncSetting);
         }
 
         public bool CategoriesAsDefault
         {
             get => _categoriesAsDefault;
-            set => SetProperty(ref _categoriesAsDefault, value, UpdateChecklistSetting);
+            set => SetProperty(ref _categoriesAsDefault, value, onChanged: UpdateChecklistSetting);
         }
 
         public string ApiVersion

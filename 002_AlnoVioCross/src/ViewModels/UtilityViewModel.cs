@@ -3,7 +3,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using AlnoVio.Core;
-using AlnoVio.Core.Constants;
 using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using AlnoVio.Core.Contracts.Services;

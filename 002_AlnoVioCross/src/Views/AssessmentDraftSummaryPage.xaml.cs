@@ -144,7 +144,7 @@ namespace AlnoVio.Cross.Views
                 // Only one corrective-action page opens at a time; the flag is set before pushing,
                 // so repeated prompts return early until a completion or cancel callback clears
                 // it.
-                var page = new CorrectiveActionPage(this, args.ChecklistItem, args.ChecklistValue, isDraft: true, forDebrief: true);
+                var page = new CorrectiveActionPage(this, args.ChecklistItem, args.ChecklistValue, isAssessmentItem: true, isDraftSummaryItem: true);
                 // Not awaited: the lock is released as soon as the push starts, and the flag keeps
                 // a second page from opening.
                 Navigation.PushModalAsync(new NavigationPage(page));

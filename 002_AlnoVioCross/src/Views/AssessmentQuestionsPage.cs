@@ -72,7 +72,7 @@ namespace AlnoVio.Cross.Views
         {
             Logger.Info("Back button clicked from Question Selection");
             Task.Delay(150);
-            ViewModel.BackCommand.ExecuteAsync().FireAndForgetSafeAsync(ViewModel);
+            ViewModel.BackCommand.ExecuteAsync(null).FireAndForgetSafeAsync(ViewModel);
             // Returning true suppresses the default pop; the view model's back command decides
             // where to go.
             return true;

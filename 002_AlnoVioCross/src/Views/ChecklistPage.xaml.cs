@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using AlnoVio.Cross.Services.DeviceConnection;
 using AlnoVio.Core.Services;
 using Button = Xamarin.Forms.Button;
 using ActivityIndicator = Xamarin.Forms.ActivityIndicator;
@@ -110,7 +109,7 @@ namespace AlnoVio.Cross.Views
         protected override bool OnBackButtonPressed()
         {
             Logger.Info("Back button clicked from checklist");
-            ViewModel.CompleteCommand.ExecuteAsync().FireAndForgetSafeAsync(ViewModel);
+            ViewModel.CompleteCommand.ExecuteAsync(null).FireAndForgetSafeAsync(ViewModel);
             return true;
         }
 

@@ -33,6 +33,14 @@ namespace AlnoVio.Cross.Views
 
         }
 
+        /// <summary>
+        /// Reloads the lists from the local database.
+        /// </summary>
+        public void Refresh()
+        {
+            ViewModel?.SoftRefreshCommand.ExecuteAsync(null).FireAndForgetSafeAsync(ViewModel);
+        }
+
         protected override async void OnAppearing()
         {
             base.OnAppearing();

@@ -1,6 +1,5 @@
 namespace AlnoVio.Cross.Views
 {
-    using AlnoVio.Core.Localization;
     using AlnoVio.Cross.ViewModels;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;

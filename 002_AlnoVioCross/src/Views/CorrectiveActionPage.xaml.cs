@@ -23,6 +23,9 @@ namespace AlnoVio.Cross.Views
         {
             Logger.Info($"Showing Corrective Actions for item {checklistItem.Id} - {checklistItem.Name} - entered value: {newValue.DisplayValue}");
             InitializeComponent();
+            correctiveCarouselView.ItemTemplate = CreateImageTemplate();
+            correctiveList.ItemTemplate = CreateCorrectiveActionTemplate();
+            correctiveList.ItemTapped += (sender, e) => ViewModel.SelectOptionCommand.Execute(e.Item);
 
 
             this.ClearBackButton();

@@ -103,7 +103,7 @@ namespace AlnoVio.Cross.Views
 					sync.IsSyncLocked = true;
 					var shouldForceSync = setting.isMidPointExpired();
 					Logger.Info($"Locking sync flag. Starting to refresh. Should force sync: {shouldForceSync}");
-					authenticated = await dataService.RefreshTokens(forceSync: shouldForceSync, forceCall: true).ConfigureAwait(false);
+					authenticated = await dataService.RefreshTokens(forceRefresh: shouldForceSync, validateToken: true).ConfigureAwait(false);
 
 					Logger.Info($"RefreshTokens() RefreshTokens is successful?: {authenticated}");
 				}

@@ -1,4 +1,5 @@
 using AlnoVio.Cross.ViewModels;
+using AlnoVio.Core.Models;
 using AlnoVio.Logging;
 using Xamarin.Forms.Xaml;
 
@@ -10,6 +11,14 @@ namespace AlnoVio.Cross.Views
         public LegacyDatabaseMigrationPage()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Shown at start-up after the database was upgraded.
+        /// </summary>
+        public LegacyDatabaseMigrationPage(MigrationResults results) : this()
+        {
+            Logger.Info($"Database upgraded from version {results?.InitialVersion} to {results?.CurrentVersion}; migrating data.");
         }
 
         protected override async void OnAppearing()

@@ -4,8 +4,6 @@ using AlnoVio.Cross.Presenters;
 using AlnoVio.Cross.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using AlnoVio.Cross.Shared.Constants;
-using AlnoVio.Sqlite.Records;
 using System;
 
 namespace AlnoVio.Cross.Views

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Resources;
-using AlnoVio.Core.Shared;
 using AlnoVio.Cross.Extensions;
 using AlnoVio.Cross.Presenters;
 using AlnoVio.Cross.ViewModels;

@@ -1,15 +1,11 @@
 using System;
 using System.Threading;
-using AlnoVio.Cross.Device;
 using AlnoVio.Core;
 using AlnoVio.Core.Data;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
-using AlnoVio.Core.Models.InspectionForm;
 using AlnoVio.Cross.Shared;
 using AlnoVio.Cross.Services;
-using AlnoVio.Extensions;
-using AlnoVio.Utilities;
 using AlnoVio.Cross.Extensions;
 using AlnoVio.Cross.ViewModels;
 using AlnoVio.Logging;
@@ -17,18 +13,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using AlnoVio.Core.Resources;
 using AlnoVio.Cross.Views.Account;
-using AlnoVio.Cross.Services.DataSyncService;
-using AlnoVio.Core.Data.Sync;
 using System.Linq;
-using AlnoVio.Models.Sync;
 using System.Security.Authentication;
 using AlnoVio.Core.Extensions;
-using AlnoVio.Utilities.Services;
-using AlnoVio.Cross.Views.Equipment;
 using AlnoVio.Core.Services;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
-using AlnoVio.Enums;
 
 namespace AlnoVio.Cross.Views
 {

@@ -1,11 +1,4 @@
 using AlnoVio.Cross.ViewModels;
-using AlnoVio.Cross.Views.Base;
-using AlnoVio.Cross.Views.Dispatch;
-using AlnoVio.Cross.Views.Home;
-using AlnoVio.Cross.Views.Report;
-using AlnoVio.Cross.Views.Scan;
-using AlnoVio.Cross.Views.Scan.Components;
-using AlnoVio.Cross.Views.Settings;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

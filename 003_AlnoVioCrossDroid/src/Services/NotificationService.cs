@@ -1114,7 +1114,7 @@ namespace AlnoVio.Cross.Droid.Services
             return Build.VERSION.SdkInt > BuildVersionCodes.P;
         }
 
-        private static void CreateNotificationChannel(string channelId, string name, NotificationImportance importance, Android.Net.Uri alarmUri, string oldChannelId = null)
+        private static void CreateNotificationChannel(string channelId, string name, Android.App.NotificationImportance importance, Android.Net.Uri alarmUri, string oldChannelId = null)
         {
             // All channels share one description and use Max importance, so they can show as
             // heads-up.

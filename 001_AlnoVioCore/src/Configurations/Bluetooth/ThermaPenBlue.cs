@@ -1,4 +1,3 @@
-using AlnoVio.Core.Interfaces;
 using AlnoVio.Core.Models;
 using AlnoVio.Logging;
 using System;

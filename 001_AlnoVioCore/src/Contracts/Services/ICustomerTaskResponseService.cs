@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using AlnoVio.Core.Models;
 
-namespace AlnoVio.Core.Contracts.Services
+namespace AlnoVio.Core.Services
 {
     /// <summary>
     /// Reports only success or failure of a background pull.

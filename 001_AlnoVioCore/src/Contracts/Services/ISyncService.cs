@@ -12,7 +12,7 @@ namespace AlnoVio.Core.Contracts.Services
         /// <summary>
         /// The user-triggered flag separates manual syncs from automatic ones.
         /// </summary>
-        Task<bool> Sync(CancellationToken cancellationToken, bool isUserTriggered = false);
+        Task<bool> Sync(CancellationToken cancellationToken = default(CancellationToken), bool isUserTriggered = false);
         Task<bool> SyncCustomerInfoOnly(CancellationToken cancellationToken);
         bool IsSyncCustomerInfoRunning { get; }
         bool IsFullSyncRunning { get; }

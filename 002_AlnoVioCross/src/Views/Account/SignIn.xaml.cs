@@ -1,9 +1,4 @@
 using Acr.UserDialogs;
-using AlnoVio.Cross.Commons;
-using AlnoVio.Cross.Core;
-using AlnoVio.Cross.Cross;
-using AlnoVio.Cross.Services.Base;
-using HtmlLabel.Forms.Plugin.Abstractions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

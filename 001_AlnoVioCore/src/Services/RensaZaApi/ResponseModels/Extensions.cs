@@ -662,6 +662,8 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
                 EndTime = interval.Schedule.EndTime,
                 AlertTime = interval.AlertTime,
                 CanNotify = interval.CanNotify,
+                ExtraTimes = interval.Schedule.RTimes != null ? string.Join("|", interval.Schedule.RTimes) : null,
+                ExcludedTimes = interval.Schedule.ExTimes != null ? string.Join("|", interval.Schedule.ExTimes) : null,
                 ChecklistIntervalSchedules = interval.Schedule.ToChecklistIntervalSchedule("" + interval.Id)
             };
         }

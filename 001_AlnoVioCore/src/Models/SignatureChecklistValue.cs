@@ -1,0 +1,27 @@
+using AlnoVio.Core.Resources;
+using AlnoVio.Core.Services;
+
+namespace AlnoVio.Core.Models
+{
+    /// <summary>
+    /// A signature answer: the image file at PhotoPath. Always in spec; a PhotoPath of "USERSELECTEDNA" is
+    /// N/A.
+    /// </summary>
+    public class SignatureChecklistValue : ChecklistValueBase
+    {
+        public SignatureChecklistValue(string photoPath, string raw) : base(raw)
+        {
+            PhotoPath = photoPath;
+        }
+
+        public string PhotoPath { get; }
+
+        public override bool IsInputNA => PhotoPath == SettingsKeys.SerializedNa || IsSerializedNa(RawValue);
+
+        public override InSpecStatus IsInSpec => InSpecStatus.InSpec;
+
+        public override string SerializedValue => RawValue ?? PhotoPath;
+
+        public override string DisplayValue => IsInputNA ? AppResources.DataEntryNA : null;
+    }
+}
