@@ -186,6 +186,7 @@ namespace AlnoVio.Core
     public interface IMigrationManager 
     {
         Task<MigrationResults> RunMigrations();
+        Task<MigrationResults> CheckForDataMigrationAsync();
     }
 
 

@@ -902,7 +902,7 @@ namespace AlnoVio.Cross
                 {
                     var results = migrationService.CheckForDataMigrationAsync().Result;
 
-                    if (results.MigrationsPerformed)
+                    if (results.UgradePerformed)
                     {
                         MainPage = new LegacyDatabaseMigrationPage(results);
                     }

@@ -7,6 +7,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Button = Xamarin.Forms.Button;
 
+[assembly: ResolutionGroupName("CustomRendererHandler")]
+[assembly: ExportEffect(typeof(AlnoVio.Cross.Droid.AndroidCustomIdEffect), "CustomIdEffect")]
+
 namespace AlnoVio.Cross.Droid
 {
     /// <summary>
@@ -25,13 +28,13 @@ namespace AlnoVio.Cross.Droid
                 // Types not listed here leave the existing id in place.
                 switch (customEffect.Type)
                 {
-                    case CustomIdType.SubmitButton:
+                    case CustomIdType.LoginButton:
                         Control.Id=2131230980;
                         break;
-                    case CustomIdType.PasswordBox:
+                    case CustomIdType.Password:
                         Control.Id=2131231126;
                         break;
-                    case CustomIdType.UserNameBox:
+                    case CustomIdType.Username:
                         Control.Id=2131231281;
                         break;
                 }

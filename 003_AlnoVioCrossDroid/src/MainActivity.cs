@@ -29,7 +29,6 @@ using Firebase.Crashlytics;
 using AlnoVio.Core.Services;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core;
-using AlnoVio.Core.Controls;
 using AlnoVio.Core.Helpers;
 using PCLStorage.Exceptions;
 using FireEvents.Droid;

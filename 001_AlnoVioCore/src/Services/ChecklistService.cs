@@ -507,6 +507,8 @@ namespace AlnoVio.Core.Services
             var externalId = definition.ChecklistExternalId;
             var existing = _db.ChecklistDefinitions.Get(d => d.ChecklistExternalId == externalId).FirstOrDefault();
             definition.Id = existing?.Id ?? 0;
+            if (existing != null)
+                DeleteDefinitionChildren(existing.Id, false);
             _db.ChecklistDefinitions.Upsert(definition);
 
             foreach (var localizedName in definition.LocalizedNames ?? new List<LocalChecklistName>())
@@ -515,6 +517,11 @@ namespace AlnoVio.Core.Services
                 _db.LocalChecklistNames.Upsert(localizedName);
             }
 
+            if (definition.LocalCategoryNames != null)
+            {
+                var categoryId = definition.FilterCategoryId;
+                _db.LocalChecklistCategories.DeleteMultiple(_db.LocalChecklistCategories.Get(c => c.ChecklistCategoryId == categoryId).Select(c => c.Id).ToList());
+            }
             foreach (var categoryName in definition.LocalCategoryNames ?? new List<LocalChecklistCategoryName>())
             {
                 categoryName.ChecklistCategoryId = definition.FilterCategoryId;
@@ -619,32 +626,35 @@ namespace AlnoVio.Core.Services
         }
 
         /// <summary>
-        /// Removes the checklist definition rows (not the assessment ones) that a new pull replaces.
-        /// Definitions and item definitions are kept, so their local ids survive.
+        /// Removes what hangs off a stored definition (intervals, names, item options, corrective
+        /// actions); with removeDefinition also the definition and its item definitions.
         /// </summary>
-        private void DeleteDefinitionChildren(ICollection<int> keptExternalIds)
+        private void DeleteDefinitionChildren(int definitionId, bool removeDefinition)
         {
-            var removedDefinitions = _db.ChecklistDefinitions.GetAll().Where(d => !keptExternalIds.Contains(d.ChecklistExternalId)).ToList();
-            var removedDefinitionIds = removedDefinitions.Select(d => d.Id).ToList();
-            _db.ChecklistDefinitions.DeleteMultiple(removedDefinitionIds);
-            _db.ChecklistItemDefinitions.DeleteMultiple(_db.ChecklistItemDefinitions
-                .Get(i => !i.IsAssessment && removedDefinitionIds.Contains(i.ChecklistDefinitionId)).Select(i => i.Id).ToList());
+            var intervals = _db.ChecklistIntervalDefinitions.Get(i => i.ChecklistDefinitionId == definitionId).ToList();
+            var intervalExternalIds = intervals.Select(i => i.ExternalId).ToList();
+            _db.ChecklistIntervalSchedules.DeleteMultiple(_db.ChecklistIntervalSchedules.Get(s => intervalExternalIds.Contains(s.ExternalIntervalId)).Select(s => s.Id).ToList());
+            _db.ChecklistIntervalDefinitions.DeleteMultiple(intervals.Select(i => i.Id).ToList());
+            _db.LocalChecklistNames.DeleteMultiple(_db.LocalChecklistNames.Get(n => n.ChecklistDefinitionId == definitionId).Select(n => n.Id).ToList());
 
-            _db.ChecklistIntervalDefinitions.DeleteAll();
-            _db.ChecklistIntervalSchedules.DeleteAll();
-            _db.LocalChecklistNames.DeleteAll();
-            _db.LocalChecklistCategories.DeleteAll();
-            _db.LocalChecklistItemNames.DeleteMultiple(_db.LocalChecklistItemNames.Get(n => n.AssessmentItemDefinitionId == 0).Select(n => n.Id).ToList());
-            _db.LocalChecklistItemDescriptions.DeleteMultiple(_db.LocalChecklistItemDescriptions.Get(n => n.AssessmentItemDefinitionId == 0).Select(n => n.Id).ToList());
+            var itemIds = _db.ChecklistItemDefinitions.Get(i => i.ChecklistDefinitionId == definitionId && !i.IsAssessment).Select(i => i.Id).ToList();
+            _db.LocalChecklistItemNames.DeleteMultiple(_db.LocalChecklistItemNames.Get(n => itemIds.Contains(n.ChecklistItemDefinitionId)).Select(n => n.Id).ToList());
+            _db.LocalChecklistItemDescriptions.DeleteMultiple(_db.LocalChecklistItemDescriptions.Get(n => itemIds.Contains(n.ChecklistItemDefinitionId)).Select(n => n.Id).ToList());
 
-            var optionIds = _db.MultipleChoiceOptions.Get(o => o.AssessmentItemDefinitionId == 0).Select(o => o.Id).ToList();
+            var optionIds = _db.MultipleChoiceOptions.Get(o => itemIds.Contains(o.ChecklistItemDefinitionId)).Select(o => o.Id).ToList();
             _db.LocalMultipleChoiceNames.DeleteMultiple(_db.LocalMultipleChoiceNames.Get(n => optionIds.Contains(n.MultipleChoiceOptionId)).Select(n => n.Id).ToList());
             _db.MultipleChoiceOptions.DeleteMultiple(optionIds);
 
-            var actionIds = _db.CorrectiveActionDefinitions.Get(ca => !ca.IsAssessment).Select(ca => ca.Id).ToList();
+            var actionIds = _db.CorrectiveActionDefinitions.Get(ca => !ca.IsAssessment && itemIds.Contains(ca.ChecklistItemDefinitionId)).Select(ca => ca.Id).ToList();
             _db.LocalChecklistItemCorrectiveActionDescriptions.DeleteMultiple(_db.LocalChecklistItemCorrectiveActionDescriptions
                 .Get(d => actionIds.Contains(d.ChecklistItemCorrectiveActionDefinitionId)).Select(d => d.Id).ToList());
             _db.CorrectiveActionDefinitions.DeleteMultiple(actionIds);
+
+            if (removeDefinition)
+            {
+                _db.ChecklistItemDefinitions.DeleteMultiple(itemIds);
+                _db.ChecklistDefinitions.Delete(definitionId);
+            }
         }
 
         public async Task<bool> IsChecklistDefinitionUpdateNeeded()
@@ -694,7 +704,10 @@ namespace AlnoVio.Core.Services
 
             _db.RunInTransaction(() =>
             {
-                DeleteDefinitionChildren(definitions.Select(d => d.ChecklistExternalId).ToList());
+                // Definitions the server no longer sends are removed; the others are saved over.
+                var keptExternalIds = definitions.Select(d => d.ChecklistExternalId).ToList();
+                foreach (var removed in _db.ChecklistDefinitions.GetAll().Where(d => !keptExternalIds.Contains(d.ChecklistExternalId)).ToList())
+                    DeleteDefinitionChildren(removed.Id, true);
                 Logger.Info($"Saving {definitions.Count} checklist definitions");
                 foreach (var definition in definitions)
                     SaveChecklistDefinition(definition);

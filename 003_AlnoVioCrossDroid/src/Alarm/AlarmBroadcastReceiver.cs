@@ -26,7 +26,6 @@ using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
 using AlnoVio.Core.Resources;
 using AlnoVio.Core.Services;
-using AlnoVio.Core.ViewModels;
 using AlnoVio.Logging;
 using Xamarin.Forms;
 using Android.OS.Storage;

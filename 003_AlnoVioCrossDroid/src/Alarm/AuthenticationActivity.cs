@@ -27,7 +27,6 @@ using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core.Services;
 using AlnoVio.Cross.Droid.Services;
 using Android.Views;
-using static AlnoVio.Core.Data.RealmMappingExtensions;
 using AlnoVio.Core.Extensions;
 
 namespace AlnoVio.Cross.Droid.Alarm

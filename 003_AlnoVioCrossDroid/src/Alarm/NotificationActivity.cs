@@ -18,9 +18,7 @@ using AlnoVio.Core.Data;
 using PCLStorage;
 
 using ApiClient = AlnoVio.Core.Services.ApiClient;
-using AlnoVio.Cross.Services.Google;
-using AlnoVio.Cross.Services.Localization;
-using AlnoVio.Cross.Services.Permission;
+using Button = Android.Widget.Button;
 using AlnoVio.Core;
 using Xamarin.Essentials;
 

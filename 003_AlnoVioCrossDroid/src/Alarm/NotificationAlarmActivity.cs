@@ -11,16 +11,13 @@ namespace AlnoVio.Cross.Droid.Alarm
     using AlnoVio.Logging;
     using System;
     using System.Collections.Generic;
-    using AlnoVio.Cross.Services.Localization;
-    using AlnoVio.Cross.Services.Google;
-    using AlnoVio.Cross.Services.Permission;
     using AlnoVio.Core.Data;
     using Xamarin.Essentials;
     using Xamarin.Forms;
     using PCLStorage;
+    using FileSystem = PCLStorage.FileSystem;
     using AlnoVio.Core.Contracts;
     using Acr.UserDialogs;
-    using AlnoVio.Cross.Utilities;
     using AlnoVio.Cross.Droid.Controls;
     using Android.Content;
 

@@ -13,7 +13,6 @@ using Xamarin.Forms;
 using Message = AlnoVio.Core.Models.PushNotification.Message;
 using AlnoVio.Logging;
 using Autofac;
-using AlnoVio.Core.Services.PushNotifications;
 using AlnoVio.Core.Helpers;
 
 namespace AlnoVio.Cross.Droid.Alarm

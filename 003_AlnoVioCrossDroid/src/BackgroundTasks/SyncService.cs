@@ -12,7 +12,6 @@ using AlnoVio.Core.Models;
 using AlnoVio.Core.Resources;
 using AlnoVio.Core.Services;
 using AlnoVio.Cross.Services;
-using AlnoVio.Extensions;
 using AlnoVio.Logging;
 using Xamarin.Forms;
 using AlnoVio.Cross.Droid.Services;

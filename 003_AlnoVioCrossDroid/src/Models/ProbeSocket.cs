@@ -38,7 +38,7 @@ namespace AlnoVio.Cross.Droid.Models
             Logger = logger;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Stop();
         }
@@ -253,7 +253,7 @@ namespace AlnoVio.Cross.Droid.Models
             }
         }
 
-        public void EnsureConnected()
+        public override void EnsureConnected()
         {
         }
 
@@ -266,12 +266,12 @@ namespace AlnoVio.Cross.Droid.Models
             _connectionTimer.Reset();
         }
 
-        public void WriteToCharacteristic(byte[] command)
+        public override void WriteToCharacteristic(byte[] command)
         {
             throw new NotSupportedException();
         }
 
-        public bool IsDishTempWriting()
+        public override bool IsDishTempWriting()
         {
             throw new NotSupportedException();
         }

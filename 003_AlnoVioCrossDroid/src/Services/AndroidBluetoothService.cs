@@ -5,14 +5,11 @@ using Android.Bluetooth;
 using Android.Bluetooth.LE;
 using Android.OS;
 using Android.Runtime;
-using AlnoVio.BackgroundTasks.Models;
 using AlnoVio.Core;
 using AlnoVio.Core.Configurations.Bluetooth;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core.Models;
-using AlnoVio.Core.Models.IO;
 using AlnoVio.Core.Services;
-using AlnoVio.Cross.Droid.Configurations.Bluetooth;
 using AlnoVio.Cross.Droid.Models;
 using AlnoVio.Logging;
 using Xamarin.Essentials;
@@ -106,7 +103,7 @@ namespace AlnoVio.Cross.Droid.Services
             {
                 // Only devices whose configuration is a socket type are added; paired LE devices
                 // are just logged, and unknown names are skipped.
-                var config = CreateConfiguration(device.Name, linkMate: false);
+                var config = CreateConfiguration(device.Name, enableLogging: false);
                 if (config is IProbeConfigurationGatt)
                 {
                     Logger.Info($"LE probe ({device.Name}) is paired to the OS.");

@@ -1,5 +1,5 @@
 using System;
-using AlnoVio.BackgroundTasks.Cross.Services;
+using AlnoVio.Core.Services;
 using AlnoVio.Cross.Droid.Workers;
 using AlnoVio.Cross.Services;
 using AndroidX.Work;
@@ -7,7 +7,6 @@ using ApplicationContext = Android.App.Application;
 using System.Net.Http.Headers;
 using System.Net.Http;
 using Newtonsoft.Json;
-using AlnoVio.BackgroundTasks.Models;
 using AlnoVio.Core.Helpers;
 using AlnoVio.Core;
 using AlnoVio.Logging;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using AlnoVio.Core.Services;
 using AlnoVio.Core.Contracts.Services;
-using AlnoVio.Core.Contracts.Repositories;
 using AlnoVio.Cross.Services;
 using AlnoVio.Logging;
 using AlnoVio.Core.Models.PushNotification;

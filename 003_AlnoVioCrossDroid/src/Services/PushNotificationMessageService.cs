@@ -4,7 +4,6 @@ using Android.App;
 using Android.Content;
 using Android.Graphics;
 using Android.Media;
-using AlnoVio.BackgroundTasks;
 using AlnoVio.Cross.Services;
 using Firebase.Messaging;
 using AlnoVio.Core.Contracts.Services;
@@ -12,8 +11,6 @@ using AlnoVio.Core.Models.PushNotification;
 using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using AlnoVio.Core.Data;
-using AlnoVio.Cross.BackgroundTasks;
-using AlnoVio.BackgroundTasks.Cross.Services;
 using AlnoVio.Cross.Droid.Controls;
 
 namespace AlnoVio.Cross.Droid.Services

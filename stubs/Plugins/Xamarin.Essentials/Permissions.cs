@@ -50,4 +50,9 @@ namespace Xamarin.Essentials
             return GetStatus(permission);
         }
     }
+
+    public class PermissionException : System.UnauthorizedAccessException
+    {
+        public PermissionException(string message) : base(message) { }
+    }
 }
