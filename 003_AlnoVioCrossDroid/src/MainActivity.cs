@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Android.App;
-using Android.App.Job;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
@@ -30,7 +29,6 @@ using AlnoVio.Core.Services;
 using AlnoVio.Core.Contracts.Services;
 using AlnoVio.Core;
 using AlnoVio.Core.Helpers;
-using PCLStorage.Exceptions;
 using FireEvents.Droid;
 using FireEvents;
 using System.Linq.Expressions;

@@ -192,7 +192,7 @@ namespace Xamarin.Forms.Platform.Android
         static void Show(object args, Task answered)
         {
             AndroidHost.RecordFormsDialog(args);
-            answered.ContinueWith(_ => AndroidHost.FormsDialogAnswered(args), TaskScheduler.Default);
+            answered.ContinueWith(_ => AndroidHost.FormsDialogAnswered(args), TaskContinuationOptions.ExecuteSynchronously);
         }
 
         internal static void Load(Application app)

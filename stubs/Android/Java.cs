@@ -122,29 +122,41 @@ namespace Java.Util
 {
     public enum CalendarField { Year = 1, Month = 2, DayOfMonth = 5, HourOfDay = 11, Minute = 12, Second = 13, Millisecond = 14 }
 
-    /// <summary>A calendar in the local time zone; months count from 0, as in Java.</summary>
+    /// <summary>A lenient calendar in the local time zone: fields are kept as set (months count from 0) and resolved when read.</summary>
     public sealed class Calendar : Java.Lang.Object
     {
-        DateTime local = DateTime.Now;
+        readonly int[] fields = new int[15];
+
+        Calendar()
+        {
+            var now = DateTime.Now;
+            fields[(int)CalendarField.Year] = now.Year;
+            fields[(int)CalendarField.Month] = now.Month - 1;
+            fields[(int)CalendarField.DayOfMonth] = now.Day;
+            fields[(int)CalendarField.HourOfDay] = now.Hour;
+            fields[(int)CalendarField.Minute] = now.Minute;
+            fields[(int)CalendarField.Second] = now.Second;
+            fields[(int)CalendarField.Millisecond] = now.Millisecond;
+        }
 
         public static Calendar Instance => new Calendar();
 
-        public void Set(CalendarField field, int value)
+        public void Set(CalendarField field, int value) => fields[(int)field] = value;
+
+        public long TimeInMillis
         {
-            var d = local;
-            switch (field)
+            get
             {
-                case CalendarField.Year: local = d.AddYears(value - d.Year); break;
-                case CalendarField.Month: local = d.AddMonths(value - (d.Month - 1)); break;
-                case CalendarField.DayOfMonth: local = d.AddDays(value - d.Day); break;
-                case CalendarField.HourOfDay: local = d.AddHours(value - d.Hour); break;
-                case CalendarField.Minute: local = d.AddMinutes(value - d.Minute); break;
-                case CalendarField.Second: local = d.AddSeconds(value - d.Second); break;
-                case CalendarField.Millisecond: local = d.AddMilliseconds(value - d.Millisecond); break;
+                var local = new DateTime(fields[(int)CalendarField.Year], 1, 1, 0, 0, 0, DateTimeKind.Local)
+                    .AddMonths(fields[(int)CalendarField.Month])
+                    .AddDays(fields[(int)CalendarField.DayOfMonth] - 1)
+                    .AddHours(fields[(int)CalendarField.HourOfDay])
+                    .AddMinutes(fields[(int)CalendarField.Minute])
+                    .AddSeconds(fields[(int)CalendarField.Second])
+                    .AddMilliseconds(fields[(int)CalendarField.Millisecond]);
+                return new DateTimeOffset(local).ToUnixTimeMilliseconds();
             }
         }
-
-        public long TimeInMillis => new DateTimeOffset(DateTime.SpecifyKind(local, DateTimeKind.Local)).ToUnixTimeMilliseconds();
     }
 
     public sealed class Locale : Java.Lang.Object

@@ -1,6 +1,5 @@
-// Stand-in for the Android halves of plug-ins 003 initialises: Plugin.CurrentActivity, ZXing.Net.Mobile.Forms
-// (Platform.Init), LabelHtml.Forms.Plugin (HtmlLabelRenderer.Initialize), NativeMedia and Xamarin.Essentials
-// (Platform hooks). Their shared halves are in stubs/Plugins.
+// Stand-in for the Android halves of plug-ins 003 initialises: Plugin.CurrentActivity, and the Platform hooks of
+// NativeMedia and Xamarin.Essentials (their shared halves are in stubs/Plugins).
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -21,22 +20,6 @@ namespace Plugin.CurrentActivity
         {
             public Activity Activity { get; set; }
         }
-    }
-}
-
-namespace ZXing.Net.Mobile.Forms.Android
-{
-    public static class Platform
-    {
-        public static void Init() { }
-    }
-}
-
-namespace LabelHtml.Forms.Plugin.Droid
-{
-    public static class HtmlLabelRenderer
-    {
-        public static void Initialize() { }
     }
 }
 

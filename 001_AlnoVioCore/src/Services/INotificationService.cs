@@ -15,9 +15,6 @@ namespace AlnoVio.Core.Services
         void Schedule(ISchedulable schedulable, // task or checklist
             DateTime? date = null);
 
-        void Schedule(string type, string identifier, string title, string subtitle, string body, DateTime date,
-            bool isMessage = false, string productType = "");
-
         void ScheduleSync(
             DateTime scheduledTime);
 

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Android.App;
-using Android.App.Job;
 using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.Media;
 using Android.Net;
 using Android.OS;
-using Android.Preferences;
 using AndroidX.Concurrent.Futures;
 using AndroidX.Core.App;
 using Autofac;
@@ -28,11 +26,8 @@ using AlnoVio.Core.Resources;
 using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using Xamarin.Forms;
-using Android.OS.Storage;
 using Xamarin.Essentials;
-using Android.Media.Session;
 using Java.Util;
-using Android.Icu.Util;
 using Task = System.Threading.Tasks.Task;
 
 namespace AlnoVio.Cross.Droid.Alarm

@@ -26,7 +26,6 @@ using System.Linq;
 using AlnoVio.Core.Services;
 using Uri = System.Uri;
 using WebView = Android.Webkit.WebView;
-using Java.Interop;
 using Android.Util;
 using System.Net.Http;
 

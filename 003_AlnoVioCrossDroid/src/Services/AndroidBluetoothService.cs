@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.Bluetooth;
-using Android.Bluetooth.LE;
 using Android.OS;
 using Android.Runtime;
 using AlnoVio.Core;

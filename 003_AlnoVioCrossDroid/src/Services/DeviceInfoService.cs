@@ -1,7 +1,6 @@
 using System;
 using Android.App;
 using Android.Content;
-using Android.Locations;
 using Android.Net;
 using Android.Net.Wifi;
 using Android.OS;
@@ -11,7 +10,6 @@ using AlnoVio.Core.Resources;
 using AlnoVio.Core.Services;
 using AlnoVio.Logging;
 using Java.Lang;
-using Java.Net;
 using Exception = System.Exception;
 
 namespace AlnoVio.Cross.Droid.Services
