@@ -40,7 +40,6 @@ namespace AlnoVio.Stubs.Device
         readonly List<Exception> errors = new List<Exception>();
         readonly Dictionary<string, SimulatedThermaPenBlue> probes = new Dictionary<string, SimulatedThermaPenBlue>(StringComparer.OrdinalIgnoreCase);
         bool inBackground;
-        bool menuOpen;
         List<object> targets = new List<object>();
 
         DeviceHost(Manifest manifest, string dataDir, Assembly appAssembly)
@@ -87,6 +86,7 @@ namespace AlnoVio.Stubs.Device
             AndroidHost.ActivityStarted += intent => AndroidHost.MainLooper.Post(() => host.Follow(intent));
             AndroidHost.ActivityFinished += activity => AndroidHost.MainLooper.Post(() => host.Finished(activity));
             AndroidHost.MainLooper.UnhandledException += host.Error;
+            Plugin.Permissions.CrossPermissions.AppSettingsOpened += () => host.Message("The app opened its page in Android's settings.");
             host.OnMain(() => host.Follow(host.LauncherIntent()));
             host.WaitIdle();
             return host;
@@ -124,6 +124,7 @@ namespace AlnoVio.Stubs.Device
             }
             if (top != null && top.State == ActivityState.Resumed)
                 AndroidHost.Pause(top);
+            Message($"Android started {type.Name}.");
             var activity = AndroidHost.Launch(intent);
             task.Add(activity);
             if (fromBackground)
@@ -143,6 +144,7 @@ namespace AlnoVio.Stubs.Device
             if (!task.Contains(activity))
                 return;
             var wasTop = activity == task.Last();
+            Message($"{activity.GetType().Name} finished.");
             Destroy(activity);
             if (!wasTop || inBackground)
                 return;
@@ -208,14 +210,16 @@ namespace AlnoVio.Stubs.Device
                 screen.Home(manifest.Label(manifest.LauncherActivity) ?? AndroidHost.PackageName);
             else if (front is FormsAppCompatActivity && FormsPlatform.CurrentPage != null)
             {
-                var page = FormsPlatform.CurrentPage;
-                if (menuOpen && !(page.Parent is NavigationPage nav && nav.Parent is FlyoutPage flyout && flyout.IsPresented))
-                    menuOpen = false;
-                screen.Page(page, menuOpen);
+                screen.Page(FormsPlatform.CurrentPage);
             }
             else
                 screen.Activity(front, manifest.Label(front.GetType()), id => ResourceName("Layout", id), id => ResourceName("Id", id));
 
+            if (front == null)
+            {
+                lastBusy = false;
+                return screen;
+            }
             foreach (var request in AndroidHost.PermissionRequests.ToList())
                 screen.PermissionRequest(request, manifest.Label(manifest.LauncherActivity));
             foreach (var dialog in AndroidHost.Dialogs)
@@ -268,7 +272,6 @@ namespace AlnoVio.Stubs.Device
         /// <summary>Carries out one command line; returns what it has to say (may be empty). Call Screen() after it.</summary>
         public string Execute(string command)
         {
-            lock (messages) messages.Clear();
             var line = (command ?? "").Trim();
             var space = line.IndexOf(' ');
             var verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
@@ -280,6 +283,10 @@ namespace AlnoVio.Stubs.Device
                     Screen();
                 reply = Run(verb, rest);
             }
+            catch (CommandException e)
+            {
+                reply = e.Message;
+            }
             catch (Exception e)
             {
                 Error(e);
@@ -290,7 +297,18 @@ namespace AlnoVio.Stubs.Device
             lock (messages)
             {
                 if (reply != null) messages.Insert(0, reply);
-                return string.Join(Environment.NewLine, messages.Where(m => !string.IsNullOrEmpty(m)));
+            }
+            return Messages();
+        }
+
+        /// <summary>What happened since the last call (activities started and finished, app errors, notes), then forgotten.</summary>
+        public string Messages()
+        {
+            lock (messages)
+            {
+                var text = string.Join(Environment.NewLine, messages.Where(m => !string.IsNullOrEmpty(m)));
+                messages.Clear();
+                return text;
             }
         }
 
@@ -360,7 +378,7 @@ namespace AlnoVio.Stubs.Device
         {
             var n = Index(rest, out remainder);
             if (n < 1 || n > targets.Count)
-                throw new ArgumentException($"There is no {n} on the screen.");
+                throw new CommandException($"There is no {n} on the screen.");
             return targets[n - 1];
         }
 
@@ -370,7 +388,7 @@ namespace AlnoVio.Stubs.Device
             var number = space < 0 ? rest : rest.Substring(0, space);
             remainder = space < 0 ? "" : rest.Substring(space + 1);
             if (!int.TryParse(number, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n))
-                throw new ArgumentException("A number is expected, not '" + number + "'.");
+                throw new CommandException("A number is expected, not '" + number + "'.");
             return n;
         }
 
@@ -403,7 +421,7 @@ namespace AlnoVio.Stubs.Device
                             row.List.NotifyRowTapped(row.Index, row.Cell);
                         break;
                     case TableRow row:
-                        row.Cell.OnTapped();
+                        ((ITableViewController)row.Table).Model.RowSelected(row.Cell);
                         break;
                     case ItemsRow row:
                         Select(row);
@@ -412,8 +430,7 @@ namespace AlnoVio.Stubs.Device
                         swipe.View.Position += swipe.Step;
                         break;
                     case NavigationBack back:
-                        if (!back.Navigation.CurrentPage.SendBackButtonPressed())
-                            back.Navigation.PopAsync();
+                        back.Navigation.PopAsync();
                         break;
                     case LauncherIcon _:
                         Launch();
@@ -470,22 +487,18 @@ namespace AlnoVio.Stubs.Device
                         entry.Focus();
                         entry.Text = text;
                         entry.Unfocus();
-                        entry.SendCompleted();
                         break;
                     case Editor editor:
                         if (!editor.IsEnabled || editor.IsReadOnly) { reply = "It is read-only."; return; }
                         editor.Focus();
                         editor.Text = text;
                         editor.Unfocus();
-                        editor.SendCompleted();
                         break;
                     case SearchBar search:
                         search.Text = text;
-                        search.OnSearchButtonPressed();
                         break;
                     case ListRow row when row.Cell is EntryCell cell:
                         cell.Text = text;
-                        cell.SendCompleted();
                         break;
                     case Stepper stepper when double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value):
                         stepper.Value = value;
@@ -592,7 +605,6 @@ namespace AlnoVio.Stubs.Device
                     return;
                 }
                 flyout.IsPresented = true;
-                menuOpen = true;
             });
             return reply;
         }
@@ -643,7 +655,9 @@ namespace AlnoVio.Stubs.Device
             var posted = PostedNotifications();
             if (n < 1 || n > posted.Count)
                 return $"There is no notification {n}.";
-            var action = posted[n - 1].Value.Actions.FirstOrDefault(a => string.Equals(a.Title, name.Trim(), StringComparison.OrdinalIgnoreCase));
+            var actions = posted[n - 1].Value.Actions;
+            var action = actions.FirstOrDefault(a => string.Equals(a.Title, name.Trim(), StringComparison.OrdinalIgnoreCase))
+                ?? actions.FirstOrDefault(a => a.Title != null && a.Title.StartsWith(name.Trim(), StringComparison.OrdinalIgnoreCase));
             if (action == null)
                 return $"Notification {n} has no action '{name}'.";
             action.ActionIntent.Send();
@@ -686,8 +700,8 @@ namespace AlnoVio.Stubs.Device
             var pending = WorkManager.Instance.Pending;
             if (pending.Count == 0)
                 return "No work is enqueued.";
-            var results = WorkManager.Instance.RunPendingAsync(TimeSpan.FromSeconds(30)).GetAwaiter().GetResult();
-            return "Work: " + string.Join(", ", results.Select(r => $"{r.Key} -> {(r.Value == null ? "still running after 30 s (stopped)" : r.Value.Name)}"));
+            var results = WorkManager.Instance.RunPendingAsync(TimeSpan.FromSeconds(15)).GetAwaiter().GetResult();
+            return "Work: " + string.Join(", ", results.Select(r => $"{r.Key} -> {(r.Value == null ? "still running after 15 s (stopped)" : r.Value.Name)}"));
         }
 
         string Push(string rest)
@@ -825,18 +839,15 @@ namespace AlnoVio.Stubs.Device
             var space = rest.IndexOf(' ');
             var button = space < 0 ? rest : rest.Substring(0, space);
             var text = space < 0 ? null : rest.Substring(space + 1);
+            // A label is matched by the first word (spaces in the label ignored) or by the whole rest ("Not now").
             bool Is(string label) => label != null && string.Equals(label.Replace(" ", ""), button, StringComparison.OrdinalIgnoreCase)
                 || label != null && string.Equals(label, rest, StringComparison.OrdinalIgnoreCase);
-            if (!string.IsNullOrEmpty(button) && rest.Length > button.Length)
-            {
-                // A label with spaces ("Not now") may be typed whole; what follows a one-word label is the text.
-            }
-
             var request = AndroidHost.PermissionRequests.FirstOrDefault();
             if (request != null && (Is("Allow") || Is("Deny")))
             {
                 AndroidHost.AnswerPermissionRequest(request, Is("Allow"));
                 SavePermissions();
+                ShareGrants();
                 return null;
             }
             foreach (var dialog in AndroidHost.Dialogs.Reverse())
@@ -893,10 +904,6 @@ namespace AlnoVio.Stubs.Device
             {
                 AndroidHost.MainLooper.Invoke(action);
             }
-            catch (ArgumentException e) when (e.Source == typeof(DeviceHost).Assembly.GetName().Name)
-            {
-                throw;
-            }
             catch (Exception e)
             {
                 Error(e);
@@ -906,7 +913,7 @@ namespace AlnoVio.Stubs.Device
         void Error(Exception e)
         {
             lock (errors) errors.Add(e);
-            Message(e is ArgumentException && e.Source == typeof(DeviceHost).Assembly.GetName().Name ? e.Message : "App error: " + e);
+            Message("App error: " + e);
         }
 
         void Message(string message)
@@ -920,9 +927,23 @@ namespace AlnoVio.Stubs.Device
             if (File.Exists(path))
                 foreach (var permission in File.ReadAllLines(path).Where(l => l.Length > 0))
                     AndroidHost.GrantedPermissions.Add(permission);
+            ShareGrants();
+        }
+
+        /// <summary>What Android granted, the Essentials permission checks see granted too (one permission store on a device).</summary>
+        static void ShareGrants()
+        {
+            foreach (var permission in AndroidHost.GrantedPermissions)
+                Xamarin.Essentials.Permissions.SetStatus(permission, Xamarin.Essentials.PermissionStatus.Granted);
         }
 
         /// <summary>The permissions the person granted stay granted across restarts, as on a device.</summary>
         void SavePermissions() => File.WriteAllLines(Path.Combine(dataDir, PermissionsFile), AndroidHost.GrantedPermissions.OrderBy(p => p));
+    }
+
+    /// <summary>A command the device cannot carry out as typed.</summary>
+    sealed class CommandException : Exception
+    {
+        public CommandException(string message) : base(message) { }
     }
 }

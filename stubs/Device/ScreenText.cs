@@ -28,6 +28,7 @@ namespace AlnoVio.Stubs.Device
     /// <summary>A cell of a TableView.</summary>
     sealed class TableRow
     {
+        public TableView Table;
         public Cell Cell;
     }
 
@@ -90,14 +91,14 @@ namespace AlnoVio.Stubs.Device
 
         // ---- Forms pages ----
 
-        public void Page(Page page, bool menuOpen)
+        /// <summary>The page on screen, after the flyout menu while that is open (a split menu is always open).</summary>
+        public void Page(Page page)
         {
             var flyout = Ancestors(page).OfType<FlyoutPage>().FirstOrDefault();
-            if (menuOpen && flyout != null)
+            if (flyout != null && flyout.IsPresented)
             {
                 Line(0, $"== Menu ({Describe(flyout.Flyout)}) ==");
                 PageContent(flyout.Flyout, 1);
-                return;
             }
             Line(0, $"== {Describe(page)} ==");
             if (page.Parent is NavigationPage navigation && navigation.StackDepth > 1 && NavigationPage.GetHasBackButton(page))
@@ -225,7 +226,11 @@ namespace AlnoVio.Stubs.Device
                 Line(depth, $"({Number(new Tappable { View = view, Gesture = tap })}) [tap]");
                 depth++;
             }
-            foreach (var child in ((IElementController)element).LogicalChildren)
+            var children = ((IElementController)element).LogicalChildren;
+            // A view the platform draws (a renderer's), shown by its name.
+            if (children.Count == 0 && view != null && !(view is BoxView) && view.GetType().Namespace != typeof(View).Namespace)
+                Line(depth, $"[{view.GetType().Name}]");
+            foreach (var child in children)
                 View(child, depth);
         }
 
@@ -268,7 +273,7 @@ namespace AlnoVio.Stubs.Device
                 if (!string.IsNullOrEmpty(section.Title))
                     Line(depth, section.Title);
                 foreach (var cell in section)
-                    Cell(cell, new TableRow { Cell = cell }, depth + 1);
+                    Cell(cell, new TableRow { Table = table, Cell = cell }, depth + 1);
             }
         }
 
@@ -304,7 +309,7 @@ namespace AlnoVio.Stubs.Device
             inner.View(content, 0);
             Busy |= inner.Busy;
             var lines = inner.text.ToString().Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Trim().Length > 0).ToList();
-            if (inner.Targets.Count == Targets.Count && lines.Count <= 4)
+            if (inner.Targets.Count == Targets.Count && lines.Count <= 6)
             {
                 Line(depth, prefix + string.Join(" | ", lines.Select(l => l.Trim())));
                 return;

@@ -12,8 +12,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xunit;
 
-// The data folder is chosen by a process-wide environment variable, so test classes must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlnoVio.Tests
 {
@@ -25,20 +23,6 @@ namespace AlnoVio.Tests
     /// </summary>
     public class ApiClientTests : IAsyncLifetime
     {
-        static ApiClientTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALNOVIO_DATA_DIR")))
-                Environment.SetEnvironmentVariable("ALNOVIO_DATA_DIR", Path.Combine(Path.GetTempPath(), "alnovio-api-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries.Init();
-            try
-            {
-                _ = Device.RuntimePlatform;
-            }
-            catch (InvalidOperationException)
-            {
-                Device.PlatformServices = DispatchProxy.Create<IPlatformServices, ProbeTests.AndroidRuntime>();
-            }
-        }
 
         WebApplication _server;
         readonly SettingsService _settings = new SettingsService();

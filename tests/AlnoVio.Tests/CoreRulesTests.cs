@@ -13,12 +13,6 @@ namespace AlnoVio.Tests
 {
     public class CoreRulesTests
     {
-        static CoreRulesTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALNOVIO_DATA_DIR")))
-                Environment.SetEnvironmentVariable("ALNOVIO_DATA_DIR", Path.Combine(Path.GetTempPath(), "alnovio-core-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries.Init();
-        }
 
         static IChecklistValue Answer(ChecklistItemType type, string raw, double? min = null, double? max = null, bool reversed = false)
         {

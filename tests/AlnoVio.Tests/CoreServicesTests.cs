@@ -24,20 +24,6 @@ namespace AlnoVio.Tests
     /// </summary>
     public class CoreServicesTests : IAsyncLifetime
     {
-        static CoreServicesTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALNOVIO_DATA_DIR")))
-                Environment.SetEnvironmentVariable("ALNOVIO_DATA_DIR", Path.Combine(Path.GetTempPath(), "alnovio-core-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries.Init();
-            try
-            {
-                _ = Device.RuntimePlatform;
-            }
-            catch (InvalidOperationException)
-            {
-                Device.PlatformServices = DispatchProxy.Create<IPlatformServices, ProbeTests.AndroidRuntime>();
-            }
-        }
 
         readonly SettingsService _settings = new SettingsService();
         readonly SqliteRensaZaDatabase _db = new SqliteRensaZaDatabase();

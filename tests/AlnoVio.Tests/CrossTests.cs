@@ -21,12 +21,6 @@ namespace AlnoVio.Tests
     /// </summary>
     public class CrossTests
     {
-        static CrossTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALNOVIO_DATA_DIR")))
-                Environment.SetEnvironmentVariable("ALNOVIO_DATA_DIR", Path.Combine(Path.GetTempPath(), "alnovio-cross-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries.Init();
-        }
 
         /// <summary>
         /// The migration part of App.ConfigureDependencies. Migration_003 asks the server only when

@@ -24,12 +24,6 @@ namespace AlnoVio.Tests
     /// </summary>
     public class DroidTests
     {
-        static DroidTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ALNOVIO_DATA_DIR")))
-                Environment.SetEnvironmentVariable("ALNOVIO_DATA_DIR", Path.Combine(Path.GetTempPath(), "alnovio-droid-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries.Init();
-        }
 
         static void LaunchApp()
         {

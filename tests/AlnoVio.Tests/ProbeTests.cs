@@ -15,20 +15,6 @@ namespace AlnoVio.Tests
 {
     public class ProbeTests
     {
-        static ProbeTests()
-        {
-            Environment.SetEnvironmentVariable("ALNOVIO_DATA_DIR", Path.Combine(Path.GetTempPath(), "alnovio-probe-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries.Init();
-            try
-            {
-                _ = Device.RuntimePlatform;
-            }
-            catch (InvalidOperationException)
-            {
-                // ProbeGatt reads Device.RuntimePlatform; no Forms platform runs in a test.
-                Device.PlatformServices = DispatchProxy.Create<IPlatformServices, AndroidRuntime>();
-            }
-        }
 
         [Fact]
         public async Task ReadingTypedAtTheThermaPenBlueReachesTheAppThroughTheSelectedProbe()
@@ -50,16 +36,5 @@ namespace AlnoVio.Tests
             thermometer.Dispose();
         }
 
-        public class AndroidRuntime : DispatchProxy
-        {
-            protected override object Invoke(MethodInfo targetMethod, object[] args)
-            {
-                if (targetMethod.Name == "get_RuntimePlatform")
-                {
-                    return Device.Android;
-                }
-                throw new NotSupportedException(targetMethod.Name);
-            }
-        }
     }
 }
