@@ -297,8 +297,8 @@ namespace AlnoVio.Core
         Connecting,
         Connected,
         Disconnecting,
-        Activated,
-        Available,
+        Activated = Disconnected,
+        Available = Disabled,
         Ready = Connected
     }
 

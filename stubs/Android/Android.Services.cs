@@ -331,10 +331,86 @@ namespace Android.Webkit
         public virtual void OnPageFinished(WebView view, string url) { }
     }
 
-    /// <summary>No browser engine: keeps the URL loaded or posted and the scripts asked for; the host reports results through its client.</summary>
+    /// <summary>
+    /// No browser engine: a load asks the client's ShouldInterceptRequest first (off the main thread, as Android does),
+    /// else fetches the page over HTTP with the given headers and the CookieManager's cookies (keeping the ones the
+    /// server sets), keeps its HTML, then reports OnReceivedHttpError / OnPageFinished on the main thread. Scripts are
+    /// kept, not run.
+    /// </summary>
     public class WebView : ViewGroup
     {
+        static readonly System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { UseCookies = false });
+        int loads;
+
         public WebView(Context context) : base(context) { }
+
+        /// <summary>The page last loaded (null until one arrives) and its HTTP status.</summary>
+        public string Html { get; private set; }
+        public int StatusCode { get; private set; }
+
+        sealed class Request : IWebResourceRequest
+        {
+            public Android.Net.Uri Url { get; set; }
+            public IDictionary<string, string> RequestHeaders { get; set; }
+        }
+
+        void Load(string url, IDictionary<string, string> headers, byte[] postData)
+        {
+            var load = ++loads;
+            var client = Client;
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                var request = new Request { Url = Android.Net.Uri.Parse(url), RequestHeaders = new Dictionary<string, string>(headers ?? new Dictionary<string, string>()) };
+                string html = null;
+                var status = 200;
+                try
+                {
+                    var intercepted = client?.ShouldInterceptRequest(this, request);
+                    if (intercepted?.Data != null)
+                        html = new StreamReader(intercepted.Data).ReadToEnd();
+                    else
+                    {
+                        using (var message = new System.Net.Http.HttpRequestMessage(postData == null ? System.Net.Http.HttpMethod.Get : System.Net.Http.HttpMethod.Post, url))
+                        {
+                            foreach (var header in request.RequestHeaders)
+                                message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                            var cookie = CookieManager.Instance.GetCookie(url);
+                            if (cookie != null)
+                                message.Headers.TryAddWithoutValidation("Cookie", cookie);
+                            if (postData != null)
+                            {
+                                message.Content = new System.Net.Http.ByteArrayContent(postData);
+                                message.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
+                            }
+                            using (var response = await http.SendAsync(message))
+                            {
+                                if (response.Headers.TryGetValues("Set-Cookie", out var set))
+                                    CookieManager.Instance.SetCookie(url, string.Join("; ", set.Select(c => c.Split(';')[0])));
+                                status = (int)response.StatusCode;
+                                html = await response.Content.ReadAsStringAsync();
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    status = 0;
+                    html = e.Message;
+                }
+                AndroidHost.MainLooper.Post(() =>
+                {
+                    if (load != loads) return;
+                    Html = html;
+                    StatusCode = status;
+                    IsLoading = false;
+                    if (status == 0)
+                        client?.OnReceivedError(this, request, new WebResourceError(html));
+                    else if (status >= 400)
+                        client?.OnReceivedHttpError(this, request, new WebResourceResponse("text/html", "utf-8", new MemoryStream(System.Text.Encoding.UTF8.GetBytes(html ?? ""))));
+                    client?.OnPageFinished(this, url);
+                });
+            });
+        }
 
         public WebSettings Settings { get; } = new WebSettings();
         public WebViewClient Client { get; private set; }
@@ -349,14 +425,20 @@ namespace Android.Webkit
         public void LoadUrl(string url, IDictionary<string, string> additionalHttpHeaders)
         {
             Url = url; LastHeaders = additionalHttpHeaders; LastPostData = null; IsLoading = true;
+            Load(url, additionalHttpHeaders, null);
         }
 
         public void PostUrl(string url, byte[] postData)
         {
             Url = url; LastHeaders = null; LastPostData = postData; IsLoading = true;
+            Load(url, null, postData ?? new byte[0]);
         }
 
-        public void Reload() => IsLoading = Url != null;
+        public void Reload()
+        {
+            IsLoading = Url != null;
+            if (Url != null) Load(Url, LastHeaders, LastPostData);
+        }
 
         public void StopLoading() => IsLoading = false;
 

@@ -219,23 +219,38 @@ namespace AndroidX.Work
             }
             var results = new Dictionary<string, ListenableWorker.Result>();
             foreach (var item in batch)
-            {
-                try
-                {
-                    var worker = (ListenableWorker)Activator.CreateInstance(item.Value.WorkerClass, AndroidHost.Application, new WorkerParameters(item.Value.Tags));
-                    var task = CallbackToFutureAdapter.AsTask(worker.StartWork());
-                    var result = await Task.WhenAny(task, Task.Delay(timeout)) == task ? (ListenableWorker.Result)task.Result : null;
-                    if (result == null) worker.OnStopped();
-                    results[item.Key] = result;
-                    if (result?.Name == "Retry")
-                        lock (pending) if (!pending.ContainsKey(item.Key)) pending[item.Key] = item.Value;
-                }
-                finally
-                {
-                    lock (pending) running.Remove(item.Key);
-                }
-            }
+                results[item.Key] = await Run(item.Key, item.Value, timeout);
             return results;
+        }
+
+        /// <summary>Runs the pending unique work of that name alone, as RunPendingAsync runs each; null when none is pending or it timed out.</summary>
+        public async Task<ListenableWorker.Result> RunAsync(string uniqueWorkName, TimeSpan timeout)
+        {
+            OneTimeWorkRequest request;
+            lock (pending)
+            {
+                if (!pending.Remove(uniqueWorkName, out request)) return null;
+                running.Add(uniqueWorkName);
+            }
+            return await Run(uniqueWorkName, request, timeout);
+        }
+
+        async Task<ListenableWorker.Result> Run(string name, OneTimeWorkRequest request, TimeSpan timeout)
+        {
+            try
+            {
+                var worker = (ListenableWorker)Activator.CreateInstance(request.WorkerClass, AndroidHost.Application, new WorkerParameters(request.Tags));
+                var task = CallbackToFutureAdapter.AsTask(worker.StartWork());
+                var result = await Task.WhenAny(task, Task.Delay(timeout)) == task ? (ListenableWorker.Result)task.Result : null;
+                if (result == null) worker.OnStopped();
+                if (result?.Name == "Retry")
+                    lock (pending) if (!pending.ContainsKey(name)) pending[name] = request;
+                return result;
+            }
+            finally
+            {
+                lock (pending) running.Remove(name);
+            }
         }
     }
 }

@@ -211,10 +211,29 @@ namespace Xamarin.Forms.Platform.Android
             element.DescendantAdded += (s, e) => Enable(e.Element);
         }
 
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object> renderers =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object>();
+
+        /// <summary>The renderer the platform made for the element (the one an ExportRenderer names for its type), or null.</summary>
+        public static object GetRenderer(VisualElement element) => renderers.TryGetValue(element, out var renderer) ? renderer : null;
+
+        static void CreateRenderer(VisualElement element)
+        {
+            var type = Registrar.Registered.GetHandlerType(element.GetType());
+            if (type == null || !typeof(global::Android.Views.View).IsAssignableFrom(type) || renderers.TryGetValue(element, out _))
+                return;
+            var renderer = Activator.CreateInstance(type);
+            renderers.Add(element, renderer);
+            type.GetMethod("SetElement").Invoke(renderer, new object[] { element });
+        }
+
         static void Enable(Element element)
         {
             if (element is VisualElement visual)
+            {
                 visual.IsPlatformEnabled = true;
+                CreateRenderer(visual);
+            }
             if (element is NavigationPage navigation)
             {
                 navigation.Pushed += (s, e) => Update();

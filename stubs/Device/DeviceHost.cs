@@ -39,6 +39,7 @@ namespace AlnoVio.Stubs.Device
         readonly List<string> messages = new List<string>();
         readonly List<Exception> errors = new List<Exception>();
         readonly Dictionary<string, SimulatedThermaPenBlue> probes = new Dictionary<string, SimulatedThermaPenBlue>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, SimulatedBlueTherm> classicProbes = new Dictionary<string, SimulatedBlueTherm>(StringComparer.OrdinalIgnoreCase);
         bool inBackground;
         List<object> targets = new List<object>();
 
@@ -370,7 +371,7 @@ namespace AlnoVio.Stubs.Device
                 case "quit":
                     return Quit();
                 default:
-                    return "Commands: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME, alarms, fire N, work, push KEY=VALUE..., boot, scan TEXT, photo, sign, probe NAME TEMP, answer BUTTON [TEXT], quit";
+                    return "Commands: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME, alarms, fire N, work, push KEY=VALUE..., boot, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT], quit";
             }
         }
 
@@ -818,19 +819,59 @@ namespace AlnoVio.Stubs.Device
                         yield return below;
         }
 
+        // Models the simulated probes come as: a name holding none of them is a ThermaPen Blue's ("Thermapen Blue NAME").
+        static readonly string[] LeModels = { "Thermapen", "ThermaQ", "RayTemp", "TempTest", "BlueTherm One", "BlueThermOne" };
+        static readonly string[] ClassicModels = { "BlueTherm", "Blue Therm", "Blue2", "Blue 2" };
+
+        /// <summary>probe NAME TEMP (puts it near the tablet or sets its reading), probe NAME press, probe NAME battery PERCENT.</summary>
         string Probe(string rest)
         {
             var space = rest.LastIndexOf(' ');
-            if (space <= 0 || !double.TryParse(rest.Substring(space + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var celsius))
-                return "Use: probe NAME TEMP (degrees Celsius).";
-            var name = rest.Substring(0, space).Trim();
-            if (probes.TryGetValue(name, out var probe))
+            var last = space > 0 ? rest.Substring(space + 1) : "";
+            var name = space > 0 ? rest.Substring(0, space).Trim() : "";
+            int? battery = null;
+            var before = name.LastIndexOf(' ');
+            if (before > 0 && name.Substring(before + 1).Equals("battery", StringComparison.OrdinalIgnoreCase) && int.TryParse(last, out var percent))
             {
-                probe.SetTemperature(celsius);
+                battery = percent;
+                name = name.Substring(0, before).Trim();
+            }
+            probes.TryGetValue(name, out var le);
+            classicProbes.TryGetValue(name, out var classic);
+            if (battery != null || last.Equals("press", StringComparison.OrdinalIgnoreCase))
+            {
+                if (le == null && classic == null)
+                    return $"There is no probe {name}.";
+                if (battery != null)
+                {
+                    le?.SetBatteryLevel(battery.Value);
+                    if (classic != null) classic.BatteryLevel = battery.Value;
+                    return $"Probe {name} battery at {battery}%.";
+                }
+                le?.PressButton();
+                classic?.PressButton();
+                return $"Probe {name}: button pressed.";
+            }
+            if (space <= 0 || !double.TryParse(last, NumberStyles.Float, CultureInfo.InvariantCulture, out var celsius))
+                return "Use: probe NAME TEMP (degrees Celsius), probe NAME press, probe NAME battery PERCENT.";
+            if (le != null || classic != null)
+            {
+                le?.SetTemperature(celsius);
+                if (classic != null) classic.TemperatureCelsius = celsius;
                 return $"Probe {name} reads {celsius.ToString(CultureInfo.InvariantCulture)} °C.";
             }
-            probes[name] = SimulatedProbes.AddThermaPenBlue(name, celsius);
-            return $"Probe {name} is near the tablet, reading {celsius.ToString(CultureInfo.InvariantCulture)} °C.";
+            if (ClassicModels.Any(m => name.Contains(m)) && !LeModels.Any(m => name.Contains(m)))
+            {
+                // A classic probe is paired in the tablet's Bluetooth settings; the app finds it among the bonded devices.
+                var hash = SimulatedProbes.DeviceIdFor(name).ToByteArray();
+                var address = "00:1A:" + string.Join(":", hash.Take(4).Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
+                classic = classicProbes[name] = new SimulatedBlueTherm(name, address, celsius);
+                AndroidHost.BluetoothManager.Adapter.Bond(new Android.Bluetooth.BluetoothDevice(address, name) { Connector = d => classic.Open() });
+                return $"Probe {name} (classic, {address}) is paired with the tablet, reading {celsius.ToString(CultureInfo.InvariantCulture)} °C.";
+            }
+            var advertised = LeModels.Any(m => name.Contains(m)) ? name : "Thermapen Blue " + name;
+            probes[name] = SimulatedProbes.AddThermaPenBlue(advertised, celsius);
+            return $"Probe {name} ({advertised}) is near the tablet, reading {celsius.ToString(CultureInfo.InvariantCulture)} °C.";
         }
 
         /// <summary>Presses the named button of the open dialog that has one (the system's permission prompt first).</summary>

@@ -206,6 +206,11 @@ namespace AlnoVio.Stubs.Device
                     return;
                 case WebView web:
                     Line(depth, "[web] " + (web.Source is UrlWebViewSource url ? url.Url : web.Source is HtmlWebViewSource html ? OneLine(html.Html) : ""));
+                    // Android's WebView serves file:///android_asset/ from the app's Assets.
+                    const string assets = "file:///android_asset/";
+                    if (web.Source is UrlWebViewSource asset && asset.Url != null && asset.Url.StartsWith(assets) && System.IO.File.Exists(System.IO.Path.Combine(AndroidHost.AssetsDirectory, asset.Url.Substring(assets.Length))))
+                        foreach (var text in PageText(System.IO.File.ReadAllText(System.IO.Path.Combine(AndroidHost.AssetsDirectory, asset.Url.Substring(assets.Length)))))
+                            Line(depth + 1, text);
                     return;
                 case Image image:
                     if (tap != null)
@@ -227,8 +232,16 @@ namespace AlnoVio.Stubs.Device
                 depth++;
             }
             var children = ((IElementController)element).LogicalChildren;
+            // A web view a renderer made: its address and the text of the page it loaded.
+            var native = view == null ? null : (Xamarin.Forms.Platform.Android.FormsPlatform.GetRenderer(view) as Android.Views.ViewGroup)?.Children.OfType<Android.Webkit.WebView>().FirstOrDefault();
+            if (native != null)
+            {
+                Line(depth, $"[web{(native.IsLoading ? ", loading" : "")}{(native.StatusCode >= 400 ? ", HTTP " + native.StatusCode : "")}] {native.Url}");
+                foreach (var text in PageText(native.Html))
+                    Line(depth + 1, text);
+            }
             // A view the platform draws (a renderer's), shown by its name.
-            if (children.Count == 0 && view != null && !(view is BoxView) && view.GetType().Namespace != typeof(View).Namespace)
+            else if (children.Count == 0 && view != null && !(view is BoxView) && view.GetType().Namespace != typeof(View).Namespace)
                 Line(depth, $"[{view.GetType().Name}]");
             foreach (var child in children)
                 View(child, depth);
@@ -474,6 +487,18 @@ namespace AlnoVio.Stubs.Device
         static string Disabled(bool enabled) => enabled ? "" : " (disabled)";
 
         static string Hint(string hint) => string.IsNullOrEmpty(hint) ? "" : $" ({hint})";
+
+        /// <summary>The text of an HTML page, a line per block, without scripts and styles.</summary>
+        static IEnumerable<string> PageText(string html)
+        {
+            if (string.IsNullOrEmpty(html))
+                return Enumerable.Empty<string>();
+            var text = System.Text.RegularExpressions.Regex.Replace(html, @"<(script|style|head)[^>]*>.*?</\1>", "", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            text = System.Text.RegularExpressions.Regex.Replace(text, @"</?(p|div|h\d|tr|li|br|table|form|section|main)\b[^>]*>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            text = System.Text.RegularExpressions.Regex.Replace(text, @"</t[dh]>", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            text = System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", ""));
+            return text.Split('\n').Select(l => System.Text.RegularExpressions.Regex.Replace(l, @"\s+", " ").Trim()).Where(l => l.Length > 0);
+        }
 
         static string OneLine(string value) =>
             value == null ? "" : string.Join(" ", value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()));

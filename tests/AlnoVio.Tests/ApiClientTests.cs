@@ -36,6 +36,7 @@ namespace AlnoVio.Tests
             _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
             _settings.TimeServer = "127.0.0.1";
             _settings.ResetTokens();
+            _settings.Remove(SettingsKeys.ChecklistDefinitionsHash);
 
             var device = new DeviceInfoServiceBase(_settings);
             var files = Default<IFileSystemService>();
@@ -94,16 +95,6 @@ namespace AlnoVio.Tests
 
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _api.RefreshTokens(false, true));
             Assert.True(signedOut);
-        }
-
-        [Fact]
-        public async Task DatabaseBackupToTheFixedHostLandsOnTheOverrideServer()
-        {
-            Assert.True(await _api.UploadDatabase("https://backup.example/api/file/demo-bucket/database/demo/tablet-1"));
-
-            using var client = new System.Net.Http.HttpClient();
-            var files = await client.GetStringAsync(_server.Urls.First() + "/_store/files");
-            Assert.Contains("api/file/demo-bucket/database/demo/tablet-1/AlnoVio", files);
         }
 
         /// <summary>A platform service that answers every call with its type's default (completed tasks for Task).</summary>

@@ -39,7 +39,7 @@ namespace AlnoVio.Core.Data
 
         public virtual IEnumerable<TResult> Get<TResult>(Expression<Func<TEntity, bool>> filter, Expression<Func<TEntity, TResult>> projection)
         {
-            return null;
+            return DB.Connection.Table<TEntity>().Where(filter).ToList().Select(projection.Compile()).ToList();
         }
 
         public int Count()

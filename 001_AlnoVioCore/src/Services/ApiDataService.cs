@@ -62,12 +62,12 @@ namespace AlnoVio.Core.Services
 
         /// <summary>
         /// The cast always succeeds because the constructor always assigns an ApiV3DataService to
-        /// _v3. The unauthorized delegate goes to that instance, not to the
-        /// UnauthorizedHandlingDelegate property.
+        /// _v3. On a 401 that instance runs the UnauthorizedHandlingDelegate property when one is
+        /// set (the full sign-out), else the delegate given here.
         /// </summary>
         public async void SetupV3ApiDataService(Func<Task> unauthorizedDelegate)
         {
-            ((ApiV3DataService)_v3).Initialize(unauthorizedDelegate);
+            ((ApiV3DataService)_v3).Initialize(() => (UnauthorizedHandlingDelegate ?? unauthorizedDelegate)());
         }
         
         #region Authentication endpoints

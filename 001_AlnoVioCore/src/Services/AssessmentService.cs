@@ -1354,12 +1354,12 @@ namespace AlnoVio.Core.Services
         public IList<ChecklistItem> GetAssessmentSummaryDraftNo(string assessmentStringId, string orgString)
         {
             IList<ChecklistItem> items = new List<ChecklistItem>();
-            // Excludes N/A answers, so only real out-of-spec answers are listed.
+            // Excludes N/A answers, so only real failures (out of spec, above or below it) are listed.
             items = _db.ChecklistItems.Get(i => i.Organization == orgString && 
                 i.IsAssessment == true && 
                 i.IsCompleted == true &&
                 i.IsInputNA == false &&
-                i.IsInSpec == InSpecStatus.OutOfSpec &&
+                i.IsInSpec != InSpecStatus.InSpec &&
                 i.AssessmentStringId == assessmentStringId).ToList();
             Logger.Info(string.Format("Loading {0} [NO] Assessment Items into Summary draft for assessment {1} on location {2}", items?.Count(), assessmentStringId, orgString));
             return items;

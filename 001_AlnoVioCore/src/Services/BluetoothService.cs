@@ -402,10 +402,10 @@ namespace AlnoVio.Core.Services
 
             if (probe != null)
             {
-                // Activated probes start in Connecting. Others start in Disabled, so the
-                // Connecting to Connected transition in Probe_StatusChanged starts only activated
-                // probes.
-                ProbeState state = IsActivated(device.Uuid) ? ProbeState.Connecting : ProbeState.Disabled;
+                // Activated probes start in Disconnected, the state the selection connects from.
+                // Others start in Disabled, so only activated probes reach the Connecting to
+                // Connected transition in Probe_StatusChanged that starts them.
+                ProbeState state = IsActivated(device.Uuid) ? ProbeState.Disconnected : ProbeState.Disabled;
                 probe.SetStatus(state);
                 probe.Alias = alias;
                 probe.Color = color;

@@ -72,28 +72,34 @@ namespace AlnoVio.Core.Services
             return baseUrl != null && await IsUrlReachable(baseUrl + ApiV3Routes.Version);
         }
 
+        /// <summary>
+        /// The url may be a host or a full URL (its host is checked); with the ApiBaseUrlOverride
+        /// setting set, the override's host is checked instead.
+        /// </summary>
         public async Task<bool> IsPortOpen(string url, int port, bool isUdp = false)
         {
+            var overrideUrl = SettingsService.GetString(SettingsKeys.ApiBaseUrlOverride, null);
+            var host = Uri.TryCreate(string.IsNullOrEmpty(overrideUrl) ? url : overrideUrl, UriKind.Absolute, out var uri) ? uri.Host : url;
             try
             {
                 if (isUdp)
                 {
                     using (var udp = new UdpClient())
                     {
-                        udp.Connect(url, port);
+                        udp.Connect(host, port);
                         await udp.SendAsync(new byte[1], 1);
                         return true;
                     }
                 }
                 using (var tcp = new TcpClient())
                 {
-                    var connect = tcp.ConnectAsync(url, port);
+                    var connect = tcp.ConnectAsync(host, port);
                     return await Task.WhenAny(connect, Task.Delay(5000)) == connect && tcp.Connected;
                 }
             }
             catch (Exception ex)
             {
-                Logger.Info($"Port {port} on {url} is not open: {ex.Message}");
+                Logger.Info($"Port {port} on {host} is not open: {ex.Message}");
                 return false;
             }
         }

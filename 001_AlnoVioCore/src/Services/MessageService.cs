@@ -35,31 +35,29 @@ namespace AlnoVio.Core.Services
         #region Messages
 
         /// <summary>
-        /// Active messages are the ones this tablet has not answered yet.
+        /// Active messages are the ones this tablet has not answered yet. Read at once: a message
+        /// opened from a notification is looked up right after the list is reloaded.
         /// </summary>
         public Task<IList<ClientMessage>> GetMessages(bool getOnlyActiveMessages)
         {
-            return Task.Run(() =>
+            var definitions = _db.ClientMessageDefinitions.GetAll().OrderByDescending(d => d.CreatedAt).ToList();
+            if (getOnlyActiveMessages)
             {
-                var definitions = _db.ClientMessageDefinitions.GetAll().OrderByDescending(d => d.CreatedAt).ToList();
-                if (getOnlyActiveMessages)
-                {
-                    var answered = new HashSet<int>(_db.ClientMessageEntries.GetAll().Select(e => e.ExternalMessageId));
-                    definitions = definitions.Where(d => !answered.Contains(d.ExternalMessageId)).ToList();
-                }
+                var answered = new HashSet<int>(_db.ClientMessageEntries.GetAll().Select(e => e.ExternalMessageId));
+                definitions = definitions.Where(d => !answered.Contains(d.ExternalMessageId)).ToList();
+            }
 
-                IList<ClientMessage> messages = definitions.Select(d => new ClientMessage
-                {
-                    Id = d.Id,
-                    ExternalMessageId = d.ExternalMessageId,
-                    Date = d.CreatedAt,
-                    Title = d.MessageTitle,
-                    Description = d.MessageBody,
-                    SentBy = d.SentBy,
-                    ResponseRequired = d.ResponseRequired
-                }).ToList();
-                return messages;
-            });
+            IList<ClientMessage> messages = definitions.Select(d => new ClientMessage
+            {
+                Id = d.Id,
+                ExternalMessageId = d.ExternalMessageId,
+                Date = d.CreatedAt,
+                Title = d.MessageTitle,
+                Description = d.MessageBody,
+                SentBy = d.SentBy,
+                ResponseRequired = d.ResponseRequired
+            }).ToList();
+            return Task.FromResult(messages);
         }
 
         public async Task PullMessageDefinitions(TaskCompletedCallback taskCallback)

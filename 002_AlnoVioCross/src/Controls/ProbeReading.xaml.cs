@@ -96,16 +96,12 @@ namespace AlnoVio.Cross.Controls
             get
             {
                 string rangeDesc = AppResources.MissingTempLimitPlaceholder;
-                if (Delegate?.Minimum != null || Delegate?.Maximum != null)
-                {
-                    // If only one limit exists, the missing side shows the placeholder text, for
-                    // example "<placeholder> - 75°F" when only a maximum is set.
-                    string lowMin = Delegate?.Minimum?.As(Temperature.PreferredUnit)?.ToString() ?? rangeDesc;
-                    string highMax = Delegate?.Maximum?.As(Temperature.PreferredUnit)?.ToString() ?? rangeDesc;
-                    rangeDesc = $"{lowMin} - {highMax}";
-                }
+                // A missing limit shows the placeholder text, for example "<placeholder> - 75°F"
+                // when only a maximum is set.
+                string lowMin = Delegate?.Minimum?.As(Temperature.PreferredUnit)?.ToString() ?? rangeDesc;
+                string highMax = Delegate?.Maximum?.As(Temperature.PreferredUnit)?.ToString() ?? rangeDesc;
 
-                return string.Format(AppResources.AllowedValueRangeFormat, rangeDesc);
+                return string.Format(AppResources.AllowedValueRangeFormat, lowMin, highMax);
             }
         }
 

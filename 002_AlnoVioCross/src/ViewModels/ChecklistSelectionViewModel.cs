@@ -376,7 +376,7 @@ namespace AlnoVio.Cross.ViewModels
 
             var now = _timeService.NetworkTime;
             reason = checklist.Checklist.IsFuture(now)
-                ? string.Format(AppResources.ChecklistNotAvailableFormat, checklist.Checklist.StartDate)
+                ? string.Format(AppResources.ChecklistNotAvailableFormat, checklist.Checklist.Interval.GetStartDate(checklist.Checklist.StartDate))
                 : AppResources.ChecklistNotActive;
             return false;
         }

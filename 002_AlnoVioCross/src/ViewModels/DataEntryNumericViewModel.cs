@@ -32,8 +32,7 @@ namespace AlnoVio.Cross.ViewModels
                     var max = ChecklistItem.MaximumAllowedValue.HasValue ? ChecklistItem.MaximumAllowedValue.ToString() : null;
 
                     min = min ?? missing;
-                    line = min + " - " + (max ?? missing);
-                    line = string.Format(AppResources.AllowedValueRangeFormat, line);
+                    line = string.Format(AppResources.AllowedValueRangeFormat, min, max ?? missing);
                 }
 
                 return line;

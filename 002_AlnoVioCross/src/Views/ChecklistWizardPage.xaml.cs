@@ -104,6 +104,8 @@ namespace AlnoVio.Cross.Views
                 viewModel.CanAddText = checklist?.AllowAddTextOption ?? false;
                 viewModel.HasPreviousValue = ViewModel.SelectedItem.Value != null && ViewModel.SelectedItem.Value.HasPreviousValue == true;
             }
+            // A probe entry listens to the probe from here until ClearContainer disposes it.
+            (control as DataEntryProbe)?.Connect();
         }
 
         private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)

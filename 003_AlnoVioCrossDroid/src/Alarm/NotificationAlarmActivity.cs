@@ -189,7 +189,7 @@ namespace AlnoVio.Cross.Droid.Alarm
                 {
                     Logger.Info("Sensor Alert found!");
                     Intent?.PutExtra("sensorAlert", true);
-                    app.OpenAlertOnAppResume(-1, true);
+                    app.OpenAlertStringOnAppResult(title, body, true);
                     return;
                 }
             }

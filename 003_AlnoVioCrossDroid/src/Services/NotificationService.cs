@@ -939,7 +939,7 @@ namespace AlnoVio.Cross.Droid.Services
             {
                 // A message with null Data throws here; the catch below logs it and nothing is
                 // scheduled.
-                if (message.Data.ContainsKey("AuthToken"))
+                if (message.Data.ContainsKey("AuthToken") || message.Data.ContainsKey("InviteCode"))
                 {
                     Logger.Warn("Message contains AuthToken, scheduling credential update...");
                     this.ScheduleCredentialUpdate(message, toSchedule);

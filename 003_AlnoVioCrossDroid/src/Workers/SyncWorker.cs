@@ -92,7 +92,7 @@ namespace AlnoVio.Cross.Droid.Workers
             {
                 try
                 {
-                    var customerInfo = workerParameters.Tags.Contains("customerinfo");
+                    var customerInfo = workerParameters.Tags.Contains(TAG_customerinfo);
                     Reschedule = false;
                     AlarmReschedule = false;
                     OnBattery = false;
