@@ -52,7 +52,16 @@
 // POST|PUT api/file/{path}                           -     raw bytes (media, database backups)       text: the file's URL {base}/api/file/{path}
 // POST|PUT s3/{bucket}/{key}                         -     raw bytes (S3 media uploads)              text: the file's URL {base}/s3/{bucket}/{key}
 // GET   api/file/{path}, s3/{bucket}/{key}           -     -                                         the stored bytes, or 404
-// GET   groups/{gid}/location_dashboard              auth  -                                         HTML page showing the account
+// GET   groups/{gid}/location_dashboard              auth  -                                         HTML page showing the account, with the portal's
+//                                                                                                    forms (report now, sensor pause, resolve alert:
+//                                                                                                    data "portal"); sets cookie _portal_session; the
+//                                                                                                    page's CSRF token in meta csrf-token and each form
+// GET   groups/{gid}/triggered_alerts                auth  -                                         HTML: the triggered alerts (resolve forms)
+// GET   groups/{gid}/single_location_report_results  auth  -                                         HTML: the report requests received
+// POST  groups/{gid}/resolve_alerts/{id}             -     form (+ X-CSRF-Token, Cookie)             JS window.location = triggered_alerts ("resolve_alerts")
+// POST  groups/{gid}/sensors/{id}                    -     form (+ X-CSRF-Token, Cookie)             JS window.location.reload(); ("sensor_pauses")
+// POST  groups/{gid}/request_single_location_report_now  - form (+ X-CSRF-Token, Cookie)             JS window.location = results ("report_requests")
+//                                                          (portal posts are stored with their x_csrf_token, cookie and authorization headers)
 // POST  session                                      -     form username=&password=                  HTML page showing the account; wrong: 401 page
 // POST  groups/{gid}/triggered_alerts                -     form                                      HTML ("triggered_alerts")
 // GET   _store, _store/{kind}, _store/files          -     -                                         what was stored (for tests and people)
@@ -351,14 +360,67 @@ namespace AlnoVio.Stubs.ApiServer
             app.MapGet("/s3/{**path}", (string path) => Download("s3/" + path));
 
             // ---- portal pages -----------------------------------------------------------------
-            app.MapGet("/groups/{gid}/location_dashboard", (HttpContext ctx, string gid) =>
+            // The portal's browser session: a session cookie (set when the request brings none) and a CSRF token for
+            // the page, in its csrf-token meta tag and in each form's authenticity_token, as a Rails portal serves them.
+            string PortalSession(HttpContext ctx)
+            {
+                if (!ctx.Request.Cookies.ContainsKey("_portal_session"))
+                    ctx.Response.Cookies.Append("_portal_session", Guid.NewGuid().ToString("N"), new CookieOptions { Path = "/", HttpOnly = true });
+                return Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+            }
+
+            // A portal page for the bearer's user, or 401.
+            IResult PortalPage(HttpContext ctx, Func<JsonObject, JsonObject, string> page)
             {
                 var claims = Claims(ctx);
                 if (claims == null)
                     return Results.Content(Page("Not signed in", "<p>The token is missing, invalid or expired.</p>"), "text/html", Encoding.UTF8, 401);
                 var d = data.Load();
                 var user = (d["account"]?["users"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(u => ((int?)u["id"] ?? 1) == (int?)claims["user_id"]);
-                return Results.Content(Dashboard(d, store, user, gid), "text/html", Encoding.UTF8);
+                return Results.Content(page(d, user), "text/html", Encoding.UTF8);
+            }
+
+            // A portal form post: its form stored with the cookie, X-CSRF-Token and Authorization headers it came with.
+            async Task StorePortalPost(HttpContext ctx, string kind)
+            {
+                var entry = Wrap(ctx, await ReadBody(ctx.Request));
+                foreach (var header in new[] { "X-CSRF-Token", "Cookie", "Authorization" })
+                    entry[header.ToLowerInvariant().Replace('-', '_')] = ctx.Request.Headers.TryGetValue(header, out var value) ? value.ToString() : null;
+                store.Add(kind, entry);
+            }
+
+            app.MapGet("/groups/{gid}/location_dashboard", (HttpContext ctx, string gid) =>
+                PortalPage(ctx, (d, user) => Dashboard(d, store, user, gid, PortalSession(ctx))));
+
+            app.MapGet("/groups/{gid}/triggered_alerts", (HttpContext ctx, string gid) =>
+                PortalPage(ctx, (d, user) =>
+                {
+                    var csrf = PortalSession(ctx);
+                    return Page("Triggered alerts", AlertForms(d, store, user, gid, csrf), csrf);
+                }));
+
+            app.MapGet("/groups/{gid}/single_location_report_results", (HttpContext ctx, string gid) =>
+                PortalPage(ctx, (d, user) => Page("Single location reports", "<h1>Single location reports</h1>" + string.Concat(store.All("report_requests")
+                    .Select(r => $"<p>Report for {System.Net.WebUtility.HtmlEncode(Str(r.Body["body"]?["report_date"]))} requested at {r.Body["received_at"]}</p>")))));
+
+            // The portal's forms, as the app's web view re-posts them (AuthenticatedWebViewRenderer): the JavaScript
+            // reply a Rails portal gives to a form submitted in the background.
+            app.MapPost("/groups/{gid}/resolve_alerts/{id}", async (HttpContext ctx, string gid) =>
+            {
+                await StorePortalPost(ctx, "resolve_alerts");
+                return Results.Text($"window.location = '{ctx.Request.Scheme}://{ctx.Request.Host}/groups/{gid}/triggered_alerts'", "text/javascript");
+            });
+
+            app.MapPost("/groups/{gid}/sensors/{id}", async (HttpContext ctx) =>
+            {
+                await StorePortalPost(ctx, "sensor_pauses");
+                return Results.Text("window.location.reload();", "text/javascript");
+            });
+
+            app.MapPost("/groups/{gid}/request_single_location_report_now", async (HttpContext ctx, string gid) =>
+            {
+                await StorePortalPost(ctx, "report_requests");
+                return Results.Text($"window.location = '{ctx.Request.Scheme}://{ctx.Request.Host}/groups/{gid}/single_location_report_results'", "text/javascript");
             });
 
             app.MapPost("/session", async (HttpContext ctx) =>
@@ -368,7 +430,7 @@ namespace AlnoVio.Stubs.ApiServer
                 var user = FindUser(d, Str(Field(body, "username", "user", "email", "login")), Str(Field(body, "password")), null);
                 if (user == null)
                     return Results.Content(Page("Sign in failed", "<p>Invalid username or password.</p>"), "text/html", Encoding.UTF8, 401);
-                return Results.Content(Dashboard(d, store, user, ((int?)d["location"]?["group_id"] ?? 0).ToString()), "text/html", Encoding.UTF8);
+                return Results.Content(Dashboard(d, store, user, ((int?)d["location"]?["group_id"] ?? 0).ToString(), PortalSession(ctx)), "text/html", Encoding.UTF8);
             });
 
             app.MapPost("/groups/{gid}/triggered_alerts", async (HttpContext ctx) =>
@@ -523,7 +585,7 @@ namespace AlnoVio.Stubs.ApiServer
             }
         }
 
-        private static string Dashboard(JsonObject d, Store store, JsonObject user, string gid)
+        private static string Dashboard(JsonObject d, Store store, JsonObject user, string gid, string csrf)
         {
             var e = (Func<object, string>)(o => System.Net.WebUtility.HtmlEncode(o?.ToString() ?? ""));
             var location = d["location"];
@@ -535,12 +597,74 @@ namespace AlnoVio.Stubs.ApiServer
                        $"<p>Signed in as {e(user?["name"] ?? user?["username"])}</p>" +
                        $"<p>{(d["lists"] as JsonArray)?.Count ?? 0} lists, {(d["timed_logs"] as JsonArray)?.Count ?? 0} timed logs, " +
                        $"{(d["messages"] as JsonArray)?.Count ?? 0} messages</p>" +
-                       $"<h2>Received from tablets</h2><table>{rows}</table>";
-            return Page("Location dashboard", body);
+                       $"<h2>Received from tablets</h2><table>{rows}</table>" +
+                       PortalForms(d, store, gid, csrf) + AlertForms(d, store, user, gid, csrf);
+            return Page("Location dashboard", body, csrf);
         }
 
-        private static string Page(string title, string body) =>
-            $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{title}</title></head><body>{body}</body></html>";
+        /// <summary>
+        /// The report-now form and a pause form per sensor of the data's "portal" section, as the portal's Rails forms
+        /// (submitted in the background; the CSRF token in each).
+        /// </summary>
+        private static string PortalForms(JsonObject d, Store store, string gid, string csrf)
+        {
+            var e = (Func<object, string>)(o => System.Net.WebUtility.HtmlEncode(o?.ToString() ?? ""));
+            var common = $"<input type=\"hidden\" name=\"utf8\" value=\"&#x2713;\"><input type=\"hidden\" name=\"authenticity_token\" value=\"{e(csrf)}\">";
+            var html = new StringBuilder("<h2>Single location report</h2>");
+            html.Append($"<form id=\"new_report\" action=\"/groups/{e(gid)}/request_single_location_report_now\" method=\"post\" data-remote=\"true\">{common}" +
+                        $"<input type=\"hidden\" id=\"location_group_id\" name=\"location_group_id\" value=\"{e(gid)}\">" +
+                        $"<input type=\"hidden\" name=\"setting_id_for_report_name\" value=\"{e(d["portal"]?["report_name_setting_id"])}\">" +
+                        $"<label>Date <input type=\"date\" id=\"filter-start-date\" name=\"report_date\" value=\"{DateTime.UtcNow:yyyy-MM-dd}\"></label>" +
+                        "<select name=\"report_locale\"><option value=\"en\" selected>English</option><option value=\"de\">Deutsch</option></select>" +
+                        "<select name=\"temperature_unit\"><option value=\"C\" selected>C</option><option value=\"F\">F</option></select>" +
+                        "<input type=\"submit\" name=\"commit\" value=\"Request report\"></form>");
+            html.Append("<h2>Sensors</h2>");
+            foreach (var sensor in (d["portal"]?["sensors"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
+            {
+                var id = e(sensor["id"]);
+                var pause = store.All("sensor_pauses").LastOrDefault(p => p.Body["path"]?.ToString().EndsWith("/sensors/" + sensor["id"]) == true).Body;
+                html.Append($"<p>{e(sensor["name"])}{(pause == null ? "" : ", paused until " + e(pause["body"]?["sensor[pause_until]"]))}</p>" +
+                            $"<form id=\"edit_sensor_{id}\" class=\"edit_sensor\" action=\"/groups/{e(gid)}/sensors/{id}\" method=\"post\" data-remote=\"true\">{common}" +
+                            "<input type=\"hidden\" name=\"_method\" value=\"patch\">" +
+                            $"<label>Pause until <input type=\"datetime-local\" id=\"sensor_pause_until_{id}\" name=\"sensor[pause_until]\" value=\"\"></label>" +
+                            "<input type=\"submit\" name=\"commit\" value=\"Pause\"></form>");
+            }
+            return html.ToString();
+        }
+
+        /// <summary>
+        /// The triggered alerts of the data's "portal" section: a resolved one (a resolution stored for it) as a line,
+        /// an open one in an open modal ("alert-modal-{id}") holding its resolve form "edit_alert_{id}".
+        /// </summary>
+        private static string AlertForms(JsonObject d, Store store, JsonObject user, string gid, string csrf)
+        {
+            var e = (Func<object, string>)(o => System.Net.WebUtility.HtmlEncode(o?.ToString() ?? ""));
+            var html = new StringBuilder("<h2>Triggered alerts</h2>");
+            foreach (var alert in (d["portal"]?["triggered_alerts"] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
+            {
+                var id = e(alert["id"]);
+                var resolved = store.All("resolve_alerts").LastOrDefault(r => r.Body["path"]?.ToString().EndsWith("/resolve_alerts/" + alert["id"]) == true).Body;
+                if (resolved != null)
+                {
+                    html.Append($"<p>{e(alert["message"])}: resolved by {e(resolved["body"]?["alert[resolved_by]"])}: {e(resolved["body"]?["alert[handled_description]"])}</p>");
+                    continue;
+                }
+                html.Append($"<div class=\"modal\" data-modal-id=\"alert-modal-{id}\" data-modal-open=\"true\"><p>{e(alert["message"])} ({e(alert["triggered_at"])})</p>" +
+                            $"<form id=\"edit_alert_{id}\" class=\"edit_alert\" action=\"/groups/{e(gid)}/resolve_alerts/{id}\" method=\"post\" data-remote=\"true\">" +
+                            $"<input type=\"hidden\" name=\"utf8\" value=\"&#x2713;\"><input type=\"hidden\" name=\"_method\" value=\"patch\">" +
+                            $"<input type=\"hidden\" name=\"authenticity_token\" value=\"{e(csrf)}\">" +
+                            $"<input type=\"hidden\" name=\"alert[user_id]\" value=\"{e(user?["id"])}\">" +
+                            $"<input type=\"hidden\" name=\"alert[resolved_by]\" value=\"{e(user?["name"] ?? user?["username"])}\">" +
+                            $"<input type=\"hidden\" name=\"alert[resolved_date]\" value=\"{DateTime.UtcNow:yyyy-MM-dd HH:mm}\">" +
+                            "<input type=\"hidden\" name=\"alert[handled]\" value=\"0\"><label><input type=\"checkbox\" name=\"alert[handled]\" value=\"1\" checked> Handled</label>" +
+                            "<label>Corrective action <textarea name=\"alert[handled_description]\"></textarea></label>" +
+                            "<input type=\"submit\" name=\"commit\" value=\"Resolve alert\"></form></div>");
+            }
+            return html.ToString();
+        }
+
+        private static string Page(string title, string body, string csrf = null) =>
+            $"<!DOCTYPE html><html><head><meta charset=\"utf-8\">{(csrf == null ? "" : $"<meta name=\"csrf-token\" content=\"{System.Net.WebUtility.HtmlEncode(csrf)}\">")}<title>{title}</title></head><body>{body}</body></html>";
 
         // ---- request helpers -----------------------------------------------------------------
 

@@ -74,7 +74,6 @@ namespace AlnoVio.Stubs.Device
             var settings = new SettingsService();
             if (!string.IsNullOrEmpty(apiUrl))
                 settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, apiUrl, null);
-            settings.TimeServer = "127.0.0.1";
 
             var appAssembly = typeof(AlnoVio.Cross.Droid.MainActivity).Assembly;
             var manifest = Manifest.Load(Manifest.Locate(), appAssembly);
@@ -368,11 +367,33 @@ namespace AlnoVio.Stubs.Device
                     return Probe(rest);
                 case "answer":
                     return Answer(rest);
+                case "web":
+                    return Web(rest);
                 case "quit":
                     return Quit();
                 default:
-                    return "Commands: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME, alarms, fire N, work, push KEY=VALUE..., boot, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT], quit";
+                    return "Commands: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME, alarms, fire N, work, push KEY=VALUE..., boot, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT], web [submit FORM [NAME=VALUE&...]], quit";
             }
+        }
+
+        /// <summary>
+        /// `web`: the forms of the web page on screen; `web submit FORM [NAME=VALUE&...]`: the person fills in (values
+        /// URL-encoded) and submits one, and the device plays the browser (WebEngine).
+        /// </summary>
+        string Web(string rest)
+        {
+            Android.Webkit.WebView web = null;
+            OnMain(() => web = WebEngine.Find(CurrentPage));
+            if (web == null)
+                throw new CommandException("There is no web page on the screen.");
+            var parts = rest.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
+                return WebEngine.Forms(web);
+            if (parts[0] != "submit" || parts.Length < 2)
+                throw new CommandException("Usage: web [submit FORM [NAME=VALUE&...]]");
+            var values = (parts.Length > 2 ? parts[2] : "").Split('&', StringSplitOptions.RemoveEmptyEntries).Select(pair => pair.Split('=', 2))
+                .Select(kv => new KeyValuePair<string, string>(Uri.UnescapeDataString(kv[0].Replace('+', ' ')), kv.Length > 1 ? Uri.UnescapeDataString(kv[1].Replace('+', ' ')) : ""));
+            return WebEngine.Submit(web, parts[1], values);
         }
 
         object Target(string rest, out string remainder)

@@ -32,9 +32,9 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
+            TestApp.Stop();
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0");
             _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
-            _settings.TimeServer = "127.0.0.1";
             _settings.ResetTokens();
             _settings.Remove(SettingsKeys.ChecklistDefinitionsHash);
 

@@ -33,13 +33,10 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
             _store = Path.Combine(Path.GetTempPath(), "alnovio-assessment-store-" + Guid.NewGuid().ToString("N"));
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0", storeDir: _store);
+            await TestApp.LaunchSignedIn(_server.Urls.First());
             _settings = App.Resolve<ISettingsService>();
-            _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
-            ClearAccount();
-            await App.Resolve<IAuthenticationService>().Save("demo", "manager", "alnovio");
         }
 
         /// <summary>Leaves no account data behind: the database and the account's settings (hashes, tokens).</summary>

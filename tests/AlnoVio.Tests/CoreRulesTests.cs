@@ -13,6 +13,8 @@ namespace AlnoVio.Tests
 {
     public class CoreRulesTests
     {
+        /// <summary>These tests use the database and App.Container without the app: the app an earlier test left running is taken down first.</summary>
+        public CoreRulesTests() => TestApp.Stop();
 
         static IChecklistValue Answer(ChecklistItemType type, string raw, double? min = null, double? max = null, bool reversed = false)
         {

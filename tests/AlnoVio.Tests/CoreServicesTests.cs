@@ -50,6 +50,7 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
+            TestApp.Stop();
             ClearAccount();
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0", storeDir: Path.Combine(Path.GetTempPath(), "alnovio-core-store-" + Guid.NewGuid().ToString("N")));
             _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);

@@ -21,6 +21,8 @@ namespace AlnoVio.Tests
     /// </summary>
     public class CrossTests
     {
+        /// <summary>These tests use the database and App.Container without the app: the app an earlier test left running is taken down first.</summary>
+        public CrossTests() => TestApp.Stop();
 
         /// <summary>
         /// The migration part of App.ConfigureDependencies. Migration_003 asks the server only when

@@ -18,6 +18,7 @@ namespace AlnoVio.Tests
         [Fact]
         public async Task Launch_on_a_fresh_data_folder_shows_the_account_page()
         {
+            TestApp.Stop();
             var server = await ApiServerHost.StartAsync("http://127.0.0.1:0");
             try
             {

@@ -27,7 +27,7 @@ namespace AlnoVio.Tests
 
         static void LaunchApp()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
+            TestApp.Launch();
             Assert.IsType<AndroidApp>(Xamarin.Forms.Application.Current);
         }
 

@@ -28,7 +28,7 @@ namespace AlnoVio.Tests
         /// <summary>Launches the app and leaves no probe activated, as other tests may have.</summary>
         static IBluetoothService Launch()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
+            TestApp.Launch();
             var bluetooth = App.Resolve<IBluetoothService>();
             bluetooth.SetSelectedProbe(null).Wait();
             foreach (var probe in bluetooth.ActivatedProbes.ToList())

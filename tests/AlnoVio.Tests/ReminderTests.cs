@@ -30,13 +30,9 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0");
+            await TestApp.LaunchSignedIn(_server.Urls.First());
             _settings = App.Resolve<ISettingsService>();
-            _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
-            App.Resolve<IRensaZaDatabase>().ClearAllData();
-            _settings.Remove(SettingsKeys.ChecklistDefinitionsHash);
-            await App.Resolve<IAuthenticationService>().Save("demo", "manager", "alnovio");
         }
 
         public async Task DisposeAsync()

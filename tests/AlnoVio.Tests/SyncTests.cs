@@ -34,15 +34,11 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
             _dataFile = Path.Combine(Path.GetTempPath(), "alnovio-sync-data-" + Guid.NewGuid().ToString("N") + ".json");
             File.Copy(ApiServerHost.DefaultDataFile, _dataFile);
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0", _dataFile, Path.Combine(Path.GetTempPath(), "alnovio-sync-store-" + Guid.NewGuid().ToString("N")));
+            await TestApp.LaunchSignedIn(_server.Urls.First());
             _settings = App.Resolve<ISettingsService>();
-            _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
-            App.Resolve<IRensaZaDatabase>().ClearAllData();
-            _settings.Remove("TimedLogDefinitionsHash");
-            await App.Resolve<IAuthenticationService>().Save("demo", "manager", "alnovio");
         }
 
         public async Task DisposeAsync()

@@ -32,11 +32,9 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0", storeDir: Path.Combine(Path.GetTempPath(), "alnovio-task-store-" + Guid.NewGuid().ToString("N")));
+            await TestApp.LaunchSignedIn(_server.Urls.First());
             _settings = App.Resolve<ISettingsService>();
-            _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
-            await App.Resolve<IAuthenticationService>().Save("demo", "manager", "alnovio");
         }
 
         public async Task DisposeAsync()

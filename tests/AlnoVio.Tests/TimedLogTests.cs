@@ -32,14 +32,10 @@ namespace AlnoVio.Tests
 
         public async Task InitializeAsync()
         {
-            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
             var store = Path.Combine(Path.GetTempPath(), "alnovio-timedlog-store-" + Guid.NewGuid().ToString("N"));
             _server = await ApiServerHost.StartAsync("http://127.0.0.1:0", storeDir: store);
+            await TestApp.LaunchSignedIn(_server.Urls.First());
             _settings = App.Resolve<ISettingsService>();
-            _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, _server.Urls.First(), null);
-            App.Resolve<IRensaZaDatabase>().ClearAllData();
-            _settings.Remove("TimedLogDefinitionsHash");
-            await App.Resolve<IAuthenticationService>().Save("demo", "manager", "alnovio");
         }
 
         public async Task DisposeAsync()

@@ -56,7 +56,7 @@ namespace AlnoVio.Core.Services
         public const string AccountName = "AccountName";
 
         /// <summary>
-        /// When set (e.g. "http://127.0.0.1:5000/"), the server the app talks to instead of the account's host and the fixed upload, backup, registration and assessment hosts.
+        /// When set (e.g. "http://127.0.0.1:5000/"), the server the app talks to instead of the account's host and the fixed upload, backup, registration, assessment and time hosts.
         /// </summary>
         public const string ApiBaseUrlOverride = "ApiBaseUrlOverride";
 

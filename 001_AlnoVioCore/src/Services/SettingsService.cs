@@ -60,7 +60,9 @@ namespace AlnoVio.Core.Services
         {
             get
             {
-                return GetString(SettingsKeys.TimeServerKey, SettingsKeys.DefaultTimeServer);
+                // ApiBaseUrlOverride points the time server at the same machine as the API.
+                var apiOverride = GetString(SettingsKeys.ApiBaseUrlOverride, null);
+                return string.IsNullOrEmpty(apiOverride) ? GetString(SettingsKeys.TimeServerKey, SettingsKeys.DefaultTimeServer) : new Uri(apiOverride).Host;
             }
             set
             {
