@@ -357,6 +357,11 @@ namespace AlnoVio.Stubs.Device
                     return Push(rest);
                 case "boot":
                     return Broadcast(new Intent(Intent.ActionBootCompleted));
+                case "broadcast":
+                    // The system enters or leaves idle (Doze) mode, then tells the apps.
+                    if (rest.Trim() == Android.OS.PowerManager.ActionDeviceIdleModeChanged)
+                        AndroidHost.PowerManager.IsDeviceIdleMode = !AndroidHost.PowerManager.IsDeviceIdleMode;
+                    return Broadcast(new Intent(rest.Trim()));
                 case "scan":
                     return Scan(rest);
                 case "photo":
@@ -372,7 +377,7 @@ namespace AlnoVio.Stubs.Device
                 case "quit":
                     return Quit();
                 default:
-                    return "Commands: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME, alarms, fire N, work, push KEY=VALUE..., boot, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT], web [submit FORM [NAME=VALUE&...]], quit";
+                    return "Commands: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME, alarms, fire N, work, push KEY=VALUE..., boot, broadcast ACTION, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT], web [submit FORM [NAME=VALUE&...]], quit";
             }
         }
 

@@ -3,7 +3,7 @@
 // --api: the server replacement the app talks to (its ApiBaseUrlOverride setting); --data: the app's data folder
 // (default: a folder "alnovio-device" in the temp folder). Reads one command a line from stdin and prints the
 // screen after each: tap N, type N TEXT, toggle N, pick N OPTION, back, menu, notifications, open N, action N NAME,
-// alarms, fire N, work, push KEY=VALUE..., boot, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT],
+// alarms, fire N, work, push KEY=VALUE..., boot, broadcast ACTION, scan TEXT, photo, sign, probe NAME TEMP|press|battery N, answer BUTTON [TEXT],
 // web [submit FORM [NAME=VALUE&...]], quit.
 using System;
 using System.IO;

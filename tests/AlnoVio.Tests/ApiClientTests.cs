@@ -29,6 +29,7 @@ namespace AlnoVio.Tests
         readonly SqliteRensaZaDatabase _db = new SqliteRensaZaDatabase();
         ApiDataService _api;
         AuthenticationService _auth;
+        BluetoothService _bluetooth;
 
         public async Task InitializeAsync()
         {
@@ -52,12 +53,14 @@ namespace AlnoVio.Tests
                 new AssessmentService(_api, _db, files, notifications, time, locale, _settings),
                 Default<ICustomerTaskResponseService>(), Default<IMessageService>(), dialogs);
             _auth = new AuthenticationService(_settings, _api, maintenance, customerInfo, device,
-                new BluetoothService(_settings, SqliteLoggingDatabase.SharedInstance), dialogs,
+                _bluetooth = new BluetoothService(_settings, SqliteLoggingDatabase.SharedInstance), dialogs,
                 Default<IPushNotificationRegistrationService>(), notifications, Default<ISyncService>());
         }
 
         public async Task DisposeAsync()
         {
+            // The sign-in started the probe scan that the app stops when it goes to sleep.
+            _bluetooth.Stop();
             _settings.Remove(SettingsKeys.ApiBaseUrlOverride);
             await _server.DisposeAsync();
         }

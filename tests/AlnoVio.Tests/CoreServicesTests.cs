@@ -34,6 +34,7 @@ namespace AlnoVio.Tests
         CustomerTaskResponseService _tasks;
         MessageService _messages;
         AuthenticationService _auth;
+        BluetoothService _bluetooth;
 
         public CoreServicesTests()
         {
@@ -70,12 +71,14 @@ namespace AlnoVio.Tests
                 customerInfo, locale, device, files, new TimedLogService(_api, _db, _time, notifications, _settings), _time, _settings,
                 new AssessmentService(_api, _db, files, notifications, _time, locale, _settings), _tasks, _messages, dialogs);
             _auth = new AuthenticationService(_settings, _api, maintenance, customerInfo, device,
-                new BluetoothService(_settings, SqliteLoggingDatabase.SharedInstance), dialogs,
+                _bluetooth = new BluetoothService(_settings, SqliteLoggingDatabase.SharedInstance), dialogs,
                 Default<IPushNotificationRegistrationService>(), notifications, Default<ISyncService>());
         }
 
         public async Task DisposeAsync()
         {
+            // The sign-in started the probe scan that the app stops when it goes to sleep.
+            _bluetooth.Stop();
             ClearAccount();
             _settings.Remove(SettingsKeys.ApiBaseUrlOverride);
             await _server.DisposeAsync();
@@ -175,6 +178,7 @@ namespace AlnoVio.Tests
         public async Task NewTaskIsPushedAndComesBackOnTheNextPull()
         {
             await _auth.Save("demo", "manager", "alnovio");
+            await TestApp.Settled();
             var photo = Path.Combine(Path.GetTempPath(), "alnovio-task-" + Guid.NewGuid().ToString("N") + ".jpg");
             File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
 
@@ -191,6 +195,7 @@ namespace AlnoVio.Tests
         public async Task MessageReplyIsPushedAndComesBackOnTheNextPull()
         {
             await _auth.Save("demo", "manager", "alnovio");
+            await TestApp.Settled();
             await _messages.PullMessageDefinitions(null);
             var message = (await _messages.GetMessages(true)).Single(m => m.ExternalMessageId == 601);
 
