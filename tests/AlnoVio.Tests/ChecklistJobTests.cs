@@ -130,6 +130,25 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
+        public async Task LastRequiredAnswerMarksTheListCompletedAndPushesIt()
+        {
+            var opening = await OpeningChecks();
+            var wizard = Wizard(opening.Id, ChecklistItemType.Boolean);
+            foreach (var item in _checklists.GetChecklistItems(opening.Id).Where(i => i.Required && i.Id != wizard.ChecklistItem.Id))
+                _checklists.SetValue(item, new TextChecklistValue("answered"));
+            Assert.False(_checklists.IsChecklistCompleted(opening.Id));
+
+            var boolean = Entry<DataEntryBooleanViewModel>(wizard);
+            boolean.DataValue.Value = true;
+            await boolean.SaveCommand.ExecuteAsync(null);
+
+            Assert.True(_checklists.IsChecklistCompleted(opening.Id));
+            using var http = new HttpClient();
+            var posts = (JsonArray)JsonNode.Parse(await http.GetStringAsync(_server.Urls.First() + "/_store/responses"));
+            Assert.Contains(posts.SelectMany(p => p["body"]["responses"].AsArray()), r => (string)r["ExternalItemId"] == "1001" && (string)r["RawValue"] == "1");
+        }
+
+        [Fact]
         public async Task RetriesStopAtTheListsLimitAndAreSentWithTheEntry()
         {
             var opening = await OpeningChecks();

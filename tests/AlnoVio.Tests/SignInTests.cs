@@ -21,12 +21,13 @@ namespace AlnoVio.Tests
     /// </summary>
     public class SignInTests : IAsyncLifetime
     {
+        const string SigningKey = "sign-in-tests-signing-key-0123456789abcdef";
         WebApplication _server;
         ISettingsService _settings;
 
         public async Task InitializeAsync()
         {
-            _server = await ApiServerHost.StartAsync("http://127.0.0.1:0");
+            _server = await ApiServerHost.StartAsync("http://127.0.0.1:0", signingKey: SigningKey);
             await TestApp.LaunchSignedIn(_server.Urls.First());
             _settings = App.Resolve<ISettingsService>();
         }
@@ -58,6 +59,26 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
+        public async Task StartWithAnExpiredAccessTokenStaysSignedIn()
+        {
+            // The tablet was off past its access token's expiry; the server still takes its refresh token.
+            var held = _settings.GetUserToken();
+            var claims = System.Text.Json.Nodes.JsonNode.Parse(Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Decode(held.AuthToken.Split('.')[1])).AsObject();
+            claims["exp"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds();
+            held.AuthToken = new Tokens(SigningKey).Sign(claims);
+            held.AuthTokenExpiration = DateTime.UtcNow.AddMinutes(-1);
+            _settings.SetUserToken(held);
+
+            TestApp.Stop();
+            AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
+            AndroidHost.MainLooper.Drain();
+            await TestApp.Settled();
+
+            Assert.Equal("demo", _settings.GetString(SettingsKeys.AccountName, null));
+            Assert.True(_settings.IsTokensValid() && !_settings.IsTokenExpired());
+        }
+
+        [Fact]
         public async Task RefusedTokenShowsTheAuthErrorAndSignsOut()
         {
             // The server restarted with another signing key: the stored token is no longer its own.
@@ -81,6 +102,7 @@ namespace AlnoVio.Tests
             Assert.Equal(AlnoVio.Core.Resources.AppResources.AuthError, alert);
             Assert.True(string.IsNullOrEmpty(_settings.GetString(SettingsKeys.AccountName, null)));
             Assert.True(string.IsNullOrEmpty(_settings.GetString(SettingsKeys.Username(Xamarin.Forms.Device.RuntimePlatform), null)));
+            Assert.False(_settings.IsTokensValid());
         }
     }
 }

@@ -288,6 +288,8 @@ namespace AlnoVio.Core.Models
 
                         AllowedRetries = this.AllowedRetries,
 
+                        AllowSkip = this.AllowSkip,
+
                         HideInactive = this.HideInactive,
 
                         HideOnCompletion = this.HideOnCompletion,

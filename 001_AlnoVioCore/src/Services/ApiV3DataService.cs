@@ -35,6 +35,7 @@ namespace AlnoVio.Core.Services
         private readonly IRensaZaDatabase _db;
         private readonly IJwtService _jwtService = new JwtService();
         private Func<Task> _unauthorizedDelegate;
+        private readonly System.Threading.SemaphoreSlim _refreshLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public ApiV3DataService(IDeviceInfoService deviceInfoService, ISettingsService settingsService, IFileSystemService fileSystemService, IS3DataService s3DataService, IRensaZaDatabase database)
         {
@@ -111,10 +112,24 @@ namespace AlnoVio.Core.Services
         }
 
         /// <summary>
-        /// Sends an authenticated request; a 401 runs the sign-out delegate and throws.
+        /// Sends an authenticated request; an expired access token is first exchanged for a new pair
+        /// (once for concurrent calls). A 401 runs the sign-out delegate and throws.
         /// </summary>
         private async Task<RensaZaApi.ResponseModels.ApiResponse<T>> SendAuthorizedAsync<T>(string url, HttpMethod method = null, object body = null)
         {
+            if (url != ApiUrl(ApiV3Routes.Refresh) && _settingsService.IsTokensValid() && _settingsService.IsTokenExpired())
+            {
+                await _refreshLock.WaitAsync();
+                try
+                {
+                    if (_settingsService.IsTokensValid() && _settingsService.IsTokenExpired())
+                        await RefreshTokens(true);
+                }
+                finally
+                {
+                    _refreshLock.Release();
+                }
+            }
             ApplyAuthHeaders();
             var response = await SendRequestAsync(url, Deserialize<T>, method, includeAuthHeaders: true, requestBody: body, throwOnUnauthorized: false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
@@ -127,6 +142,7 @@ namespace AlnoVio.Core.Services
         private async Task OnUnauthorized()
         {
             Logger.Info("The API refused the stored token (401).");
+            _settingsService.ResetTokens();
             if (_unauthorizedDelegate != null)
             {
                 try
@@ -259,7 +275,18 @@ namespace AlnoVio.Core.Services
 
         public async Task<bool> ResetToken(string authToken, string refreshToken, bool validateToken = true)
         {
-            StoreSession(new Session { Token = authToken, Refresh = refreshToken });
+            // An expired pair is not stored over a held pair that is still valid; an expired held
+            // pair is replaced and exchanged before the validation goes out.
+            await _refreshLock.WaitAsync();
+            try
+            {
+                if (_jwtService.GetExpirationTimestamp(authToken) > DateTime.UtcNow || _settingsService.IsTokenExpired())
+                    StoreSession(new Session { Token = authToken, Refresh = refreshToken });
+            }
+            finally
+            {
+                _refreshLock.Release();
+            }
             return !validateToken || await ValidateTokenWithServer();
         }
 

@@ -310,7 +310,7 @@ namespace AlnoVio.Core.Services
         {
             if (checklist == null)
                 throw new ArgumentNullException(nameof(checklist));
-            if (checklist.IsCompleted)
+            if (checklist.CompletedDateTime.HasValue)
                 return;
 
             Logger.Info($"Marking checklist completed (ID={checklist.Id} Name={checklist.Name})");
@@ -337,6 +337,8 @@ namespace AlnoVio.Core.Services
             var completed = items.Count(i => i.IsCompleted);
 
             checklist.IsStarted = checklist.IsStarted || completed > 0;
+            // Once each required item has a value the list counts as completed; Complete records when.
+            checklist.IsCompleted = checklist.CompletedDateTime.HasValue || items.Where(i => i.Required).All(i => i.IsCompleted);
             checklist.ProgressPercentage = items.Any() ? (int)((double)completed / items.Count * 100) : 100;
             _db.Checklists.Upsert(checklist);
 

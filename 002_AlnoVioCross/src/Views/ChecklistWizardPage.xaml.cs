@@ -89,6 +89,10 @@ namespace AlnoVio.Cross.Views
 
         private void FillContainer()
         {
+            // Skip is offered only where the list's rule allows it for the item shown.
+            ToolbarItems.Remove(skipButton);
+            if (ViewModel.AllowSkip) ToolbarItems.Add(skipButton);
+
             var control = CreateControl(ViewModel.SelectedItem);
             if (control == null) return;
 
