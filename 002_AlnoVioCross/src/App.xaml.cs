@@ -82,7 +82,7 @@ namespace AlnoVio.Cross
             var ci = localeService.GetSystemCultureInfo();
             localeService.SetLocale(ci);
 
-            var ci_temp = localeService.GetSystemCultureInfo();
+            var ci_temp = localeService.GetSystemCultureInfo(false);
             localeService.SetLocaleForTemperature(ci_temp);
         }
 
@@ -103,6 +103,8 @@ namespace AlnoVio.Cross
             systemTimeService = Services.ServiceLocator.Current.Resolve<ISystemTimeService>();
             timeService = Services.ServiceLocator.Current.Resolve<ITimeService>();
             pushNotificationService = Services.ServiceLocator.Current.Resolve<IPushNotificationMessagingService>();
+            notification = Services.ServiceLocator.Current.Resolve<INotificationService>();
+            pnRegistration = Services.ServiceLocator.Current.Resolve<IPushNotificationRegistrationService>();
             Logger.Info("Resolved Services On App-level...");
         }
 

@@ -163,9 +163,14 @@ namespace Java.Util
     {
         readonly CultureInfo culture;
 
+        static Locale system = new Locale(CultureInfo.InstalledUICulture);
+
         Locale(CultureInfo culture) { this.culture = culture; }
 
-        public static Locale Default => new Locale(CultureInfo.CurrentCulture);
+        public Locale(string language, string country) : this(new CultureInfo(language + "-" + country)) { }
+
+        /// <summary>The device's locale (this machine's, as LANG gives it); the app's own thread cultures leave it as it is.</summary>
+        public static Locale Default { get => system; set => system = value; }
 
         public override string ToString() => culture.Name.Replace('-', '_');
     }

@@ -80,6 +80,13 @@ namespace AlnoVio.Stubs.Device
             AndroidHost.PackageName = manifest.Package;
             AndroidHost.VersionName = manifest.VersionName;
             AndroidHost.VersionCode = manifest.VersionCode;
+            Xamarin.Essentials.AppInfo.Set(manifest.Package, manifest.VersionName, manifest.VersionCode.ToString(CultureInfo.InvariantCulture));
+            // A device keeps its Android id across restarts: it is kept with the device's data.
+            var androidIdFile = Path.Combine(dataDir, "android_id");
+            if (File.Exists(androidIdFile))
+                AndroidHost.SystemSettings["android_id"] = File.ReadAllText(androidIdFile).Trim();
+            else
+                File.WriteAllText(androidIdFile, AndroidHost.SystemSettings["android_id"]);
 
             var host = new DeviceHost(manifest, dataDir, appAssembly);
             host.LoadPermissions();
@@ -650,9 +657,10 @@ namespace AlnoVio.Stubs.Device
         string Notifications()
         {
             var posted = PostedNotifications();
+            var topics = "Push topics: " + string.Join(", ", Firebase.Messaging.FirebaseMessaging.Instance.Topics);
             if (posted.Count == 0)
-                return "No notifications.";
-            var text = new StringBuilder("Notifications:");
+                return topics + Environment.NewLine + "No notifications.";
+            var text = new StringBuilder(topics).AppendLine().Append("Notifications:");
             for (var i = 0; i < posted.Count; i++)
             {
                 var n = posted[i].Value;

@@ -47,4 +47,6 @@ while ((line = Console.ReadLine()) != null)
         break;
     Console.WriteLine(device.Screen());
 }
+// The app's process ends as Android ends it, with the threads the app left running (a probe's reader).
+Environment.Exit(0);
 return 0;

@@ -55,6 +55,18 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
+        public async Task SignInSubscribesTheAppsPushTopics()
+        {
+            foreach (var topic in FirebaseMessaging.Instance.Topics)
+                await FirebaseMessaging.Instance.UnsubscribeFromTopic(topic);
+
+            await TestApp.LaunchSignedIn(_server.Urls.First());
+
+            var expected = new[] { "alerts", "system", "demo", App.Resolve<IDeviceInfoService>().UniqueDeviceId };
+            Assert.Empty(expected.Except(FirebaseMessaging.Instance.Topics));
+        }
+
+        [Fact]
         public async Task AlertPushOpensAlertPageWithTheAlert()
         {
             await FirebaseMessaging.Deliver(new RemoteMessage.Builder(AndroidHost.PackageName)

@@ -53,6 +53,25 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
+        public void TheAppsStartTakesTheTemperatureUnitFromTheTabletsRegion()
+        {
+            var system = Java.Util.Locale.Default;
+            try
+            {
+                foreach (var (country, unit) in new[] { ("GB", TemperatureUnit.Celsius), ("US", TemperatureUnit.Fahrenheit) })
+                {
+                    Java.Util.Locale.Default = new Java.Util.Locale("en", country);
+                    TestApp.Launch();
+                    Assert.Equal(unit, Temperature.PreferredUnit);
+                }
+            }
+            finally
+            {
+                Java.Util.Locale.Default = system;
+            }
+        }
+
+        [Fact]
         public async Task ThermaPenBlueReadingIsShownInTheLocaleUnitAndItsButtonCommitsIt()
         {
             var bluetooth = Launch();

@@ -42,6 +42,17 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
+        public async Task NetworkCheckReportsWhatListensAtTheAddressAndPortGiven()
+        {
+            var device = App.Resolve<IDeviceInfoService>();
+            var port = new Uri(_server.Urls.First()).Port;
+
+            Assert.True(await device.IsPortOpen(_server.Urls.First(), port));
+            // The server listens on 127.0.0.1 only: nothing answers on another loopback address.
+            Assert.False(await device.IsPortOpen("127.0.0.2", port));
+        }
+
+        [Fact]
         public async Task UtilityBackupUploadsTheMainAndTheLogDatabaseToTheServer()
         {
             var utility = (UtilityViewModel)new UtilityPage().BindingContext;

@@ -98,12 +98,14 @@ namespace AlnoVio.Core.Services
             return overrideUrl.TrimEnd('/') + uri.PathAndQuery;
         }
 
-        private void ApplyAuthHeaders()
+        /// <summary>Sets the Bearer header from the stored token and returns that token.</summary>
+        private string ApplyAuthHeaders()
         {
             var token = _settingsService.GetUserToken()?.AuthToken;
             AuthHeaders = string.IsNullOrEmpty(token)
                 ? null
                 : new Dictionary<string, string> { { SettingsKeys.AuthorizationHeader, "Bearer " + token } };
+            return token;
         }
 
         private static T Deserialize<T>(string json)
@@ -130,19 +132,21 @@ namespace AlnoVio.Core.Services
                     _refreshLock.Release();
                 }
             }
-            ApplyAuthHeaders();
+            var sentToken = ApplyAuthHeaders();
             var response = await SendRequestAsync(url, Deserialize<T>, method, includeAuthHeaders: true, requestBody: body, throwOnUnauthorized: false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                await OnUnauthorized();
+                await OnUnauthorized(sentToken);
             }
             return response;
         }
 
-        private async Task OnUnauthorized()
+        private async Task OnUnauthorized(string refusedToken)
         {
             Logger.Info("The API refused the stored token (401).");
-            _settingsService.ResetTokens();
+            // A pair stored after the request went out (a sign-in meanwhile) is not the one refused.
+            if (_settingsService.GetUserToken()?.AuthToken == refusedToken)
+                _settingsService.ResetTokens();
             if (_unauthorizedDelegate != null)
             {
                 try
@@ -455,11 +459,11 @@ namespace AlnoVio.Core.Services
 
         public async Task<byte[]> DownloadFile(string url)
         {
-            ApplyAuthHeaders();
+            var sentToken = ApplyAuthHeaders();
             var response = await DownloadFileAsync(Redirect(url), includeAuthHeaders: true, throwOnUnauthorized: false);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                await OnUnauthorized();
+                await OnUnauthorized(sentToken);
             }
             return response.ResponseData;
         }
@@ -587,7 +591,7 @@ namespace AlnoVio.Core.Services
                 }
             }
 
-            ApplyAuthHeaders();
+            var sentToken = ApplyAuthHeaders();
             try
             {
                 var response = await UploadDataAsync(Redirect(destinationPath), s => s.Trim(), bytes, includeAuthHeaders: true);
@@ -599,7 +603,7 @@ namespace AlnoVio.Core.Services
             }
             catch (UnauthorizedAccessException)
             {
-                await OnUnauthorized();
+                await OnUnauthorized(sentToken);
                 throw;
             }
         }

@@ -73,13 +73,11 @@ namespace AlnoVio.Core.Services
         }
 
         /// <summary>
-        /// The url may be a host or a full URL (its host is checked); with the ApiBaseUrlOverride
-        /// setting set, the override's host is checked instead.
+        /// The url may be a host or a full URL (its host is checked).
         /// </summary>
         public async Task<bool> IsPortOpen(string url, int port, bool isUdp = false)
         {
-            var overrideUrl = SettingsService.GetString(SettingsKeys.ApiBaseUrlOverride, null);
-            var host = Uri.TryCreate(string.IsNullOrEmpty(overrideUrl) ? url : overrideUrl, UriKind.Absolute, out var uri) ? uri.Host : url;
+            var host = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Host : url;
             try
             {
                 if (isUdp)

@@ -122,6 +122,13 @@ namespace AlnoVio.Cross.ViewModels
 
             // The user setting picks the first view: the categories, or all checklists.
             ShowAll(true);
+
+            // A sync that ends elsewhere (the background full sync) takes its overlay away and shows what it pulled.
+            _app.OnSynchronizationCompleted += () =>
+            {
+                _dialogService?.HideLoading();
+                Refresh().FireAndForgetSafeAsync(this);
+            };
         }
 
         public void SetFontSize()

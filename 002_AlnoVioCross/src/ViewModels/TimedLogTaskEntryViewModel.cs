@@ -59,7 +59,7 @@ namespace AlnoVio.Cross.ViewModels
 
         public string EmployeeName { get; set; }
 
-        public string ProductType { get; set; }
+        public string ProductType => Value?.ProductType;
 
         public string ProductTypeFull
         {
