@@ -163,8 +163,9 @@ namespace AlnoVio.Cross
                 settings.AddOrUpdate(SettingsKeys.Username(Xamarin.Forms.Device.RuntimePlatform), null, (string)null);
                 settings.AddOrUpdate(SettingsKeys.Password(Xamarin.Forms.Device.RuntimePlatform), null, (string)null);
 
-                //Clean AccountName on sign out
+                //Clean AccountName and its assessment access on sign out
                 settings.AddOrUpdate("AccountName", null, (string)null);
+                settings.AddOrUpdate(SettingsKeys.IsAssessmentUser, false);
 
                 //Cancel any notifications that exist for this user's account
                 Services.ServiceLocator.Current.Resolve<IMaintenanceService>().CancelNotifications();

@@ -93,16 +93,28 @@ namespace AlnoVio.Tests
             try
             {
                 await Assert.ThrowsAsync<UnauthorizedAccessException>(() => App.Resolve<IApiDataService>().RefreshTokens(false, true));
+
+                Assert.Equal(AlnoVio.Core.Resources.AppResources.AuthError, alert);
+                Assert.True(string.IsNullOrEmpty(_settings.GetString(SettingsKeys.AccountName, null)));
+                Assert.True(string.IsNullOrEmpty(_settings.GetString(SettingsKeys.Username(Xamarin.Forms.Device.RuntimePlatform), null)));
+                Assert.False(_settings.IsTokensValid());
+
+                // The next start, with nobody signed in, has no account call to refuse.
+                alert = null;
+                TestApp.Stop();
+                AndroidHost.Launch(new Intent(AndroidHost.Application, typeof(MainActivity)));
+                await TestApp.Settled();
+                for (var waited = 0; waited < 2000 && alert == null; waited += 20)
+                {
+                    await Task.Delay(20);
+                    AndroidHost.MainLooper.Drain();
+                }
+                Assert.Null(alert);
             }
             finally
             {
                 AndroidHost.FormsDialogShown -= Answer;
             }
-
-            Assert.Equal(AlnoVio.Core.Resources.AppResources.AuthError, alert);
-            Assert.True(string.IsNullOrEmpty(_settings.GetString(SettingsKeys.AccountName, null)));
-            Assert.True(string.IsNullOrEmpty(_settings.GetString(SettingsKeys.Username(Xamarin.Forms.Device.RuntimePlatform), null)));
-            Assert.False(_settings.IsTokensValid());
         }
     }
 }
