@@ -193,6 +193,11 @@ namespace AlnoVio.Core.Data
                 count += AssessmentCategories.DeleteAll();
                 count += AssessmentLocations.DeleteAll();
                 count += AssessmentCompletionStatus.DeleteAll();
+                count += AssessmentEmployees.DeleteAll();
+                count += EmployeeLocations.DeleteAll();
+                count += AssessmentLocationStatus.DeleteAll();
+                count += AssessmentAliasDictionary.DeleteAll();
+                count += MultipleChoiceOptions.DeleteAll();
 
                 count += RetryRecords.DeleteAll();
                 count += HolidayDefinitions.DeleteAll();
@@ -293,10 +298,10 @@ namespace AlnoVio.Core.Data
                     // The item is loaded for every entry, because the assessment and image lookups
                     // below use its fields.
                     var item = ChecklistItems.Get(entry.ChecklistItemId);
+                    if (item == null)
+                        return null;
                     if (entry.ChecklistId <= 0)
                     {
-                        if (item == null)
-                            return null;
                         entry.ChecklistId = item.ChecklistId;
                         entry.ExternalChecklistItemId = item.ExternalId;
                         entry.ExternalIntervalId = item.ExternalIntervalId;
@@ -314,7 +319,7 @@ namespace AlnoVio.Core.Data
                     // checklist items.
                     return new ChecklistItemSyncData()
                     {
-                        AssessmentStringId = assessment.AssessmentStringId,
+                        AssessmentStringId = assessment?.AssessmentStringId ?? item.AssessmentStringId,
                         QuestionString = entry.QuestionString,
                         CorrectedOnLocation = entry.CorrectedOnLocation,
                         CategoryId = entry.CategoryId,
