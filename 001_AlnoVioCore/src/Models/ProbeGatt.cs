@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
@@ -207,8 +208,7 @@ namespace AlnoVio.Core.Models
 		public override void EnsureConnected()
 		{
 			// Dispose marks both collections disposed, which is what this detects. New collections
-			// must be created before Connect, because the constructor's subscriptions to the
-			// device are not rebuilt.
+			// and the device connection subscriptions must be created before Connect.
 			if (_disposals.IsDisposed || _characteristicDisposals.IsDisposed)
 			{
 				Logger.Info(Configuration.Name + " connection has gone stale and is disposing and reconnecting...");
@@ -216,6 +216,18 @@ namespace AlnoVio.Core.Models
 				_disposals = new CompositeDisposable();
 				_characteristicDisposals = new CompositeDisposable();
 				_characteristicRegistrations = new List<IGattCharacteristic>();
+				_device.WhenConnected()
+					.Subscribe(OnDeviceConnected, OnBluetoothError)
+					.DisposeWith(_disposals);
+				_device.WhenDisconnected()
+					.Subscribe(OnDeviceDisconnected, OnBluetoothDisconnectError)
+					.DisposeWith(_disposals);
+				_device.WhenAnyCharacteristicDiscovered()
+					.Subscribe(OnCharacteristicDiscovered, OnBluetoothError)
+					.DisposeWith(_disposals);
+				_device.WhenReadRssiContinuously(TimeSpan.FromSeconds(3))
+					.Subscribe((x) => { SignalStrength = x; }, OnBluetoothError)
+					.DisposeWith(_disposals);
 				try
 				{
 					this.Connect();
@@ -306,7 +318,7 @@ namespace AlnoVio.Core.Models
 						.Subscribe((characteristic) =>
 						{
 							PropertyType type = Configuration.PropertyTypeFor(characteristic.Uuid);
-							if (type == PropertyType.MaxTemperature && characteristic.CanRead())
+							if (type == PropertyType.MaxTemperature && characteristic.CanRead() && !_characteristicRegistrations.Any(x => x.Uuid == characteristic.Uuid))
 							{
 								Logger.Info(String.Format("Notify Enabled for characteristic: {0} for property type: {1}", characteristic.Uuid.ToString(), type.ToString()));
 								characteristic
@@ -494,12 +506,12 @@ namespace AlnoVio.Core.Models
 				// A well-formed record has at least three fields, "actual,max,unit", for example
 				// "71.2,74.5,C" gives a max of 74.5 Celsius. Any unit other than exactly "C" is
 				// treated as Fahrenheit.
-				if (segments != null && segments.Count > 2 && segments[2] != null && segments[1] != null)
+				if (segments != null && segments.Count > 2 && segments[2] != null && segments[1] != null && double.TryParse(segments[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double maxValue))
 				{
 					TemperatureUnit unit = segments[2] == "C" ? TemperatureUnit.Celsius : TemperatureUnit.Fahrenheit;
 
 					// This is the second (max) stream
-					MaxTemperature = new Temperature(double.Parse(segments[1]), unit);
+					MaxTemperature = new Temperature(maxValue, unit);
 					Delegate.Probe_MaxTemperatureChanged(this, MaxTemperature);
 				}
 				else
@@ -519,7 +531,7 @@ namespace AlnoVio.Core.Models
 					{
 						bool didPressButtonWithTemperature = this.Configuration.TranslateDidPressButtonWithTemperature(data, this._lastPropertyType);
 						Temperature temperature = this.Configuration.TranslateTemperature(data);
-						if (probeData != null)
+						if (probeData != null && temperature != null)
 						{
 							Temperature = temperature;
 							Delegate.Probe_TemperatureChanged(this, Temperature);
@@ -609,7 +621,7 @@ namespace AlnoVio.Core.Models
 				// Only one command is in flight at a time: a second call while isWriting is set is
 				// dropped without a retry. The flag is cleared in each command's finally block and
 				// by OnBluetoothError, so a failed sequence does not leave writes blocked.
-				if (!isWriting && _device != null && _device.Name == "TMW012BT")
+				if (!isWriting && _device != null && _device.Name.Contains("TMW012BT"))
 				{
 					isWriting = true;
 					writeCompleted = false;
@@ -668,10 +680,14 @@ namespace AlnoVio.Core.Models
 										// _characteristicDisposals so that a disconnect, which
 										// clears that collection, tears it down.
 										await characteristic.EnableNotifications(true);
-										characteristic
-											.WhenNotificationReceived()
-											.Subscribe(OnDishTempDataReceived, OnBluetoothError)
-											.DisposeWith(this._characteristicDisposals);
+										if (!_characteristicRegistrations.Any(x => x.Uuid == characteristic.Uuid))
+										{
+											characteristic
+												.WhenNotificationReceived()
+												.Subscribe(OnDishTempDataReceived, OnBluetoothError)
+												.DisposeWith(this._characteristicDisposals);
+											_characteristicRegistrations.Add(characteristic);
+										}
 
 										// writeCompleted is set only after Commit returns. A
 										// failure at any earlier await skips it and falls to the

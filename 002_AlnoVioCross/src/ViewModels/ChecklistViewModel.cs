@@ -124,9 +124,9 @@ namespace AlnoVio.Cross.ViewModels
             // Loading below neither waits on nor checks the outcome of this call.
             _apiDataService.RefreshTokens(false, false);
 
-            // The Bluetooth service is stopped only when the selected probe is named TMW012BT.
+            // The Bluetooth service is stopped only when the selected probe's name contains TMW012BT.
             if(_bluetoothService?.SelectedProbe?.Name != null && 
-               _bluetoothService.SelectedProbe.Name == "TMW012BT")
+               _bluetoothService.SelectedProbe.Name.Contains("TMW012BT"))
             {
                 _bluetoothService.Stop();
             }
