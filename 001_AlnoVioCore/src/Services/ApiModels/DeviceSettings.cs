@@ -93,9 +93,8 @@ namespace AlnoVio.Core.Services.ApiModels
             // An absent listConfiguration element yields a default configuration, not null, so
             // callers need no null check.
             info.ListConfiguration = this.listConfiguration?.CreateGlobalListConfiguration() ?? new GlobalListConfiguration();
-            // Unlike the other arrays, modules has no null guard here, so this line depends on the
-            // deserialized array being present.
-            info.Modules = this.modules.Select(x => new Module
+            // An absent modules element yields an empty list.
+            info.Modules = (this.modules ?? new ApiCustomerInfoModule[0]).Select(x => new Module
             {
                 Name = x.name,
                 Number = x.number
