@@ -114,11 +114,11 @@ namespace AlnoVio.Core.Services.ApiModels
         }
 
         /// <summary>
-        /// This parse uses the current culture, unlike the temperature. A failed parse returns 0.
+        /// This parse uses the invariant culture, like the temperature. A failed parse returns 0.
         /// </summary>
         private double ParseTriggerTime(string value)
         {
-            if (!double.TryParse(value, out var time))
+            if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var time))
             {
                 Logger.Warn("Unsupported trigger time value: " + value);
             }
