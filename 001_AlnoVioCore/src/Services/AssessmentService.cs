@@ -698,7 +698,7 @@ namespace AlnoVio.Core.Services
             {
                 return 0;
             }
-            // The action is attached to the earliest saved entry for the item, so an answer has to
+            // The action is attached to the latest saved entry for the item, so an answer has to
             // be saved first.
             var entry = GetLastAssessmentEntry(assessmentItem.Id);
             if (entry == null)
@@ -799,9 +799,13 @@ namespace AlnoVio.Core.Services
             if (templateItems.Count() != storedItems.Count())
             {
                 Logger.Info("Building a fresh copy for location (" + orgString + ")");
-                // Existing rows for the location are not removed before these are written.
+                // Existing rows for the location are not removed; only questions missing there are written.
                 foreach (var item in templateItems)
                 {
+                    if (storedItems.Any(s => s.QuestionStringId == item.QuestionStringId))
+                    {
+                        continue;
+                    }
                     item.Organization = orgString;
                     item.AssessmentCompletionStatusId = completionStatus.Id;
                     item.IsCompleted = false;
@@ -1192,13 +1196,13 @@ namespace AlnoVio.Core.Services
         }
 
         /// <summary>
-        /// Ascending order followed by FirstOrDefault returns the earliest entry by
+        /// Descending order followed by FirstOrDefault returns the latest entry by
         /// EnteredDateTime, or null when there is none.
         /// </summary>
         private ChecklistItemEntry GetLastAssessmentEntry(int assessmentItemId)
         {
             return _db.ChecklistItemEntries.Get(e => e.ChecklistItemId == assessmentItemId)
-                .OrderBy(e => e.EnteredDateTime)
+                .OrderByDescending(e => e.EnteredDateTime)
                 .FirstOrDefault();
         }
 
@@ -1219,13 +1223,13 @@ namespace AlnoVio.Core.Services
             if (isDraftSummary)
             {
                 entry = _db.ChecklistItemEntries.Get(e => e.ChecklistItemId == assessmentItemId)
-                    .OrderBy(e => e.EnteredDateTime)
+                    .OrderByDescending(e => e.EnteredDateTime)
                     .FirstOrDefault();
             }
             else
             {
                 entry = _db.ChecklistItemEntries.Get(e => e.ChecklistItemId == assessmentItemId)
-                    .OrderBy(e => e.EnteredDateTime)
+                    .OrderByDescending(e => e.EnteredDateTime)
                     .FirstOrDefault();
             }
             return entry;
@@ -1237,12 +1241,12 @@ namespace AlnoVio.Core.Services
         }
 
         /// <summary>
-        /// Returns the earliest matching entry, or null.
+        /// Returns the latest matching entry, or null.
         /// </summary>
         public ChecklistItemEntry GetAssessmentItemEntry(string questionStringId, string assessmentStringId, string orgString)
         {
             return _db.ChecklistItemEntries.Get(i => i.QuestionString == questionStringId && i.AssessmentStringId == assessmentStringId && i.OrganizationString == orgString && i.IsAssessment == true)
-                .OrderBy(e => e.EnteredDateTime)
+                .OrderByDescending(e => e.EnteredDateTime)
                 .FirstOrDefault();
         }
 
