@@ -405,6 +405,7 @@ namespace AlnoVio.Core.Services
                 Logger.Error($"Unable to reset the JWT tokens. Authentication or refresh token is null or empty.");
                 return false;
             }
+            isRefreshing = true;
 
             bool success = false;
 
@@ -426,6 +427,7 @@ namespace AlnoVio.Core.Services
             }
             if (!success)
             {
+                isRefreshing = false;
                 Logger.Error("Unable to communicate with the API. Is WIFI enabled?");
                 if (displayGui)
                 {
@@ -437,8 +439,8 @@ namespace AlnoVio.Core.Services
             try
             {
                 Logger.Info("******* Attempting ResetUserToken().");
-                // The flag is set only after the reachability checks, so two calls arriving during
-                // the wait can both go on to ResetToken.
+                // The flag is already set before the reachability checks, so a second call arriving
+                // during the wait stops at the guard.
                 isRefreshing = true;
                 success = await _dataService.ResetToken(authToken, refreshToken, true);
 
@@ -577,9 +579,9 @@ namespace AlnoVio.Core.Services
                     Logger.Info("Detected sync is running. Waiting to complete.");
                     try
                     {
-                        // Thread.Sleep blocks the calling thread for 15 seconds on each pass, up
-                        // to 45 seconds. It waits on the sync flags, not on a task.
-                        Thread.Sleep(SyncShortTimeOut);
+                        // The wait lasts 15 seconds on each pass, up to 45 seconds. It waits on
+                        // the sync flags, not on a task.
+                        await Task.Delay(SyncShortTimeOut);
                     }
                     catch (Exception ex)
                     {
@@ -655,8 +657,8 @@ namespace AlnoVio.Core.Services
                     }
                     Logger.Info($"Sync Result: {result}");
                     // A pass counts only if the sync succeeded and nothing holds the sync lock.
-                    // Otherwise it sleeps 15 seconds, for at most 3 passes and about 45 seconds of
-                    // blocking.
+                    // Otherwise it waits 15 seconds, for at most 3 passes and about 45 seconds of
+                    // waiting.
                     if (result && !_syncService.IsSyncLocked)
                     {
                         break;
@@ -665,7 +667,7 @@ namespace AlnoVio.Core.Services
                     {
                         try
                         {
-                            Thread.Sleep(SyncShortTimeOut);
+                            await Task.Delay(SyncShortTimeOut);
                         }
                         catch (Exception ex)
                         {
