@@ -149,6 +149,10 @@ namespace AlnoVio.Core.Services
                     }
                 }
             }
+            catch (UnauthorizedAccessException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 Logger.Info($"Request:[{Id}] Issue Encountered on Async Request: {ex.Message}");
@@ -211,6 +215,7 @@ namespace AlnoVio.Core.Services
                     return new ApiResponse<byte[]>()
                     {
                         ResponseData = response.IsSuccessStatusCode ? data : null,
+                        IsResponseSuccessful = response.IsSuccessStatusCode,
                         StatusCode = response.StatusCode,
                         RawResponse = null
                     };
