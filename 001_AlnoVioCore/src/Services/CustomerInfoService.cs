@@ -40,9 +40,10 @@ namespace AlnoVio.Core.Services
                 Logger.Info("Customer info needs to be updated");
                 var customerInfo = await GetNewCustomerInfo();
 
-                // Holidays are cleared before the null check, so a failed download (customerInfo
-                // null) leaves the holiday table empty rather than keeping the old rows.
-                _db.HolidayDefinitions.DeleteAll();
+                // Holidays are cleared only when a download succeeded, so a failed download
+                // (customerInfo null) keeps the old rows.
+                if (customerInfo != null)
+                    _db.HolidayDefinitions.DeleteAll();
                 if (customerInfo?.Holidays != null)
                 {
                     _db.HolidayDefinitions.UpsertAll(customerInfo?.Holidays, true);
