@@ -112,11 +112,10 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
 
                                     taskResponseImage.TaskDefinitionId = taskDefinition.Id;
                                     taskResponseImage.TaskResponseDefinitionId = taskResponseDefinition.Id;
-                                    // The external image id is taken from the new local image's
-                                    // own Id, not from the server image. TaskDefinitionId and
-                                    // TaskResponseDefinitionId are likewise read before either
-                                    // record has been stored.
-                                    taskResponseImage.ExternalImageId = taskResponseImage.Id.ToString();
+                                    // The external image id is taken from the server image.
+                                    // TaskDefinitionId and TaskResponseDefinitionId are read
+                                    // before either record has been stored.
+                                    taskResponseImage.ExternalImageId = image.Id.ToString();
                                     taskResponseImage.ExternalResponseId = taskResponse.Id.ToString();
                                     taskResponseImage.CreatedAt = image.CreatedAt;
                                     taskResponseImage.S3Key = image.Path;
@@ -415,7 +414,8 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
         public static IList<AssessmentEmployee> ToLocationEmployees(this AssignedLocation location)
         {
             IList<AssessmentEmployee> employees = new List<AssessmentEmployee>();
-            // Employees is enumerated with no null check, so a location without employees throws.
+            // A location without employees gives an empty list.
+            if (location.Employees != null)
             foreach (var e in location.Employees)
             {
                 employees.Add(e.ToAssessmentEmployee(location));
@@ -485,9 +485,9 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
 
             }
 
-            // CorrectiveActions is null when CommonIssues is null.
-            // FormatRiskFactorsIntoDescription then throws on the foreach.
-            def.CorrectiveActions = listItem?.ToAssessmentItemCorrectiveActionDefinitions(def);
+            // CorrectiveActions is empty when CommonIssues is null.
+            // FormatRiskFactorsIntoDescription then adds only the heading.
+            def.CorrectiveActions = listItem?.ToAssessmentItemCorrectiveActionDefinitions(def) ?? new List<ChecklistItemCorrectiveActionDefinition>();
             def.Description = FormatRiskFactorsIntoDescription(def.Description, def.CorrectiveActions);
             return def; 
         }
@@ -606,8 +606,8 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
                 def.LocalizedNames.Add(new LocalChecklistItemName() { Locale = "en", Value = listItem.Name });
 
                 // If NameTranslations is present but DescriptionTranslations is null,
-                // LocalizedDescriptions becomes null and the Add on the next line throws.
-                def.LocalizedDescriptions = listItem.DescriptionTranslations?.GetLocalTextValues(() => new LocalChecklistItemDescription());
+                // LocalizedDescriptions starts empty and only "en" is added.
+                def.LocalizedDescriptions = listItem.DescriptionTranslations?.GetLocalTextValues(() => new LocalChecklistItemDescription()) ?? new List<LocalChecklistItemDescription>();
                 def.LocalizedDescriptions.Add(new LocalChecklistItemDescription() { Locale = "en", Value = listItem.Description });
             }
             else
@@ -632,7 +632,7 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
 
         private static IList<ChecklistItemCorrectiveActionDefinition> ToChecklistItemCorrectiveActionDefinitions(this ListItemCorrectiveAction correctiveAction, ListItem item)
         {
-            // If Answers is null, definitionList is null and the foreach below throws.
+            // If Answers is null, definitionList is empty.
             // TextTranslations is also dereferenced with no null check for each answer.
             var definitionList= correctiveAction.Answers?.Select((a) => new ChecklistItemCorrectiveActionDefinition
             {
@@ -640,7 +640,7 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
                 ExternalId = "" + a.Id,
                 Description = a.Text,
                 LocalizedDescriptions = a.TextTranslations.GetLocalTextValues(() => new LocalChecklistItemCorrectiveActionDescription())
-            }).ToList();
+            }).ToList() ?? new List<ChecklistItemCorrectiveActionDefinition>();
 
             // The "en" entry is added after the translated entries. Each answer's English text is
             // its untranslated Text.
@@ -729,17 +729,16 @@ namespace AlnoVio.Core.Services.RensaZaApi.ResponseModels
                 def.ChecklistItemDefinitionId = listItem.Id;
                 localNames = new List<LocalMultipleChoiceName>();
 
-                // QuestionsTranslations is enumerated with no null check, so a multiple-choice
-                // item without it throws NullReferenceException. The '?.' on listItem does not
-                // prevent this.
+                // A multiple-choice item without QuestionsTranslations gets only the "en" name.
+                if (listItem.QuestionsTranslations != null)
                 foreach (var itemTranslation in listItem?.QuestionsTranslations)
                 {
                     var temp = new LocalMultipleChoiceName();
                     temp.Locale = itemTranslation.Key;
                     // The translated text is taken at the same index as the question. A blank
                     // entry falls back to the untranslated question text. A translation array
-                    // shorter than Questions throws IndexOutOfRangeException.
-                    temp.Value = !string.IsNullOrEmpty(itemTranslation.Value[i]) ? itemTranslation.Value[i] : listItem.Questions[i];
+                    // shorter than Questions also falls back to the untranslated text.
+                    temp.Value = i < itemTranslation.Value.Length && !string.IsNullOrEmpty(itemTranslation.Value[i]) ? itemTranslation.Value[i] : listItem.Questions[i];
                     localNames.Add(temp);
                 }
 
