@@ -30,7 +30,7 @@ namespace AlnoVio.Cross
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public abstract partial class App : Application, IApp
     {
-        public Page CurrentPage => ((NavigationPage)((MasterDetailPage)MainPage).Detail).CurrentPage;
+        public Page CurrentPage => ((MainPage as MasterDetailPage)?.Detail as NavigationPage)?.CurrentPage;
         public static PageType SelectedPage { get; set; } = PageType.Account;
 
         public static Autofac.IContainer Container;
@@ -653,7 +653,7 @@ namespace AlnoVio.Cross
         void LogRamUsage()
         {
             deviceInfoService = Services.ServiceLocator.Current.Resolve<IDeviceInfoService>();
-            var diag = deviceInfoService.GetDeviceDiagnostics();
+            var diag = deviceInfoService?.GetDeviceDiagnostics();
 
             if (deviceInfoService == null)
                 Logger.Warn("Could not poll device info service!");
@@ -662,7 +662,7 @@ namespace AlnoVio.Cross
                 Logger.Warn("Could not get Device Diagnostics!");
 
             //Not Supported
-            if (diag.AvailableRam < 0)
+            if (diag == null || diag.AvailableRam < 0)
             {
                 Logger.Info("Device RAM Information Not Available [<0]");
                 return;
@@ -907,7 +907,7 @@ namespace AlnoVio.Cross
 
                     if (results.UgradePerformed)
                     {
-                        MainPage = new LegacyDatabaseMigrationPage(results);
+                        Device.BeginInvokeOnMainThread(() => MainPage = new LegacyDatabaseMigrationPage(results));
                     }
                 });
 
