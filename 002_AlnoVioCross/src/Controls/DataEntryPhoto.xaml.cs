@@ -92,9 +92,9 @@ namespace AlnoVio.Cross.Controls
                         return;
                     }
 
-                    await CrossMedia.Current.Initialize().ConfigureAwait(false);
+                    await CrossMedia.Current.Initialize().ConfigureAwait(true);
 
-                    MediaFile mediaFile = await CrossMedia.Current.TakePhotoAsync(ViewModel.DefaultMediaOptions).ConfigureAwait(false);
+                    MediaFile mediaFile = await CrossMedia.Current.TakePhotoAsync(ViewModel.DefaultMediaOptions).ConfigureAwait(true);
 
                     if (mediaFile == null)
                     {
