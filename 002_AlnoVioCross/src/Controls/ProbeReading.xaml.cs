@@ -208,9 +208,12 @@ namespace AlnoVio.Cross.Controls
 
         public void Disconnect()
         {
-            // Clears the shared slot even if another view owns it, which mutes every instance
-            // until one calls Update or Reset.
-            ActiveProbeReadingView?.SetTarget(null);
+            // Clears the shared slot only when this view owns it, so another view that holds it
+            // keeps receiving probe events.
+            if (IsThisActiveProbeInput)
+            {
+                ActiveProbeReadingView.SetTarget(null);
+            }
             IsDishTemp = false;
             Bluetooth.OnStatusChanged -= Bluetooth_OnStatusChanged;
             Bluetooth.OnProbeDiscovered -= Bluetooth_OnProbeDiscovered;
@@ -260,21 +263,28 @@ namespace AlnoVio.Cross.Controls
             }
 
 			var temperature = args.Parameter;
-			Value = temperature;
+			if (Exiting == false)
+			{
+				Value = temperature;
+			}
 			Logging.Logger.Info($"ProbeReading::Bluetooth_OnProbeTemperatureChanged: {temperature}");
 			ShowTick(temperature);
         }
 
 		/// <summary>
-		/// Unlike the other handlers, this has no active-view check. Every subscribed ProbeReading
-		/// records the max and shows the tick, including ones that are no longer active.
+		/// Every subscribed ProbeReading records the max, but only the active one refreshes its
+		/// display, and the live reading is left in place.
 		/// </summary>
 		void Bluetooth_OnProbeMaxTemperatureChanged(object service, ProbeNotificationArgs<Temperature> args)
 		{
 			var temperature = args.Parameter;
 			MaxValue = temperature;
 			Logging.Logger.Info($"ProbeReading::Bluetooth_OnProbeMaxTemperatureChanged: {temperature}");
-			ShowTick(temperature);
+			if (IsThisActiveProbeInput == false)
+			{
+				return;
+			}
+			App.RunOnMainThread(() => Update());
 		}
 
         void Bluetooth_OnProbeButtonPressed(object service, ProbeNotificationArgs<Temperature> args)
@@ -305,9 +315,9 @@ namespace AlnoVio.Cross.Controls
         }
 
         /// <summary>
-        /// Only the first call with closing=true commits. Exiting is set inside the main-thread
-        /// block, so a reading queued before it lands may still overwrite Value; every later call
-        /// returns early until Reset clears Exiting.
+        /// Only the first call with closing=true commits. Exiting is checked again inside the
+        /// main-thread block, so a reading queued before the commit cannot overwrite Value; every
+        /// later call returns early until Reset clears Exiting.
         /// </summary>
         public void ShowTick(Temperature temperature, bool closing = false)
         {
@@ -320,6 +330,11 @@ namespace AlnoVio.Cross.Controls
             // bindings see a consistent state.
             App.RunOnMainThread(() =>
             {
+                if (Exiting)
+                {
+                    return;
+                }
+
 				Value = temperature;
 
                 if (closing)
@@ -328,9 +343,9 @@ namespace AlnoVio.Cross.Controls
                     if (IsDishTemp)
                     {
                         // A dish probe commits the tracked maximum instead of the reading that
-                        // came with the button press. MaxValue can still be null here if no max
-                        // notification has arrived yet.
-                        Delegate?.Commit(MaxValue);
+                        // came with the button press. If no max notification has arrived yet, the
+                        // reading from the press is committed instead.
+                        Delegate?.Commit(MaxValue ?? Value);
                     }
                     else
                     {
@@ -395,9 +410,15 @@ namespace AlnoVio.Cross.Controls
                         // responsive while they disconnect and reconnect.
                         System.Threading.Tasks.Task.Run(() =>
                         {
-                            Bluetooth.SelectedProbe.Disconnect(null);
-                            Bluetooth.SelectedProbe.Connect(null);
-                            IsManuallyConnectingToProbe = false;
+                            try
+                            {
+                                Bluetooth.SelectedProbe.Disconnect(null);
+                                Bluetooth.SelectedProbe.Connect(null);
+                            }
+                            finally
+                            {
+                                App.RunOnMainThread(() => IsManuallyConnectingToProbe = false);
+                            }
                         });
                     }
                 }
