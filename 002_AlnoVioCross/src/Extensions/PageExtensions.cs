@@ -31,19 +31,24 @@ namespace AlnoVio.Cross.Extensions
         }
 
         /// <summary>
-        /// IsBusy is set on the caller's thread; if action throws, IsBusy stays true because no
-        /// finally resets it.
+        /// IsBusy is set on the caller's thread; finally resets it even when action throws.
         /// </summary>
         public static Task Shield(this Page page, Func<Task> action)
         {
             page.IsBusy = true;
             return Task.Run(async () =>
             {
-                await action();
-                App.RunOnMainThread(() =>
+                try
                 {
-                    page.IsBusy = false;
-                });
+                    await action();
+                }
+                finally
+                {
+                    App.RunOnMainThread(() =>
+                    {
+                        page.IsBusy = false;
+                    });
+                }
             });
         }
 
