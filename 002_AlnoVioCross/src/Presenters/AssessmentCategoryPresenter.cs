@@ -88,7 +88,7 @@ namespace AlnoVio.Cross.Presenters
                 int c = CompletedCount;
                 if (c == 0)
                 {
-                    return AssessmentStatus.InProgress;
+                    return AssessmentStatus.NotStarted;
                 }
                 else if (c == ItemCount)
                 {
@@ -176,9 +176,10 @@ namespace AlnoVio.Cross.Presenters
             // Guarded against zero items, and the cast truncates. For example, 3 of 8 gives 37.5,
             // shown as 37.
             RequiredProgressPercentage = itemCount > 0 ? (int)(((double)CompletedCount) / ((double)itemCount) * 100) : 0;
-            OnPropertyChanged("CompletedOptionalCount");
+            OnPropertyChanged("Status");
             OnPropertyChanged("OptionalSummary");
-            OnPropertyChanged("CompletionText");
+            OnPropertyChanged("Name");
+            OnPropertyChanged("PriorityText");
 
         }
         #endregion
