@@ -365,15 +365,21 @@ namespace AlnoVio.Cross.ViewModels
 
             _dialogService.ShowLoading("Registering Device...");
             IsBusy = true;
-            // If _dataService is null the awaited task is null and the await throws.
-            var result = await _dataService?.RegisterOneTimeCode(newCode);
+            bool result;
+            try
+            {
+                // If _dataService is null the awaited task is null and the await throws.
+                result = await _dataService?.RegisterOneTimeCode(newCode);
 
-            var settings = AlnoVio.Cross.Services.ServiceLocator.Current.Resolve<ISettingsService>();
-            // The flag is set whether or not registration succeeded.
-            settings?.AddOrUpdate("OneTimeEntryRefresh", true);
-
-            _dialogService.HideLoading();
-            IsBusy = false;
+                var settings = AlnoVio.Cross.Services.ServiceLocator.Current.Resolve<ISettingsService>();
+                // The flag is set whether or not registration succeeded.
+                settings?.AddOrUpdate("OneTimeEntryRefresh", true);
+            }
+            finally
+            {
+                _dialogService.HideLoading();
+                IsBusy = false;
+            }
 
             return result;
         }
@@ -460,10 +466,8 @@ namespace AlnoVio.Cross.ViewModels
             finally
             {
                 IsBusy = false;
+                _dialogService.HideLoading();
             }
-
-            // Outside the finally, so an exception from Save leaves the loading dialog shown.
-            _dialogService.HideLoading();
         }
 
         private async Task QR_Save()
