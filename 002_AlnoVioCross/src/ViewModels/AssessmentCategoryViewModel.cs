@@ -125,8 +125,8 @@ namespace AlnoVio.Cross.ViewModels
             // Falls back to "Categories" when there is no service or no alias for this key.
             CategoriesAlias = _assessmentService?.GetAlias(AliasKey.CATEGORIES) ?? "Categories";
 
-            // The list is rebuilt through App.RunOnMainThread, so the ClearSelection and the
-            // "Categories" notification below can run before the new collection has been assigned.
+            // The list is rebuilt through App.RunOnMainThread; the "Categories" notification raised
+            // inside that work announces the new collection.
             App.RunOnMainThread(() =>
             {
                 // Each presenter gets the same offset between the local clock and network time, so
@@ -157,6 +157,7 @@ namespace AlnoVio.Cross.ViewModels
                         Categories.Add(category);
                     }
                 }
+                OnPropertyChanged("Categories");
             });
 
             ClearSelection();
