@@ -178,9 +178,8 @@ namespace AlnoVio.Cross.ViewModels
             var priority = string.Empty;
             foreach (var item in draftItems)
             {
-                // An empty-string priority is not added as a key, so the increment below throws
-                // KeyNotFoundException for it.
-                priority = item?.Priority ?? defaultItem;
+                // An empty-string priority is counted under "undefined" as well.
+                priority = string.IsNullOrEmpty(item?.Priority) ? defaultItem : item.Priority;
                 if (!string.IsNullOrEmpty(priority) && !Priorities.ContainsKey(priority))
                 {
                     Priorities.Add(priority, 0);
@@ -287,8 +286,7 @@ namespace AlnoVio.Cross.ViewModels
 
         /// <summary>
         /// Reentrancy flag that makes a sync-triggered Refresh skip while a refresh is already
-        /// running. An exception thrown before it is reset leaves it set, which blocks every later
-        /// refresh.
+        /// running. It is reset in a finally block, so an exception does not block later refreshes.
         /// </summary>
         bool isRefreshing { get; set; }
         public void Refresh()
@@ -300,6 +298,8 @@ namespace AlnoVio.Cross.ViewModels
             }
 
             isRefreshing = true;
+            try
+            {
 
             Logger.Info("Loading Assessment Draft Summary...");
 
@@ -384,8 +384,11 @@ namespace AlnoVio.Cross.ViewModels
 
             ShowDraft();
             Show();
-
-            isRefreshing = false;
+            }
+            finally
+            {
+                isRefreshing = false;
+            }
         }
 
         /// <summary>
