@@ -218,7 +218,7 @@ namespace AlnoVio.Cross.ViewModels
 
         /// <summary>
         /// This is a plain flag, not a lock. It only guards against re-entry on the same thread,
-        /// and it is cleared before the queued work runs.
+        /// and it is cleared when the queued work finishes.
         /// </summary>
         bool isRefreshing { get; set; }
         public void Refresh(string orgString = null, string assessmentStringId = null, string assignmentStringId = null)
@@ -238,6 +238,8 @@ namespace AlnoVio.Cross.ViewModels
             // The first non-empty assignment id sticks; later calls cannot replace it, because an
             // existing value always wins over the argument.
             AssignmentStringId = AssignmentStringId ?? assignmentStringId;
+            AssessmentStringId = assessmentStringId ?? AssessmentStringId;
+            assessmentStringId = AssessmentStringId;
 
             // Without an assignment id nothing is loaded, and the selection is cleared so the page
             // is left with no location chosen.
@@ -254,9 +256,9 @@ namespace AlnoVio.Cross.ViewModels
             var ass = _assessmentService.GetAssessmentByString(assessmentStringId);
            
 
-            // The work queued here runs after this method returns: the reset of Loading,
-            // isRefreshing and the selection below happens before the pull and rebuild finish, so
-            // a second refresh can start while this one is still updating Locations.
+            // The work queued here may run after this method returns: Loading and isRefreshing
+            // are reset at the end of that work, once the pull and rebuild finish; the prompt and
+            // the selection are reset right away.
             App.RunOnMainThread(async () =>
             {
                 // Get the current network date/time.
@@ -269,13 +271,14 @@ namespace AlnoVio.Cross.ViewModels
                     
                 // Locations are created again on the first refresh, when the network date has
                 // changed since the last refresh, or when the service returned no locations. The
-                // list in data was read before this call, so any newly created locations are not
-                // shown until the next refresh.
+                // list in data is read again after this call, so newly created locations are
+                // shown.
                 if (!_lastRefresh.HasValue 
                     || _lastRefresh.Value.Date != networkTime.Date 
                     || data == null || data.Count == 0)
                 {
-                    _assessmentService.CreateLocations(assessmentStringId);
+                    await _assessmentService.PullAssessmentLocations(assessmentStringId).ConfigureAwait(true);
+                    data = (List<AssessmentLocation>)_assessmentService.GetAssessmentLocations(assessmentStringId);
                 }
 
 
@@ -303,10 +306,8 @@ namespace AlnoVio.Cross.ViewModels
 
                         foreach (var item in Locations)
                         {
-                            // Every presenter gets the status looked up for orgString, not for its
-                            // own location. When orgString is null, all of them get the same
-                            // lookup result.
-                            item.LocationStatus = _assessmentService.GetAssessmentLocationStatus(assessmentStringId, orgString);
+                            // Every presenter gets the status looked up for its own location.
+                            item.LocationStatus = _assessmentService.GetAssessmentLocationStatus(assessmentStringId, item.OrganizationString);
                             item.Touch();
 
                             if (item.Status == ChecklistItemStatus.Completed)
@@ -320,7 +321,7 @@ namespace AlnoVio.Cross.ViewModels
                     {
                         foreach (var item in Locations)
                         {
-                            item.LocationStatus = _assessmentService.GetAssessmentLocationStatus(assessmentStringId, orgString);
+                            item.LocationStatus = _assessmentService.GetAssessmentLocationStatus(assessmentStringId, item.OrganizationString);
                             item.Touch();
 
                             if (item.Status == ChecklistItemStatus.Completed)
@@ -347,16 +348,17 @@ namespace AlnoVio.Cross.ViewModels
                 // This records the time of a completed rebuild. The date check above compares
                 // against it to decide whether locations are created again.
                 _lastRefresh = networkTime;
+
+                Loading = false;
+                isRefreshing = false;
+                OnPropertyChanged(nameof(Loading));
+                OnPropertyChanged(nameof(Locations));
             });
 
             PromptingForInfo = false;
             IsSelection = true;
             RefreshStoreInfo();
-            Loading = false;
-            isRefreshing = false;
             ClearSelection();
-            OnPropertyChanged(nameof(Loading));
-            OnPropertyChanged(nameof(Locations));
         }
 
         public void ClearSelection()
