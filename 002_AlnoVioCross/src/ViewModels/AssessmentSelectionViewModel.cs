@@ -230,6 +230,8 @@ namespace AlnoVio.Cross.ViewModels
             // service itself is null.
             AssessmentsAlias = _assessmentService?.GetAlias(AliasKey.Assessments) ?? "Assessments";
 
+            try
+            {
             await Task.Run(async () =>
             {
                 // The offset is local time minus network time, so a device clock running 90
@@ -291,8 +293,11 @@ namespace AlnoVio.Cross.ViewModels
 
             // Refreshed presenters are new instances, so any earlier selection is dropped.
             ClearSelection();
-
-            NativeSynchronizationCompleted();
+            }
+            finally
+            {
+                NativeSynchronizationCompleted();
+            }
 
             Show();
             
