@@ -197,8 +197,7 @@ namespace AlnoVio.Cross.ViewModels
 		
 		/// <summary>
 		/// Null is ignored. With no selection, select and connect. With a different probe selected,
-		/// disconnect it first. Reselecting the current idle probe passes the outer check, but the
-		/// inner Id check skips it, so nothing happens.
+		/// disconnect it first. Reselecting the current idle probe tries to connect it again.
 		/// </summary>
 		public async Task SetSelectedProbe(KnownProbe probe)
 		{
@@ -259,6 +258,19 @@ namespace AlnoVio.Cross.ViewModels
 						ConnectSelectedProbe();
 						
 						// Warn if SelectedProbe is still null after attempting to select a probe(because this method can attempt multiple times when being called from different places) -
+						await WarnIfSelectedProbeIsNull().ConfigureAwait(false);
+					}
+					catch (ProbeGattPairedToOsException)
+					{
+						await WarnThatSelectedProbeIsLeAndPaired().ConfigureAwait(false);
+					}
+				}
+				else
+				{
+					try
+					{
+						ConnectSelectedProbe();
+						
 						await WarnIfSelectedProbeIsNull().ConfigureAwait(false);
 					}
 					catch (ProbeGattPairedToOsException)
