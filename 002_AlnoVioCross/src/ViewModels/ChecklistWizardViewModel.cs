@@ -302,7 +302,7 @@ namespace AlnoVio.Cross.ViewModels
                             Logger.Info("Validating token prior to pushing checklist data and logs.");
                             // Tokens are refreshed before the push so the push does not fail
                             // halfway on an expired token.
-                            var isTokenValid = await _dataService.RefreshTokens().ConfigureAwait(false);
+                            var isTokenValid = await _dataService.RefreshTokens();
                             Logger.Info($"Is token valid: {isTokenValid}");
                         }
                         catch (UnauthorizedAccessException)
