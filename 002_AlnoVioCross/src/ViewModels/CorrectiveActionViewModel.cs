@@ -388,10 +388,9 @@ namespace AlnoVio.Cross.ViewModels
                         return;
                     }
 
-                    // On iOS, AddPhoto replaces the slider list with only the new photo, so
-                    // earlier photos drop out of the view. The Plugin.Media branch appends
-                    // instead.
-                    SliderSource = new ObservableCollection<SliderImage>();
+                    // On iOS, AddPhoto keeps the earlier photos and appends the new one, as the
+                    // Plugin.Media branch does.
+                    SliderSource = new List<SliderImage>(SliderSource);
 
                     var imageSource = await _imageService.BuildImageSource(mediaFile);
                     SliderSource.Add(new SliderImage
@@ -409,11 +408,11 @@ namespace AlnoVio.Cross.ViewModels
                     if (CrossMedia.Current.IsTakePhotoSupported && CrossMedia.Current.IsCameraAvailable)
                     {
                         Logger.Info("Camera is supported.");
-                        // After ConfigureAwait(false) the code that follows, including property
-                        // change notifications, may run off the UI thread.
-                        await CrossMedia.Current.Initialize().ConfigureAwait(false);
+                        // The awaits resume on the calling context, so the code that follows,
+                        // including property change notifications, stays on the UI thread.
+                        await CrossMedia.Current.Initialize();
 
-                        var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions).ConfigureAwait(false);
+                        var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions);
 
                         if (mediaFile == null)
                         {
@@ -553,9 +552,9 @@ namespace AlnoVio.Cross.ViewModels
                     if (CrossMedia.Current.IsTakePhotoSupported && CrossMedia.Current.IsCameraAvailable)
                     {
                         Logger.Info("Camera is supported.");
-                        await CrossMedia.Current.Initialize().ConfigureAwait(false);
+                        await CrossMedia.Current.Initialize();
 
-                        var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions).ConfigureAwait(false);
+                        var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions);
 
                         if (mediaFile == null)
                         {
@@ -1175,9 +1174,9 @@ namespace AlnoVio.Cross.ViewModels
                     }
                 }
 
-                // Only TextOption carries CustomText at the start of the text. Any selection
-                // descriptions are then appended right after it with no separator.
-                text = option == TextOption ? CustomText : "";
+                // The text starts empty. Selection descriptions come first and the comment is
+                // appended after them.
+                text = "";
 
                 // Only a real catalogue option passes a CorrectiveAction to the service. Text and
                 // skip entries save as null.
@@ -1190,7 +1189,7 @@ namespace AlnoVio.Cross.ViewModels
 
                 // Comment text is joined with ';' unless nothing precedes it, so the result is
                 // "desc;comment" or just "comment".
-                if (AllowCorrectiveText || ShouldRequireText)
+                if (AllowCorrectiveText || ShouldRequireText || option == TextOption)
                 {
                     if (string.IsNullOrEmpty(text))
                     {
