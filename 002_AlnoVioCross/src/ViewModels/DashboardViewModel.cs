@@ -23,8 +23,10 @@ namespace AlnoVio.Cross.ViewModels
         {
             get
             {
-                return Settings.GetString("AccountName", string.Empty)
-                       ?? Settings.GetAccountSettings(_deviceInfoService.Platform)?.AccountName;
+                var accountName = Settings.GetString("AccountName", string.Empty);
+                return !String.IsNullOrEmpty(accountName)
+                       ? accountName
+                       : Settings.GetAccountSettings(_deviceInfoService.Platform)?.AccountName;
             }
         }
 
