@@ -130,7 +130,8 @@ namespace AlnoVio.Cross.ViewModels
         protected override async Task Save()
         {
             // With no wizard attached, nothing is saved.
-            await Wizard?.Save(DataValue);
+            if (Wizard != null)
+                await Wizard.Save(DataValue);
         }    
     }
 }

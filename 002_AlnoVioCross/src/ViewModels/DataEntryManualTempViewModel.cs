@@ -80,7 +80,8 @@ namespace AlnoVio.Cross.ViewModels
             {
                 DataValue.Temperature = new Temperature(value.Value, Temperature.PreferredUnit);
             }
-            await Wizard?.Save(DataValue);
+            if (Wizard != null)
+                await Wizard.Save(DataValue);
         }
     }
 }

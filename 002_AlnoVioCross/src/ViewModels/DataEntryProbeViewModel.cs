@@ -58,7 +58,8 @@ namespace AlnoVio.Cross.ViewModels
 
         protected override async Task Save()
 		{
-			await Wizard?.Save(DataValue);
+			if (Wizard != null)
+				await Wizard.Save(DataValue);
 		}
     }
 }
