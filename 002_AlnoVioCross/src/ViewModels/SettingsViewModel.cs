@@ -316,7 +316,7 @@ namespace AlnoVio.Cross.ViewModels
         private void UpdateProbeColorsSetting()
         {
             // Cover settings which are not available
-            if (Settings.ContainsKey("UseProbeColors"))
+            if (Settings != null)
             {
                 Settings.AddOrUpdate("UseProbeColors", IsProbeColorsAllowed ? UseProbeColors : false);
                 Logger.Info($"Use probe colors setting changed by user to {UseProbeColors}");
