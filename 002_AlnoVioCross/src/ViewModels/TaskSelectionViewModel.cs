@@ -182,9 +182,10 @@ namespace AlnoVio.Cross.ViewModels
                     {
                         Logger.Error("Refresh failed while refreshing tasks! Tokens are invalid. Signing out. " + uex.Message);
                         // Tokens are cleared and a signed-out event is raised. Returning here
-                        // skips LoadTasks and HideLoading.
+                        // skips LoadTasks.
                         Settings.ResetTokens();
                         ((App)Application.Current).DispatchAuthenticationChanged(false, false);
+                        _dialogService?.HideLoading();
                         return;
                     }
 
@@ -321,9 +322,9 @@ namespace AlnoVio.Cross.ViewModels
                         Logger.Info("Camera is not supported.");
                         return;
                     }
-                    await CrossMedia.Current.Initialize().ConfigureAwait(false);
+                    await CrossMedia.Current.Initialize();
 
-                    var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions).ConfigureAwait(false);
+                    var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions);
 
                     if (mediaFile == null)
                     {
@@ -486,6 +487,8 @@ namespace AlnoVio.Cross.ViewModels
                     Logger.Error("Refresh failed while submitting a task to server! Tokens are invalid. Signing out. " + uex.Message);
                     Settings.ResetTokens();
                     ((App)Application.Current).DispatchAuthenticationChanged(false, false);
+                    _isSubmitted = false;
+                    _dialogService?.HideLoading();
                     return;
                 }
 
