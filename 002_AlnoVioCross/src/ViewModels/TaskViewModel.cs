@@ -384,11 +384,9 @@ namespace AlnoVio.Cross.ViewModels
                     if (CrossMedia.Current.IsTakePhotoSupported && CrossMedia.Current.IsCameraAvailable)
                     {
                         //android
-                        await CrossMedia.Current.Initialize().ConfigureAwait(false);
+                        await CrossMedia.Current.Initialize();
 
-                        // ConfigureAwait(false) means the code after this await may not run on the
-                        // UI thread, and it changes SliderSource and raises bound notifications.
-                        var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions, CancellationToken.None).ConfigureAwait(false);
+                        var mediaFile = await CrossMedia.Current.TakePhotoAsync(DefaultMediaOptions, CancellationToken.None);
                         if (mediaFile is null)
                         {
                             Logger.Error($"MediaFile encountered an issue...");
@@ -520,8 +518,9 @@ namespace AlnoVio.Cross.ViewModels
                     catch (UnauthorizedAccessException uex)
                     {
                         Logger.Error($"Refresh failed while pushing task responses to server! Tokens are invalid. Signing out. {uex.Message}");
-                        // Invalid tokens sign the user out; returning here skips HideLoading,
-                        // OnTaskCompleted and the reset of _isSubmitted.
+                        // Invalid tokens sign the user out; returning here skips OnTaskCompleted.
+                        _dialogService?.HideLoading();
+                        _isSubmitted = false;
                         Settings.ResetTokens();
                         ((App)Application.Current).DispatchAuthenticationChanged(false, false);
                         return;
@@ -542,8 +541,8 @@ namespace AlnoVio.Cross.ViewModels
                 }
             }
             _dialogService?.HideLoading();
-            // There is no null check, so this throws when no handler is subscribed.
-            OnTaskCompleted.Invoke(this, EventArgs.Empty);
+            // Raised only when a handler is subscribed.
+            OnTaskCompleted?.Invoke(this, EventArgs.Empty);
             _isSubmitted = false;
             Show();
         }
