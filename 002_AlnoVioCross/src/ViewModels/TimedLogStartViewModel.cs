@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using AlnoVio.Core;
 using AlnoVio.Core.Contracts.Services;
@@ -50,19 +51,19 @@ namespace AlnoVio.Cross.ViewModels
             localizationService = Services.ServiceLocator.Current.Resolve<ILocalizationService>();
             db = Services.ServiceLocator.Current?.Resolve<IRensaZaDatabase>();
 
-            // Definitions arrive asynchronously. The list is replaced and change-notified when the
-            // task completes, on whatever thread the continuation runs on.
+            // Definitions arrive asynchronously. The list is replaced, localized and change-notified
+            // when the task completes, on the constructing thread's context when one exists.
+            _localTimedLogNames = db.LocalTimedLogNames.GetAll();
+            var scheduler = SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Current;
             _timedLogService.GetTimedLogDefinitions().ContinueWith(t =>
             {
                 AvailableTimedLogs = t.Result;
+                foreach (var d in AvailableTimedLogs)
+                {
+                    d.Name = LocalizeName(d) ?? d.Name;
+                }
                 OnPropertyChanged("AvailableTimedLogs");
-            });
-            _localTimedLogNames = db.LocalTimedLogNames.GetAll();
-            foreach (var d in AvailableTimedLogs)
-            {
-                d.Name = LocalizeName(d) ?? d.Name;
-            }
-            OnPropertyChanged("AvailableTimedLogs");
+            }, scheduler);
         }
 
         /// <summary>
@@ -177,11 +178,16 @@ namespace AlnoVio.Cross.ViewModels
 
                     // ConfigureAwait(true) resumes on the captured context, so HideLoading and
                     // OnSaved run where the UI expects.
-                    await _timedLogService.PushUnsynchronizedTimedLogs().ConfigureAwait(true);
+                    try
+                    {
+                        await _timedLogService.PushUnsynchronizedTimedLogs().ConfigureAwait(true);
 
-                    await _maintenanceService.PushLogs().ConfigureAwait(true);
-
-                    _dialogService.HideLoading(); 
+                        await _maintenanceService.PushLogs().ConfigureAwait(true);
+                    }
+                    finally
+                    {
+                        _dialogService.HideLoading();
+                    }
                     OnSaved();
                 }
                 else
