@@ -81,7 +81,8 @@ namespace AlnoVio.Cross.ViewModels
             _app = app;
             _dialogService = dialogService;
 
-            AccountName = settingsService.GetString("AccountName", string.Empty) ?? 
+            var storedAccountName = settingsService.GetString("AccountName", string.Empty);
+            AccountName = !string.IsNullOrEmpty(storedAccountName) ? storedAccountName :
                     settingsService.GetAccountSettings(_deviceInfoService.Platform)?.AccountName;
      
             // Load settings
