@@ -65,6 +65,8 @@ namespace AlnoVio.Cross.Views
         {
             // Detach first so the view model's event no longer holds a reference to this page.
             this.ViewModel.OnCloseCompleted -= OnCloseCompleted;
+            (Application.Current as App).OnAlertOpenRequested -= App_OnAlertOpenRequested;
+            (Application.Current as App).OnAlertStringOpenRequested -= App_OnAlertStringOpenRequested;
             this.ViewModel.Dispose();
         }
     }
