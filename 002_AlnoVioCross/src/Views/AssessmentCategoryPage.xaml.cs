@@ -171,6 +171,8 @@ namespace AlnoVio.Cross.Views
                                          AppResources.AssessmentIncomplete,
                                          AppResources.OkButtonLabel,
                                          AppResources.CancelButton);
+                    if (confirmed)
+                        await Navigation.PopAsync();
                 });
             }
             else
@@ -192,7 +194,7 @@ namespace AlnoVio.Cross.Views
             // Returning true tells Xamarin.Forms the hardware back press is handled, so the
             // default pop does not run; when leaving is allowed, the page pops itself through the
             // queued PopAsync instead.
-            return confirmed;
+            return true;
         }
 
         async Task<bool> ShowQuestions(string assessmentStringId, string orgString, string managerOnDuty, string categoryStringId)
