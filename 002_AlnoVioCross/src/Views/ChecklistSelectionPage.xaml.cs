@@ -121,8 +121,8 @@ namespace AlnoVio.Cross.Views
 
            // The settings flag is the real guard against a second open request: the lock only
            // covers checking and setting it, because the work queued on the main thread runs after
-           // the lock is released. The flag is cleared only at the end of that queued work, so a
-           // request that throws before then leaves it set.
+           // the lock is released. The flag is cleared at the end of that queued work, including
+           // when that work throws.
            lock (_requestLock)
             {
                 if(!settings.GetBool("ChecklsitOpenRequestInProgress", false))
@@ -141,6 +141,8 @@ namespace AlnoVio.Cross.Views
                         
                         App.RunOnMainThread(async () =>
                         {
+                            try
+                            {
                             if (refresh)
                             {
                                 Logger.Info($"Force refreshing checklist instance data before opening the requested checklist...");
@@ -173,11 +175,18 @@ namespace AlnoVio.Cross.Views
                             {
                                 await ShowChecklist(checklistId);
                             }
-
-                            // Both keys are reset whether or not the checklist could be opened, so
-                            // a failed request does not block later ones.
-                            settings.AddOrUpdate("DelayedChecklistId", 0);
-                            settings.AddOrUpdate("ChecklsitOpenRequestInProgress", false);
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Info($"Issue encountered while requesting checklist... {e}");
+                            }
+                            finally
+                            {
+                                // Both keys are reset whether or not the checklist could be opened, so
+                                // a failed request does not block later ones.
+                                settings.AddOrUpdate("DelayedChecklistId", 0);
+                                settings.AddOrUpdate("ChecklsitOpenRequestInProgress", false);
+                            }
                         });
                     }
 
