@@ -67,14 +67,21 @@ namespace AlnoVio.Cross.Views
                 // does not notify the delegate, unlike the explicit retry path.
                 this.ConfirmYesNo(AppResources.CorrectiveAction_ComfirmRetryTitle, AppResources.CorrectiveAction_ConfirmRetryMessage, "Yes", "No").ContinueWith(async (t) =>
                        {
-                           if (t.Result)
+                           try
                            {
-                               if (Navigation.ModalStack.Count > 0)
+                               if (t.Result)
                                {
-                                   await Navigation.PopModalAsync();
+                                   if (Navigation.ModalStack.Count > 0)
+                                   {
+                                       await Navigation.PopModalAsync();
+                                   }
                                }
                            }
-                       });
+                           catch (Exception ex)
+                           {
+                               Logger.Error("Issue encountered when canceling corrective: " + ex.Message);
+                           }
+                       }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             // Returning true always consumes the hardware back press. The page closes only after
             // the user confirms a retry, and never when no retries remain.
