@@ -93,6 +93,7 @@ namespace AlnoVio.Cross.Views
 			if (setting.PerformCredentialSwapAction || setting.PerformCredentialTokenRefreshAction || setting.IsCredentialRefreshing)
 				return true;
 
+			var lockTaken = false;
 			try
 			{
 				Logger.Info("Attempting to RefreshTokens() if necessary from RefreshTokenIfNecessary().");
@@ -101,6 +102,7 @@ namespace AlnoVio.Cross.Views
 				if (sync != null && !sync.IsFullSyncRunning && !sync.IsSyncCustomerInfoRunning && !sync.IsSyncLocked)
 				{
 					sync.IsSyncLocked = true;
+					lockTaken = true;
 					var shouldForceSync = setting.isMidPointExpired();
 					Logger.Info($"Locking sync flag. Starting to refresh. Should force sync: {shouldForceSync}");
 					authenticated = await dataService.RefreshTokens(forceRefresh: shouldForceSync, validateToken: true).ConfigureAwait(false);
@@ -129,7 +131,7 @@ namespace AlnoVio.Cross.Views
 			finally
 			{
 				// Released in finally so a thrown refresh never leaves sync locked.
-				if (sync != null)
+				if (sync != null && lockTaken)
 					sync.IsSyncLocked = false;
 			}
 
