@@ -81,6 +81,7 @@ namespace AlnoVio.Cross.Views
 		
 		public void Dispose()
 		{
+			((App)Application.Current).OnMessageOpenRequested -= App_OnMessageOpenRequested;
 			ViewModel?.Dispose();
 		}
 	}
