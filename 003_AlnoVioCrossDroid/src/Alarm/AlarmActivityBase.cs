@@ -215,9 +215,9 @@ namespace AlnoVio.Cross.Droid.Alarm
 
             // Resume can happen again while the sound is already looping; this check keeps a
             // second player from starting.
+            CurrentAlarm = this;
             if (_mediaPlayer == null || !_mediaPlayer.IsPlaying)
             {
-                CurrentAlarm = this;
                 PlayAlarm(this, useLoudAlarms ? LoudAlarmResource : AlarmResource);
             }
         }
@@ -227,7 +227,10 @@ namespace AlnoVio.Cross.Droid.Alarm
             Logger.Debug("OnStop called on alarm");
             // Leaving the screen ends the alarm: the wake lock is freed and the activity finishes,
             // so a hidden alarm does not come back.
-            CurrentAlarm = null;
+            if (CurrentAlarm == this)
+            {
+                CurrentAlarm = null;
+            }
             ReleaseWakeLock();
             Finish();
 
@@ -237,10 +240,13 @@ namespace AlnoVio.Cross.Droid.Alarm
         protected override void OnDestroy()
         {
             Logger.Debug("OnDestroy called on alarm");
-            CurrentAlarm = null;
-            // The player is static, so it must be stopped here or the sound would go on after the
-            // screen is gone.
-            StopAlarm();
+            // The player is static and shared: it is stopped here unless a newer alarm has taken
+            // it over, or the sound would go on after the screen is gone.
+            if (CurrentAlarm == null || CurrentAlarm == this)
+            {
+                CurrentAlarm = null;
+                StopAlarm();
+            }
 
             if (!_isAppRunning)
             {
