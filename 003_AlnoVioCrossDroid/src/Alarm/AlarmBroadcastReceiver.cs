@@ -212,10 +212,14 @@ namespace AlnoVio.Cross.Droid.Alarm
                         }
                         
                     }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(string.Format("[AlarmBroadcastReceiver] Background authentication encountered an error: {0}", ex));
+                    }
                     finally
                     {
                         // Runs even if migration or the token reset throws, so the screen-waking
-                        // lock is never left held. Exceptions still propagate out of async void.
+                        // lock is never left held.
                         ReleaseWakeLock();
                     }
 
@@ -514,7 +518,7 @@ namespace AlnoVio.Cross.Droid.Alarm
                 bool loudAlarms = settingsService?.GetBool("UseLoudAlarms") ?? true;
                 bool useDefaultAlarms = settingsService?.GetBool("UseDefaultAlarms") ?? true;
                 // When a suffix is present, it is appended to the chosen channel id below.
-                string alarmChannelSuffix = settingsService?.GetString("NotificationChannelSuffix") ?? defaultAlarmChannelId;
+                string alarmChannelSuffix = settingsService?.GetString("NotificationChannelSuffix");
                 Logger.Info($"[AlarmBroadcastReceiver] loudAlarms: [{loudAlarms}] useDefaultAlarms: [{useDefaultAlarms}] isMessage: [{isMessage}]");
 
                 int messageExteranlId = intent.GetIntExtra("message_exteranl_id", 0);
@@ -832,10 +836,9 @@ namespace AlnoVio.Cross.Droid.Alarm
                         Logger.Error("Task.Delay() error: " + taskException.Message);
                     }
 
-                    // Re-resolves from the container, replacing the instance Initialize may have
-                    // built. A null result makes the await throw, and the outer catch turns that
-                    // into false.
-                    maintenanceService = ServiceLocator.Current.Resolve<IMaintenanceService>();
+                    // Re-resolves from the container; the instance Initialize built is kept when
+                    // the container has none.
+                    maintenanceService = ServiceLocator.Current.Resolve<IMaintenanceService>() ?? maintenanceService;
                     var logResult = await maintenanceService?.PushLogs();
                     refreshSuccessful = logResult;
 
@@ -897,9 +900,9 @@ namespace AlnoVio.Cross.Droid.Alarm
                 if (Android.OS.Build.VERSION.SdkInt == Android.OS.BuildVersionCodes.P)
                 {
                     Logger.Info("[AlarmBroadcastReceiver] Android 9 Detected... Switching to legacy SyncService...");
-                    syncService = ServiceLocator.Current.Resolve<ISyncService>();
-                    // Resolved from the container here, so a null registration throws and the
-                    // method returns false.
+                    syncService = ServiceLocator.Current.Resolve<ISyncService>() ?? syncService;
+                    // Resolved from the container here; the instance built earlier is kept when
+                    // the container has none.
                     result = await syncService.Sync(System.Threading.CancellationToken.None, false);
                 }
                 else
