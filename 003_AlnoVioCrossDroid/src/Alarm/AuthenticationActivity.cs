@@ -165,6 +165,10 @@ namespace AlnoVio.Cross.Droid.Alarm
                     await authService.ResetToken(authToken, refreshToken, true);
                 }
             }
+            catch (Exception ex)
+            {
+                Logger.Error($"Issue encountered during AuthenticationActivity Authenticate(): {ex}");
+            }
             finally
             {
                 IsSyncStarted = true;
