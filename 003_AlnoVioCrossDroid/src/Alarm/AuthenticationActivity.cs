@@ -29,7 +29,7 @@ using AlnoVio.Core.Extensions;
 
 namespace AlnoVio.Cross.Droid.Alarm
 {
-    [Activity(Label = "RensaZa Alert", Exported = true, NoHistory = true, Theme = "@style/MainTheme", LaunchMode = LaunchMode.SingleInstance, ParentActivity = typeof(MainActivity))]
+    [Activity(Label = "RensaZa Alert", Exported = false, NoHistory = true, Theme = "@style/MainTheme", LaunchMode = LaunchMode.SingleInstance, ParentActivity = typeof(MainActivity))]
     public class AuthenticationActivity : Activity
     {
         private bool _isAppRunning;
@@ -285,7 +285,7 @@ namespace AlnoVio.Cross.Droid.Alarm
         }
     }
 
-    [Activity(Label = "RensaZa Alert", Exported = true, NoHistory = true, Theme = "@style/MainTheme", LaunchMode = LaunchMode.SingleInstance, ParentActivity = typeof(MainActivity))]
+    [Activity(Label = "RensaZa Alert", Exported = false, NoHistory = true, Theme = "@style/MainTheme", LaunchMode = LaunchMode.SingleInstance, ParentActivity = typeof(MainActivity))]
     public class MessageActivity : Activity
     {
         private bool _isAppRunning;

@@ -29,7 +29,7 @@ namespace AlnoVio.Cross.Droid.Alarm
               ParentActivity = typeof(MainActivity),
               Theme = "@style/MainTheme",
               NoHistory = true,
-              Exported = true)]
+              Exported = false)]
     public class NotificationActivity : Activity
     {
         public static Activity CurrentAlarm { get; private set; }

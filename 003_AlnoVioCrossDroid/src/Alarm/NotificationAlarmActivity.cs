@@ -27,7 +27,7 @@ namespace AlnoVio.Cross.Droid.Alarm
         ParentActivity = typeof(MainActivity),
         Theme = "@android:style/Theme.NoDisplay",
         NoHistory = true,
-        Exported = true)]
+        Exported = false)]
     public class NotificationAlarmActivity : Android.App.Activity
     {
         bool _isAppRunning;
