@@ -17,7 +17,7 @@ using AlnoVio.Core.Helpers;
 
 namespace AlnoVio.Cross.Droid.Alarm
 {
-    [BroadcastReceiver(Enabled = true, Exported = true)]
+    [BroadcastReceiver(Enabled = true, Exported = false)]
     [IntentFilter(new[] { "com.rensaza.alnovio.NotificationBroadcastReceiver" })]
     public class NotificationBroadcastReceiver : BroadcastReceiver
     {
