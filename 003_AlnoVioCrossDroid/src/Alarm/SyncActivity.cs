@@ -133,12 +133,15 @@ namespace AlnoVio.Cross.Droid.Alarm
 
         private void Sync()
         {
-            // If this returns early, Finish is not called. The screen stays up until the user
-            // cancels or it is stopped.
+            // If this returns early before a sync started, the screen closes.
             if (IsSyncStarted || _syncService.IsSyncLocked || _syncService.IsFullSyncRunning)
             {
                 Logger.Info($"{GetType().Name} Sync() - Started: {IsSyncStarted}, " +
                             $"Locked: {_syncService.IsSyncLocked}, Full Sync Running: {_syncService.IsFullSyncRunning}");
+                if (!IsSyncStarted)
+                {
+                    Finish();
+                }
                 return;
             }
 

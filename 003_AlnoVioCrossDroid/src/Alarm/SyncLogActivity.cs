@@ -182,11 +182,15 @@ namespace AlnoVio.Cross.Droid.Alarm
         {
             // The guard reads SyncService flags even though the work is
             // MaintenanceService.PushLogs. A lock or a running full sync therefore skips the log
-            // push, and the screen stays open.
+            // push, and the screen closes.
             if (IsSyncStarted || _syncService.IsSyncLocked || _syncService.IsFullSyncRunning)
             {
                 Logger.Info($"{GetType().Name} Sync() - Started: {IsSyncStarted}, " +
                             $"Locked: {_syncService.IsSyncLocked}, Log Sync Running: {_syncService.IsFullSyncRunning}");
+                if (!IsSyncStarted)
+                {
+                    Finish();
+                }
                 return;
             }
 
