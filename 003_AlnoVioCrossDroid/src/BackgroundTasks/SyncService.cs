@@ -48,7 +48,7 @@ namespace AlnoVio.Cross.Droid.BackgroundTasks
         /// When set, the next token refresh is forced. It is set when a sync is rescheduled after
         /// an authorisation failure, and cleared after every refresh attempt.
         /// </summary>
-        private bool forceRefresh = false;
+        private static bool forceRefresh = false;
         /// <summary>
         /// Static, so the retry count survives between instances. It limits rescheduled retries to
         /// three and is reset to zero by any sync that succeeds.
@@ -350,11 +350,15 @@ namespace AlnoVio.Cross.Droid.BackgroundTasks
                     rescheduleSync = true;
                     Logger.Error($"Error unable to complete sync. Unauthorized!!! {er.ToString()}");
                     res = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
                 catch (Exception er)
                 {
                     Logger.Error(er.ToString());
                     res = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
 
                 try
@@ -591,11 +595,15 @@ namespace AlnoVio.Cross.Droid.BackgroundTasks
                 {
                     Logger.Error("Error unable to complete sync. Unauthorized!!! " + er.ToString());
                     res = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
                 catch (Exception er)
                 {
                     Logger.Error(er.ToString());
                     res = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
 
 

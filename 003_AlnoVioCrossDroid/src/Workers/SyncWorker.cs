@@ -570,11 +570,15 @@ namespace AlnoVio.Cross.Droid.Workers
                 {
                     Logger.Error($"[Sync Worker] Error unable to complete sync. Unauthorized!!! " + z.ToString());
                     success = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
                 catch (Exception ex)
                 {
                     Logger.Error(ex.ToString());
                     success = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
 
                 try
@@ -763,11 +767,15 @@ namespace AlnoVio.Cross.Droid.Workers
                 {
                     Logger.Error("[Sync Worker] Error unable to complete sync. Unauthorized!!! " + z.ToString());
                     success = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
                 catch (Exception ex)
                 {
                     Logger.Error(ex.ToString());
                     success = false;
+                    if (!isRunning)
+                        timeService.Stop();
                 }
 
                 try
