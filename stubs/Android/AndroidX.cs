@@ -347,12 +347,15 @@ namespace AndroidX.Fragment.App
     {
         public Dialog Dialog { get; private set; }
 
+        public bool Cancelable { get; set; } = true;
+
         public virtual Dialog OnCreateDialog(Bundle savedInstanceState) => new Dialog();
 
         internal override void Attach(FragmentActivity activity, string tag)
         {
             base.Attach(activity, tag);
             Dialog = OnCreateDialog(null);
+            Dialog.SetCancelable(Cancelable);
             Dialog.Show();
         }
 

@@ -81,6 +81,7 @@ namespace AlnoVio.Cross.Droid.Controls
             // Back press and outside touches are blocked so the dialog only closes through a color
             // button or the cancel button.
             _dialog.SetCancelable(false);
+            Cancelable = false;
             _dialog.SetCanceledOnTouchOutside(false);
             return _dialog;
         }
