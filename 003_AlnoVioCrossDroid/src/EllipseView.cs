@@ -45,10 +45,10 @@ namespace AlnoVio.Cross.Droid
             paint.SetStyle(Paint.Style.Fill);
             paint.Color = FillColor;
 
-            // The centre is offset by the view's own X/Y position. For a 100x60 view at position
-            // 0,0 this gives a centre of (50, 30) and a radius of 30.
-            float cx = this.GetX() + (this.Width / 2);
-            float cy = this.GetY() + (this.Height / 2);
+            // The centre is in the view's own coordinates. For a 100x60 view this gives a
+            // centre of (50, 30) and a radius of 30.
+            float cx = (this.Width / 2);
+            float cy = (this.Height / 2);
             // Integer division, so an odd size rounds down: a 101-pixel width gives a radius of
             // 50.
             int radius = Math.Min(this.Width, this.Height)/2;
