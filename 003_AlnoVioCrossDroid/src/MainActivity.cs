@@ -402,12 +402,14 @@ namespace AlnoVio.Cross.Droid
 					dialogService?.ShowLoading(Core.Resources.AppResources.Syncing);
 					var syncService = ServiceLocator.Current.Resolve<ISyncService>();
 					await syncService?.Sync();
-
-					dialogService?.HideLoading();
 				}
 				catch (Exception ex)
 				{
 					Logger.Error($"Issue encountered attempting to sync data: {ex}");
+				}
+				finally
+				{
+					dialogService?.HideLoading();
 				}
 			}
 			else
