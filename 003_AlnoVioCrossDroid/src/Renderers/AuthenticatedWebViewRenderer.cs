@@ -210,10 +210,8 @@ namespace AlnoVio.Cross.Droid.Renderers
                 var isNewRelic = url?.Contains(NEW_RELIC) ?? false;
                 var isAlertResolve = url?.Contains(RESOLVE_ALERT) ?? false;
                 var isAlertTrigger = url?.Contains(TRIGGERED_ALERTS) ?? false;
-                // OnReceiveValue posts to this field's value, so the target of a re-post is
-                // whichever URL was intercepted most recently, not necessarily the one that
-                // started the script.
-                _currentUrl = url;
+                // OnReceiveValue posts to _currentUrl, which is set on the UI thread just before
+                // each capture script runs.
 
                 foreach (var k in request?.RequestHeaders?.Keys)
                 {
@@ -258,6 +256,7 @@ namespace AlnoVio.Cross.Droid.Renderers
                                 // ".../sensors/42/edit" gives "42/edit". With no such segment the
                                 // index throws and the catch below logs it.
                                 var sensorId = url.Split("/sensors/")[1];
+                                _currentUrl = url;
                                 // Passing this as the IValueCallback makes the script's result
                                 // arrive in OnReceiveValue, which then re-posts it with the
                                 // WebView's cookies.
@@ -283,6 +282,7 @@ namespace AlnoVio.Cross.Droid.Renderers
                                 // Captures the alert-resolution form through the script and hands
                                 // it to OnReceiveValue. As with sensors, the original request is
                                 // replaced by an empty response.
+                                _currentUrl = url;
                                 view.EvaluateJavascript(WebViewScripts.TRIGGER_ALERT_CAPTURE, this);
                             }
                             catch (Exception ex)
@@ -303,6 +303,7 @@ namespace AlnoVio.Cross.Droid.Renderers
                                 // Report requests also run the capture script, but this branch
                                 // returns no response, so the original request still goes through
                                 // the base implementation.
+                                _currentUrl = url;
                                 view.EvaluateJavascript(WebViewScripts.REPORT_LOCATION_JS, this);
                             }
                             catch (Exception ex)
@@ -363,7 +364,7 @@ namespace AlnoVio.Cross.Droid.Renderers
                     if (!string.IsNullOrWhiteSpace(_authToken) && IsPortalUrl(url)) { headers.Add("Authorization", "Bearer " + _authToken); }
                     headers.Add("X-Brirevan-Agent", "alnovio");
                     view.LoadUrl(url, headers);
-                    return false;
+                    return true;
                 }
                 return true;
             }
@@ -541,7 +542,7 @@ namespace AlnoVio.Cross.Droid.Renderers
                 foreach (string cc in cookieList)
                 {
                     var iCookie = cc.Trim();
-                    var keyValue = iCookie.Split("=");
+                    var keyValue = iCookie.Split(new[] { '=' }, 2);
                     if (keyValue.Length > 1)
                     {
                         Logger.Info($"Inserting Cookie into Container: {keyValue[0]}");
@@ -571,9 +572,24 @@ namespace AlnoVio.Cross.Droid.Renderers
                     client.DefaultRequestHeaders.Add("X-Brirevan-Agent", "alnovio");
 
                     Logger.Info($"Posting to URL: {url} \n\n");
-                    var response = await client.PostAsync(url, formUrlEncodedForm);
-                    var responseString = response.Content.ReadAsStringAsync().Result;
+                    HttpResponseMessage response;
+                    string responseString;
+                    try
+                    {
+                        response = await client.PostAsync(url, formUrlEncodedForm);
+                        responseString = response.Content.ReadAsStringAsync().Result;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex.Message);
+                        return;
+                    }
                     int statusCode = (int)response.StatusCode;
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        Logger.Error($"Posting input values failed with status {statusCode}.");
+                        return;
+                    }
                     var urlToLoad = url;
 
                     // Set after any successful post, not only alert resolutions. OnPageFinished
@@ -614,6 +630,10 @@ namespace AlnoVio.Cross.Droid.Renderers
                         // removing the prefix and the quotes.
                         urlToLoad = responseString?.Replace("window.location = ", "");
                         urlToLoad = urlToLoad?.Replace("'", "");
+                        if (urlToLoad != null && Uri.TryCreate(uri, urlToLoad.Trim(), out var resolvedUrl))
+                        {
+                            urlToLoad = resolvedUrl.ToString();
+                        }
                         Logger.Info("Loading... " + responseString);
                     }
 
