@@ -136,9 +136,9 @@ namespace AlnoVio.Cross.Droid.Services
         /// <param name="overrideDate">Override date.</param>
         private Intent CreateIntent(ISchedulable schedulable, DateTime? overrideDate)
         {
-            // Without an override this reads TriggerDate.Value, which throws if the schedulable
+            // Without an override this uses TriggerDate, or the default date when the schedulable
             // has no trigger date.
-            var time = overrideDate.HasValue ? overrideDate.Value : schedulable.TriggerDate.Value;
+            var time = overrideDate ?? schedulable.TriggerDate ?? default(DateTime);
 
             var intent = new Intent(Android.App.Application.Context, typeof(AlarmBroadcastReceiver));
             if (schedulable.Type == "Checklist")
@@ -187,13 +187,13 @@ namespace AlnoVio.Cross.Droid.Services
                 if (schedulable is MessageSchedulable messageSchedulable)
                 {
                     string messageId = messageSchedulable.ExternalMessageId;
-                    if (!string.IsNullOrEmpty(messageId))
+                    if (!string.IsNullOrEmpty(messageId) && int.TryParse(messageId, out int externalId))
                     {
                         Logger.Info("Adding external message id for MessageSchedulable: " + messageId);
-                        // The extra is stored as an int, so the external id must be an integer
-                        // string; int.Parse throws otherwise. The key is spelled exactly as
+                        // The extra is stored as an int, so it is added only when the external id
+                        // is an integer string. The key is spelled exactly as
                         // written here, and the receiver must read it under the same spelling.
-                        intent.PutExtra("message_exteranl_id", int.Parse(messageId));
+                        intent.PutExtra("message_exteranl_id", externalId);
                     }
                 }
 
@@ -220,7 +220,7 @@ namespace AlnoVio.Cross.Droid.Services
         /// <param name="schedulable">Schedulable.</param>
         public void Schedule(ISchedulable schedulable, DateTime? overrideDate = null)
         {
-            var time = overrideDate.HasValue ? overrideDate.Value : schedulable.TriggerDate.Value;
+            var time = overrideDate ?? schedulable.TriggerDate;
             if ("Checklist" == schedulable.Type)
             {
                 var list = schedulable as Checklist;
@@ -422,9 +422,9 @@ namespace AlnoVio.Cross.Droid.Services
             Logger.Info($"..............Setting pending intent for: {id} name: {name} type: {intent?.Type}");
             // The request code passed here is the only thing that tells alarms of the same
             // receiver apart. Android matches pending intents by request code and intent target,
-            // not by extras. So a second Schedule with the same id replaces the earlier alarm, and
-            // Cancel must rebuild the same id to find it.
-            PendingIntent pending = PendingIntent.GetBroadcast(Android.App.Application.Context, id, intent, PendingIntentFlags.Immutable);
+            // not by extras. So a second Schedule with the same id replaces the earlier alarm and,
+            // with UpdateCurrent, its extras; Cancel must rebuild the same id to find it.
+            PendingIntent pending = PendingIntent.GetBroadcast(Android.App.Application.Context, id, intent, PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent);
             if (PlatformScheduleCheck())
             {
                 Logger.Info("Manager reports ScheduleExactAlarm Permission is granted");
@@ -679,8 +679,8 @@ namespace AlnoVio.Cross.Droid.Services
                 return;
             }
             // The intent is rebuilt only to match the scheduled one; its extras and the trigger
-            // time do not affect matching. CreateIntent still reads TriggerDate.Value when no
-            // override is given.
+            // time do not affect matching. CreateIntent uses TriggerDate when no override is
+            // given.
             var intent = CreateIntent(schedulable, null);
             int id = schedulable.Id;
             if (schedulable.Type == "TimedLog")
@@ -876,10 +876,9 @@ namespace AlnoVio.Cross.Droid.Services
             dt = dt.AddMinutes(1);
             var dateToUse = toSchedule.HasValue ? toSchedule.Value : dt;
 
-            // Uses a factor of 115. For example, 14:30 gives -(1610 + 30) = -1640. Any two
-            // messages scheduled for the same hour and minute share the id, and the later one
-            // replaces the earlier alarm.
-            int identifier = (dateToUse.Hour * 115 + dateToUse.Minute) * -1;
+            // Each message gets a random id, so messages scheduled for the same time do not
+            // replace each other.
+            int identifier = Guid.NewGuid().GetHashCode();
             task.Id = identifier;
             task.TriggerDate = dateToUse;
             task.Title = message.Title;
@@ -912,10 +911,9 @@ namespace AlnoVio.Cross.Droid.Services
             dt = dt.AddMinutes(2);
             var dateToUse = toSchedule.HasValue ? toSchedule.Value : dt;
 
-            // Unlike the other ids, this one is positive and uses milliseconds instead of minutes.
-            // For example, 14:00:00.250 gives 1610 + 250 = 1860. The value is also returned to the
-            // caller.
-            int identifier = (dateToUse.Hour * 115 + dateToUse.Millisecond);
+            // Unlike the other ids, this one is a random non-negative value. The value is also
+            // returned to the caller.
+            int identifier = Guid.NewGuid().GetHashCode() & int.MaxValue;
             task.Id = identifier;
             task.TriggerDate = dateToUse;
             task.Title = message.Title;
