@@ -53,13 +53,13 @@ namespace AlnoVio.Cross.Droid.Workers
                 else
                 {
                     var _noop = Battery.ChargeLevel;
-                    ServiceLocator.Current.Settings.AddOrUpdate("BatteryStatus", $"Error checking device battery level. Battery Status Active: {true} / Settings Active: {ServiceLocator.Current.Settings != null}");
+                    ServiceLocator.Current.Settings?.AddOrUpdate("BatteryStatus", $"Error checking device battery level. Battery Status Active: {true} / Settings Active: {ServiceLocator.Current.Settings != null}");
                 }
             }
             catch (Exception e)
             {
-                // This write can throw again if Settings is null.
-                ServiceLocator.Current.Settings.AddOrUpdate("BatteryStatus", $"Error checking device battery level. {e.Message}");
+                // This write is skipped if Settings is null.
+                ServiceLocator.Current.Settings?.AddOrUpdate("BatteryStatus", $"Error checking device battery level. {e.Message}");
             }
         }
     }
