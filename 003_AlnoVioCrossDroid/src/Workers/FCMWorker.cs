@@ -37,8 +37,7 @@ namespace AlnoVio.Cross.Droid.Workers
 
         public Java.Lang.Object AttachCompleter(CallbackToFutureAdapter.Completer p0)
         {
-            // The completer is never set, so the returned future never resolves from here and the
-            // work runs in the background.
+            // The work runs in the background and the completer is set with its outcome.
             Task.Run(async () =>
             {
                 var res = await this.GetFCMTokenAsync();
@@ -47,6 +46,8 @@ namespace AlnoVio.Cross.Droid.Workers
                 {
                     this.StopFCMService();
                 }
+
+                p0.Set(res ? ListenableWorker.Result.InvokeSuccess() : ListenableWorker.Result.InvokeRetry());
             });
 
             // The returned object is only a label used to describe the future.
