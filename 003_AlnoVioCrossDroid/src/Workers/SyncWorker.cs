@@ -101,11 +101,11 @@ namespace AlnoVio.Cross.Droid.Workers
                     OnBattery = IsOnBattery();
 
                     // These three are resolved again on every run; ForceSetupDependencies may have
-                    // filled them with fresh instances in the constructor, and a null result here
-                    // replaces them.
-                    deviceInfoService = ServiceLocator.Current?.Resolve<IDeviceInfoService>();
-                    checklistService = ServiceLocator.Current?.Resolve<IChecklistService>();
-                    timeService = ServiceLocator.Current?.Resolve<ITimeService>();
+                    // filled them with fresh instances in the constructor, and those are kept when
+                    // the container has none.
+                    deviceInfoService = ServiceLocator.Current?.Resolve<IDeviceInfoService>() ?? deviceInfoService;
+                    checklistService = ServiceLocator.Current?.Resolve<IChecklistService>() ?? checklistService;
+                    timeService = ServiceLocator.Current?.Resolve<ITimeService>() ?? timeService;
 
                     // ApiCheck may also set Reschedule to true on an unreachable API or an
                     // exception.
@@ -221,8 +221,8 @@ namespace AlnoVio.Cross.Droid.Workers
             var flag = false;
             try
             {
-                notificationService = ServiceLocator.Current?.Resolve<INotificationService>();
-                maintenanceService = ServiceLocator.Current?.Resolve<IMaintenanceService>();
+                notificationService = ServiceLocator.Current?.Resolve<INotificationService>() ?? notificationService;
+                maintenanceService = ServiceLocator.Current?.Resolve<IMaintenanceService>() ?? maintenanceService;
                 Logger.Info("[Sync Worker] Canceling notifications...");
                 // Existing notifications are cancelled before scheduling so alarms from an earlier
                 // run are not left next to the new ones.
@@ -906,15 +906,15 @@ namespace AlnoVio.Cross.Droid.Workers
                 var cp = new ColorPicker();
                 var dialogSvc = new DialogService(cp);
 
-                // dataService and this.timeService are read here before they are assigned below,
-                // so on the first forced setup ChecklistService may receive nulls.
-                checklistService = ServiceLocator.Current?.Resolve<IChecklistService>() ?? new ChecklistService(dataService, sqliteDatabase, fsService, notificationService, this.timeService, localizationService, settingsService, dialogSvc);
-
                 dataService = ServiceLocator.Current?.Resolve<IApiDataService>() ?? new ApiDataService(new ApiClient(), deviceInfoService, fsService, dataCache, settingsService, sqliteDatabase);
 
                 // The local timeService is the Android system clock wrapped here; the field holds
                 // the resulting ITimeService.
                 this.timeService = ServiceLocator.Current?.Resolve<ITimeService>() ?? new TimeService(timeService, settingsService);
+
+                // dataService and this.timeService are assigned above, so ChecklistService receives
+                // them.
+                checklistService = ServiceLocator.Current?.Resolve<IChecklistService>() ?? new ChecklistService(dataService, sqliteDatabase, fsService, notificationService, this.timeService, localizationService, settingsService, dialogSvc);
 
                 // MaintenanceService is always built new, even when the container holds one, so it
                 // uses the services gathered above.
