@@ -141,7 +141,7 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
-        public void HolidayPausingListsMakesNone()
+        public async Task HolidayPausingListsMakesNone()
         {
             var today = _time.NetworkTime.Date;
             SaveDefinition(today, NumericItem());
@@ -149,6 +149,8 @@ namespace AlnoVio.Tests
             {
                 Name = "Closed", StartDate = today.ToString("yyyy-MM-dd"), AllDay = true, PauseListReminders = true
             });
+            // A customer info refresh that gets nothing (no tablet signed in) keeps the stored holiday.
+            Assert.False(await new CustomerInfoService(_db, _api, _settings, _time).RefreshCustomerInfo(true));
 
             _checklists.CreateChecklists(today);
 

@@ -69,6 +69,11 @@ namespace AlnoVio.Tests
             await FirebaseMessaging.Deliver(new RemoteMessage.Builder(AndroidHost.PackageName)
                 .AddData("response_required", "true").AddData("id", "601")
                 .AddData("title", "New allergen labels").AddData("body", "Please confirm you read this.").Build());
+            // A second message in the same minute gets its own alarm and leaves the first one's.
+            await FirebaseMessaging.Deliver(new RemoteMessage.Builder(AndroidHost.PackageName)
+                .AddData("response_required", "false").AddData("id", "602")
+                .AddData("title", "Fridge rota").AddData("body", "New rota from Monday.").Build());
+            Assert.Contains(AndroidHost.AlarmManager.Alarms, a => a.Operation.Intent.GetIntExtra("message_exteranl_id", 0) == 602);
 
             var alarm = Assert.Single(AndroidHost.AlarmManager.Alarms, a => a.Operation.Intent.GetIntExtra("message_exteranl_id", 0) == 601);
             AndroidHost.AlarmManager.Cancel(alarm.Operation);

@@ -100,6 +100,32 @@ namespace AlnoVio.Tests
         }
 
         [Fact]
+        public async Task NewTaskWithARefusedTokenSignsOutAndTakesDownTheLoadingOverlay()
+        {
+            var tasks = (TaskSelectionViewModel)new TaskSelectionPage().BindingContext;
+            await tasks.NewTaskCommand.ExecuteAsync(null);
+            tasks.CustomText = "Fix the fridge door";
+            tasks.CustomTaskDescription = "The seal is torn.";
+            await TakePhoto(tasks.AddPhoto());
+            // The server restarted with another signing key: the stored token is no longer its own.
+            await using var restarted = await ApiServerHost.StartAsync("http://127.0.0.1:0", signingKey: "another-signing-key-0123456789abcdef");
+            _settings.AddOrUpdate(SettingsKeys.ApiBaseUrlOverride, restarted.Urls.First(), null);
+            void Answer(object dialog) => (dialog as AlertArguments)?.SetResult(true);
+            AndroidHost.FormsDialogShown += Answer;
+            try
+            {
+                await tasks.SubmitTask();
+            }
+            finally
+            {
+                AndroidHost.FormsDialogShown -= Answer;
+            }
+
+            Assert.False(_settings.IsTokensValid());
+            Assert.Null(DeviceDialogs.Loading);
+        }
+
+        [Fact]
         public async Task NewTaskWithoutAPhotoIsNotSubmitted()
         {
             var tasks = (TaskSelectionViewModel)new TaskSelectionPage().BindingContext;
