@@ -19,7 +19,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Graded assessments (J8): AssessmentService as AndroidApp's container builds it, against the
+    /// Graded assessments: AssessmentService as AndroidApp's container builds it, against the
     /// server replacement's assessment content on a free loopback port.
     /// </summary>
     public class AssessmentTests : IAsyncLifetime

@@ -20,7 +20,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Background work and alerts (J10): the sync worker as BackgroundService enqueues it and the
+    /// Background work and alerts: the sync worker as BackgroundService enqueues it and the
     /// WorkManager stand-in runs it, and a sensor alert push through alarm and notification, with
     /// AndroidApp running against the server replacement.
     /// </summary>

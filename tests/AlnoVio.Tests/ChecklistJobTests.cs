@@ -25,7 +25,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Checklists (J3): the selection, wizard, data entry, corrective action and checklist view
+    /// Checklists: the selection, wizard, data entry, corrective action and checklist view
     /// models over the services of AndroidApp's container, signed in to the server replacement's
     /// lists on a free loopback port.
     /// </summary>

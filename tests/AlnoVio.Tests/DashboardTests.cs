@@ -22,7 +22,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// The dashboard portal (J11): DashboardViewModel from AndroidApp's container picks the address,
+    /// The dashboard portal: DashboardViewModel from AndroidApp's container picks the address,
     /// AuthenticatedWebViewRenderer loads it in the web view stand-in from the server replacement.
     /// </summary>
     public class DashboardTests : IAsyncLifetime

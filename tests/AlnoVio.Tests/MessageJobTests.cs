@@ -22,7 +22,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Messages (J7): the message page's view model as the page gets it from AndroidApp's
+    /// Messages: the message page's view model as the page gets it from AndroidApp's
     /// container, and a message push through alarm and notification, against the server
     /// replacement on a free loopback port.
     /// </summary>

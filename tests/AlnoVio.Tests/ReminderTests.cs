@@ -19,7 +19,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Reminders (J9): a due list's alarm as NotificationService sets it, delivered to
+    /// Reminders: a due list's alarm as NotificationService sets it, delivered to
     /// AlarmBroadcastReceiver, and the actions of the notification it posts, with the app running
     /// (AndroidApp's container) and signed in to the server replacement.
     /// </summary>

@@ -20,7 +20,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Settings and Utility pages (J12), their view models as the pages get them from AndroidApp's
+    /// Settings and Utility pages, their view models as the pages get them from AndroidApp's
     /// container, against the server replacement on a free loopback port.
     /// </summary>
     public class SettingsJobTests : IAsyncLifetime

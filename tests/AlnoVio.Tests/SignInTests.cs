@@ -16,7 +16,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Signing the tablet in (J1): AuthenticationService and the API client as AndroidApp's container
+    /// Signing the tablet in: AuthenticationService and the API client as AndroidApp's container
     /// builds them, against the server replacement on a free loopback port.
     /// </summary>
     public class SignInTests : IAsyncLifetime

@@ -23,7 +23,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Sync with the server (J2): ISyncService as AndroidApp's container holds it, against the server
+    /// Sync with the server: ISyncService as AndroidApp's container holds it, against the server
     /// replacement on a free loopback port with its own copy of the data file.
     /// </summary>
     public class SyncTests : IAsyncLifetime

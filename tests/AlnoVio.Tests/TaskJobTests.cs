@@ -22,7 +22,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Tasks (J6): the Tasks page's and a task page's view models as the pages get them from
+    /// Tasks: the Tasks page's and a task page's view models as the pages get them from
     /// AndroidApp's container, against the server replacement on a free loopback port.
     /// </summary>
     public class TaskJobTests : IAsyncLifetime

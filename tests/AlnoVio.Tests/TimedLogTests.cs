@@ -21,7 +21,7 @@ using Xunit;
 namespace AlnoVio.Tests
 {
     /// <summary>
-    /// Timed temperature logs (J4): the start and step view models over TimedLogService as
+    /// Timed temperature logs: the start and step view models over TimedLogService as
     /// AndroidApp's container builds them, signed in to the server replacement's timed log
     /// definitions on a free loopback port.
     /// </summary>
