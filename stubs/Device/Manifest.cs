@@ -34,7 +34,7 @@ namespace AlnoVio.Stubs.Device
                 return local;
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                var candidate = Path.Combine(dir.FullName, "003_AlnoVioCrossDroid", "AndroidManifest.xml");
+                var candidate = Path.Combine(dir.FullName, "AlnoVio.Cross.Droid", "AndroidManifest.xml");
                 if (File.Exists(candidate))
                     return candidate;
             }
