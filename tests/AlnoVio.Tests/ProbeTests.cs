@@ -52,6 +52,40 @@ namespace AlnoVio.Tests
             public void Commit(Temperature temperature) => Committed.TrySetResult(temperature);
         }
 
+        /// <summary>A serial link's input that gives at most five bytes a read.</summary>
+        class Trickle : System.IO.Stream
+        {
+            readonly System.IO.Stream link;
+            byte[] pending = new byte[0];
+            int at;
+
+            public Trickle(System.IO.Stream link) => this.link = link;
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (at == pending.Length)
+                {
+                    pending = new byte[128];
+                    pending = pending[..link.Read(pending, 0, pending.Length)];
+                    at = 0;
+                }
+                var length = Math.Min(Math.Min(count, 5), pending.Length - at);
+                Array.Copy(pending, at, buffer, offset, length);
+                at += length;
+                return length;
+            }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override long Seek(long offset, System.IO.SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        }
+
         [Fact]
         public void TheAppsStartTakesTheTemperatureUnitFromTheTabletsRegion()
         {
@@ -147,7 +181,11 @@ namespace AlnoVio.Tests
             Temperature.PreferredUnit = TemperatureUnit.Celsius;
             var name = NewName("BlueTherm");
             var thermometer = new SimulatedBlueTherm(name, "00:1A:7D:DA:71:13", 72.5, batteryLevel: 55);
-            AndroidHost.BluetoothManager.Adapter.Bond(new Android.Bluetooth.BluetoothDevice(thermometer.Address, name) { Connector = d => thermometer.Open() });
+            // Its link hands out a few bytes a read, as an RFCOMM stream may: each reply comes in pieces.
+            AndroidHost.BluetoothManager.Adapter.Bond(new Android.Bluetooth.BluetoothDevice(thermometer.Address, name)
+            {
+                Connector = d => { var (input, output) = thermometer.Open(); return (new Trickle(input), output); }
+            });
             var temperature = new TaskCompletionSource<Temperature>(TaskCreationOptions.RunContinuationsAsynchronously);
             var pressed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             bluetooth.OnProbeTemperatureChanged += (s, e) => { if (e.Device.Name == name) temperature.TrySetResult(e.Parameter); };

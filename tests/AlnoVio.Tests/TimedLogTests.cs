@@ -58,6 +58,8 @@ namespace AlnoVio.Tests
         public async Task StartedCoolingLogSchedulesLaterStepsAndFinalReadingCompletesIt()
         {
             var service = App.Resolve<ITimedLogService>();
+            // A definition that is no longer stored starts nothing.
+            Assert.False(service.StartNewTimedLog(-1, "Anna", 150, "Soup pot", null));
             var start = App.Resolve<TimedLogStartViewModel>();
             start.EmployeeName = "Anna";
             start.ProductType = "Soup pot";

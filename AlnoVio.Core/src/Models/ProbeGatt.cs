@@ -804,7 +804,6 @@ namespace AlnoVio.Core.Models
 								}
 							}
 						}, OnBluetoothError);
-					isWriting = false;
 				}
 			}
 			catch (GattReliableWriteTransactionException x)

@@ -73,7 +73,10 @@ namespace AlnoVio.Core.Services
         {
             var definition = _database.TimedLogDefinitions.Get(timedLogDefinitionId);
             if (definition == null)
+            {
                 Logger.Warn($"Timed log with internal ID {timedLogDefinitionId} was not found");
+                return false;
+            }
 
             var taskDefinitions = _database.TimedLogTaskDefinitions.Get(td => td.TimedLogDefinitionId == timedLogDefinitionId).ToList();
 

@@ -179,9 +179,14 @@ namespace AlnoVio.Cross.Droid.Models
                 try
                 {
                     var buffer = new byte[128];
-                    var read = socket.InputStream.Read(buffer, 0, buffer.Length);
-                    // The full 128-byte buffer is parsed whatever count was read, so bytes past
-                    // the read length are zeros.
+                    // Reads until one whole 128-byte reply is in: a reply can arrive split across
+                    // reads, and a read never takes bytes of the next reply.
+                    var read = 0;
+                    int count;
+                    while (read < buffer.Length && (count = socket.InputStream.Read(buffer, read, buffer.Length - read)) > 0)
+                    {
+                        read += count;
+                    }
                     ProcessResponse(buffer);
                 }
                 catch (Exception)
